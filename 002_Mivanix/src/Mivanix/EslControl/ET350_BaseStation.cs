@@ -963,7 +963,7 @@ namespace Mivanix.EslControl
             Args.data = data;
             Args.ImageUpdateFailed = true;
             sftpClient.Purge(esl);
-            esl.WaitResponse = EslCmdFlag.NONE;
+            esl.WaitResponse = EslCmdFlag.None;
 
             if (h != null)
             {
@@ -1703,7 +1703,7 @@ namespace Mivanix.EslControl
                     }
                     // Uses the same 15-minute or 5-minute/PollTimeout rule, measured from
                     // CmdStart, for a command that still has no response.
-                    if (l.WaitResponse != EslCmdFlag.NONE)
+                    if (l.WaitResponse != EslCmdFlag.None)
                     {
                         if ((DateTime.UtcNow > l.CmdStart + TimeSpan.FromMinutes(15)) ||
                             (l.PollTimeout != null && (DateTime.UtcNow > l.CmdStart + TimeSpan.FromMinutes(5)) && (DateTime.UtcNow > l.CmdStart + TimeSpan.FromSeconds(l.PollTimeout.Value * l.ActivePollInterval)))
@@ -1728,7 +1728,7 @@ namespace Mivanix.EslControl
                                 else
                                 {
                                     OnCommandTimeout(l);
-                                    l.WaitResponse = EslCmdFlag.NONE;
+                                    l.WaitResponse = EslCmdFlag.None;
                                 }
                             }
                         }

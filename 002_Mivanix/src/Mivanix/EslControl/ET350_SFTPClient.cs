@@ -31,7 +31,7 @@ namespace Mivanix.EslControl
                 HostName = tbs.IpAddress.ToString(),
                 UserName = user,
                 Password = password,
-                SshHostKeyFingerprint = "ssh-rsa 2048 f1:ad:7c:bc:f3:c6:0d:f9:d9:3a:d7:62:e3:ed:96:cf"
+                SshHostKeyFingerprint = Properties.Settings.Default.ET350HostKeyFingerprint
             };
 
 			this.parent = tbs;

@@ -1674,7 +1674,7 @@ namespace Mivanix.EslControl
                     // This prevents the keepalive from declaring it lost too early.
                     PingBaseStation = PING_INTERVAL * 2;
                     Error_Code res = this.BootpServer.StartBOOTPUpdate(p, new FirmwareUpdateProgress(this.CallUpdateProgressCallBack), TargetNetworkExists);
-                    if (res != Error_Code.NoError)
+                    if (res != Error_Code.ERROR_NONE)
                     {
                         if (SubnetError)
                         {
@@ -2236,7 +2236,7 @@ namespace Mivanix.EslControl
                 FirmwareUpdateList.Remove(esl.MAC64);
             }
             esl.IsFirmwareDirty = false;
-            esl.WaitResponse &= ~EslCmdFlag.AddressChange;
+            esl.WaitResponse &= ~EslCmdFlag.RequestAddrChange;
 
             if (h == null)
             {
@@ -2482,7 +2482,7 @@ namespace Mivanix.EslControl
             e.Status = EslStatus.FIRMWARE_UPDATE_COMPLETED;
             e.HasInfo = false;
             e.IsFirmwareDirty = false;
-            e.WaitResponse &= ~EslCmdFlag.AddressChange;
+            e.WaitResponse &= ~EslCmdFlag.RequestAddrChange;
 
             args.esl = e;
             args.FirmwareUpdateCompleted = true;

@@ -231,7 +231,11 @@ namespace Mivanix.EslControl
         /// <summary>
         /// Base station received encrypted data without a valid encription key
         /// </summary>
-        ENCRYPTED_CONTENT = 0x0B
+        ENCRYPTED_CONTENT = 0x0B,
+        /// <summary>
+        /// No error
+        /// </summary>
+        NONE = 0xFE
     }
 
     /// <summary>
@@ -240,6 +244,7 @@ namespace Mivanix.EslControl
     [Flags]
     internal enum EslCmdFlag
     {
+        None = 0,
         DisAssosiate = 1,
         RequestSetting = 2,
         Reset = 4,
@@ -1146,6 +1151,10 @@ namespace Mivanix.EslControl
         /// Same test as PER, with echo as in TxRxEcho.
         /// </summary>
         PER_Echo = 0x05,
+        /// <summary>
+        /// Random data transmitted without pause, or keyed by the on and off times when both are given
+        /// </summary>
+        TX_NONSTOP_RANDOM = 0x06,
         /// <summary>
         /// Transmitted carrier only. Perform frequency accuracy measurements of ESL transmitter
         /// </summary>
