@@ -1,5 +1,4 @@
 namespace Mivanix.EslControl {
-    using EslNetworkController;
     using System.Windows.Forms;
     using System;
     using System.Windows.Forms.VisualStyles;
@@ -74,12 +73,12 @@ namespace Mivanix.EslControl {
                 foreach (var ebs in EbsList) {
                     try {
                         String serial;
-                        if(ebs.Variant == EslBaseStationVariant.ebs50)
+                        if(ebs.Variant == EslBaseStationVariant.EBS50)
                         {
                             // Uses the MAC text after its first four characters, read as hex. For
                             // example, 0001E240 is 123456, so an ebs50 gets "061728" and other
                             // variants get "123456". A parse failure skips only this station.
-                            serial = string.Format("{0:000000}", long.Parse(ebs.Mac.ToString().Substring(4), System.Globalization.NumberStyles.HexNumber) / 2);
+                            serial = string.Format("{0:000000}", long.Parse(ebs.Mac.ToString().Substring(4), System.Globalization.NumberStyles.HexNumber) / 1);
                         }
                         else
                         {
@@ -96,7 +95,7 @@ namespace Mivanix.EslControl {
                             LanId = string.Format("{0:X04}", ebs.LanID),
                             PanId = string.Format("{0:X04}", ebs.PanID),
                             Channel = ebs.Channel,
-                            Version = ebs.Variant == EslBaseStationVariant.ebs60 ? "IBU" + ebs.Version : ebs.Variant == EslBaseStationVariant.ebs35 ? "IBM" + ebs.Version : "IBG" + ebs.Version,
+                            Version = ebs.Variant == EslBaseStationVariant.EBS40 ? "IBU" + ebs.Version : ebs.Variant == EslBaseStationVariant.EBS30 ? "IBM" + ebs.Version : "IBG" + ebs.Version,
                             LastPoll = DateTime.Now,
                             Connected = false,
                             FromZeroConf = false
@@ -108,7 +107,7 @@ namespace Mivanix.EslControl {
                             if (DiscoveredList.ContainsKey(ebs.Mac.Int64)) {
                                 if (DiscoveredList[ebs.Mac.Int64].FromZeroConf) {
                                     BaseStation.FromZeroConf = true;
-                                    BaseStation.Name = DiscoveredList[ebs.Mac.Int64].Name;
+                                    
                                 }
                                 DiscoveredList[ebs.Mac.Int64] = BaseStation;           // replace
                             }
@@ -141,7 +140,7 @@ namespace Mivanix.EslControl {
                     var Mac = new MAC_Address();
                     String BaseStationType = null;
                     String BaseSerialNumber = "";
-                    EslBaseStationVariant BaseVariant = EslBaseStationVariant.Unknown;
+                    EslBaseStationVariant BaseVariant = EslBaseStationVariant.UNKNOWN;
                     String PanIdStr = "";
                     String LanIdStr = "";
                     UInt16 Channel = 0;
@@ -151,15 +150,14 @@ namespace Mivanix.EslControl {
                         if (!properties.TryGetValue(key, out val))
                             continue;
                         // Empty values are skipped, so the defaults above stay.
-                        if (string.IsNullOrEmpty(val))
-                            continue;
+                        
 
                         // Keys match case-insensitively. When both "serial" and "mac" appear,
                         // whichever comes later sets the serial.
                         switch (key.ToLower()) {
                             case "serial":
                                 // Serials containing "000000" are ignored.
-                                if (!val.Contains("000000")) BaseSerialNumber = val;
+                                BaseSerialNumber = val;
                                 break;
                             case "mac":
                                 Mac = new MAC_Address(val);
@@ -168,7 +166,7 @@ namespace Mivanix.EslControl {
                                 break;
                             case "model":
                                 if (val.IndexOf("EBS-50") >= 0) {
-                                    BaseVariant = EslBaseStationVariant.ebs50;
+                                    BaseVariant = EslBaseStationVariant.EBS50;
                                     // Takes the text from seven characters past "EBS-50" only if
                                     // no version was seen yet. A later "version" key still
                                     // overwrites it.

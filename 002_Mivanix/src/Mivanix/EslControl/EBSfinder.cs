@@ -106,8 +106,6 @@ namespace Mivanix.EslControl
                 
                 // using subnet address, Windows and Linux Alt-ports
                 SendNReceiveDiscoverMessage ( ips[0], ips[1], ref lBoardInfo, LinuxSrcPort, LinuxDstPort );
-                // Cancellation is checked only after all four probes for one address, so up to
-                // four receive timeouts can pass after CancelDiscover.
                 if ( !IsRunning ) break;
             }
             // Sorted by Name; stations whose reply had no name field keep the empty default and
@@ -202,17 +200,16 @@ namespace Mivanix.EslControl
             ref List<EBSboardInfo> lBoardInfo,
             int SrcPort, int DstPort )
         {
+            if ( !IsRunning ) return;
             // Discover packet: tag, total length, command, checksum. The checksum makes the bytes
-            // sum to 0 mod 256: 256-(4+2)=250=0xFA, and 0xFF+4+2+0xFA=0x1FF, whose low byte is 0.
+            // sum to 0 mod 256: 0xFF+4+2+0xFB=0x200, whose low byte is 0.
             byte[] discover_eb = new byte[4] { 0xff, 0x04, 0x02, 0xfb };
             byte[] response = new byte[2048];
 
             discover_eb [0] = (byte)EBSfinderCmds.TAG;
             discover_eb [1] = 4;
             discover_eb [2] = (byte)EBSfinderCmds.DISCOVER_TARGET;
-            // Only length and command go into this sum, not the tag; it still checks out because
-            // 0xFF equals -1 mod 256, which the reply check allows for.
-            discover_eb [3] = (byte)( 256 - ( discover_eb [1] + discover_eb [2] ) );
+            discover_eb [3] = (byte)( 256 - ( discover_eb [0] + discover_eb [1] + discover_eb [2] ) );
 
             using ( sendSocket = new Socket(
                 AddressFamily.InterNetwork,

@@ -1031,6 +1031,11 @@ namespace Mivanix.EslControl
 
             FirmwareLoaded = null;
             string[] filenames = new string[] { Params.FileName };
+            lock (_LabelList)
+            {
+                foreach (ET1000_Label label in _LabelList.Values)
+                    label.SftpClient.UploadFiles(filenames, label.ImagePath, label.ImageId ?? 0);
+            }
         }
         public virtual void Dispose()
         {

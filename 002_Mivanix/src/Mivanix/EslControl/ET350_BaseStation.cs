@@ -1074,9 +1074,7 @@ namespace Mivanix.EslControl
 
             if (h != null)
             {
-                // The prepared Args with TIMEOUT_ERROR and the command id are not passed; handlers
-                // receive empty EslEventArgs.
-                h(this, new EslEventArgs());
+                h(this, Args);
             }
         }
 

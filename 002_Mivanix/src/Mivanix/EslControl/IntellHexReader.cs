@@ -34,7 +34,7 @@ namespace Mivanix.EslControl
 		}
 		public static UInt32 GetUInt32(string s, ref int Offset)
 		{
-			UInt32 ui = UInt32.Parse(s.Substring(Offset, 4),
+			UInt32 ui = UInt32.Parse(s.Substring(Offset, 8),
 				System.Globalization.NumberStyles.HexNumber);
 			Offset += 8;
 			return ui;
@@ -92,19 +92,19 @@ namespace Mivanix.EslControl
 					StartOffset = 0x00000800;
 
 					if (this.BinaryData[StartOffset + ReadBlock] != 0x49 ||
-						this.BinaryData[StartOffset + ReadBlock + 3] < 0x41 &&
+						this.BinaryData[StartOffset + ReadBlock + 3] < 0x41 ||
 						this.BinaryData[StartOffset + ReadBlock + 3] > 0x5A )
 					{
 						StartOffset = 0x00006800;
 
 						if (this.BinaryData[StartOffset + ReadBlock] != 0x49 ||
-							this.BinaryData[StartOffset + ReadBlock + 3] < 0x41 &&
+							this.BinaryData[StartOffset + ReadBlock + 3] < 0x41 ||
 							this.BinaryData[StartOffset + ReadBlock + 3] > 0x5A)
 						{
 							StartOffset = 0x00000;
 							ReadBlock = 0x0000;
 							if (this.BinaryData[StartOffset + ReadBlock] != 0x49 ||
-								this.BinaryData[StartOffset + ReadBlock + 3] < 0x41 &&
+								this.BinaryData[StartOffset + ReadBlock + 3] < 0x41 ||
 								this.BinaryData[StartOffset + ReadBlock + 3] > 0x5A)
 							{
 								StartOffset = 0x1000;
@@ -112,14 +112,14 @@ namespace Mivanix.EslControl
 								// the copy below, is read at StartOffset + 0x90.
 								ReadBlock = 0x2E090;
 								if (this.BinaryData[StartOffset + ReadBlock] != 0x49 ||
-									this.BinaryData[StartOffset + ReadBlock + 3] < 0x41 &&
+									this.BinaryData[StartOffset + ReadBlock + 3] < 0x41 ||
 									this.BinaryData[StartOffset + ReadBlock + 3] > 0x5A)
 								{
 									StartOffset = 0x00015000;
 									ReadBlock = 0x000000002;
 									VariantReadOffset = 4;
 									if (this.BinaryData[StartOffset] != 0xA5 ||
-										this.BinaryData[StartOffset + 6] < 0x41 &&
+										this.BinaryData[StartOffset + 6] < 0x41 ||
 										this.BinaryData[StartOffset + 6] > 0x5A)
 									{
 										Message = "Invalid firmware file";
@@ -213,7 +213,7 @@ namespace Mivanix.EslControl
 		{
 			get 
 			{
-				if (ix < MaxAddress)
+				if (ix <= MaxAddress)
 					return BinaryData[ix];
 				else
 				{

@@ -1,0 +1,16 @@
+namespace EBS50_Factory_Test {
+    using System;
+    using System.Windows.Forms;
+
+    static class Program {
+        /// <summary>
+        /// The main entry point: runs the main window.
+        /// </summary>
+        [STAThread]
+        static void Main() {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new MainForm());
+        }
+    }
+}

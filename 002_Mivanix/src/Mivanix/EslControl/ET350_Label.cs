@@ -1,0 +1,565 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+
+namespace Mivanix.EslControl
+{
+    /// <summary>
+    /// A label behind an ET350 base station. Its commands go to the station as ESL frames, its
+    /// images as a folder over SFTP, and the station's frames from it raise the station's events.
+    /// Payloads hold the command's fields in order, most significant byte first; settings and
+    /// info carry (EslInfoIds id, length, value) entries.
+    /// </summary>
+    internal class ET350_Label : EslLabel
+    {
+        private readonly ET350_BaseStation station;
+        private readonly List<EslImage> images = new List<EslImage>();
+        private EslImage sending = null;
+        private EslImage current = null;
+
+        public ET350_Label(ET350_BaseStation bs, MAC_Address mac)
+        {
+            station = bs;
+            MAC = mac;
+        }
+
+        #region Station side
+        /// <summary>
+        /// Commands sent and not yet answered; CmdStart is when the last one was sent.
+        /// </summary>
+        internal EslCmdFlag WaitResponse { get; set; } = EslCmdFlag.None;
+
+        internal DateTime CmdStart { get; private set; } = DateTime.MinValue;
+
+        /// <summary>
+        /// Handles a frame from this label: events go to the station's hooks, an answer clears
+        /// the flag of its command and raises the command event.
+        /// </summary>
+        internal void ProcessEslCommand(EslCmd cmd, ET350_BaseStation bs)
+        {
+            byte[] data = cmd.Data ?? new byte[0];
+            LastPoll = DateTime.UtcNow;
+            switch (cmd.CmdId)
+            {
+                case EslCmdId.ASSOCIATE:
+                    bs.OnAssociateEvent(this);
+                    break;
+                case EslCmdId.POLL:
+                    bs.OnPollEvent(this);
+                    break;
+                case EslCmdId.INPUT_EVENT:
+                    bs.OnInputEvent(this, data);
+                    break;
+                case EslCmdId.REACTIVATE_EVENT:
+                    bs.OnReactivateEvent(this);
+                    break;
+                case EslCmdId.ERROR_REPORT:
+                    if (IsFirmwareDirty)
+                    {
+                        IsFirmwareDirty = false;
+                        WaitResponse &= ~EslCmdFlag.FirmwareUpdateRequest;
+                        bs.OnEslFirmwareUpdateError(this, data.Length > 0 ? (EslCmdError)data[0] : EslCmdError.UNKNOWN);
+                    }
+                    else
+                        bs.OnEslErrorReport(this, data.Length > 0 ? (EslCmdError)data[0] : EslCmdError.UNKNOWN, data);
+                    break;
+                case EslCmdId.RF_TEST:
+                    WaitResponse &= ~EslCmdFlag.RfTransmitTest;
+                    bs.OnRfTestCommand(this, data);
+                    break;
+                case EslCmdId.FIRMWARE_UPDATE_DONE:
+                    IsFirmwareDirty = false;
+                    WaitResponse &= ~EslCmdFlag.FirmwareUpdateRequest;
+                    bs.OnEslFirmwareUpdateCompleteEvent(this);
+                    break;
+                default:
+                    if (cmd.CmdId == EslCmdId.INFO)
+                        ReadInfo(data);
+                    else if (cmd.CmdId == EslCmdId.ACTIVE_POLL_INTERVAL && data.Length >= 2)
+                        ActivePollInterval = (ushort)((data[0] << 8) | data[1]);
+                    WaitResponse &= ~AnswerFlag(cmd.CmdId);
+                    Status = EslStatus.COMMAND_COMPLETED;
+                    bs.OnCommandCompleteEvent(this, cmd.CmdId, data);
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Flag that a label's answer with this command id clears.
+        /// </summary>
+        private static EslCmdFlag AnswerFlag(EslCmdId id)
+        {
+            switch (id)
+            {
+                case EslCmdId.INFO: return EslCmdFlag.RequestSetting | EslCmdFlag.UpdateLanId;
+                case EslCmdId.RESET: return EslCmdFlag.Reset | EslCmdFlag.DisAssosiate;
+                case EslCmdId.ACTIVE_POLL_INTERVAL: return EslCmdFlag.ActivePollUpdate;
+                case EslCmdId.IMAGE_REFRESH: return EslCmdFlag.ImageRefresh;
+                case EslCmdId.IMAGE_CLEAR: return EslCmdFlag.ClearImage;
+                case EslCmdId.LED_CONTROL_CMD: return EslCmdFlag.SetLED;
+                case EslCmdId.ADDR_CHANGE: return EslCmdFlag.RequestAddrChange;
+                default: return EslCmdFlag.None;
+            }
+        }
+
+        /// <summary>
+        /// Queues one frame for this label through the station.
+        /// </summary>
+        private byte Send(EslCmdId id, EslCmdFlag flag, params byte[] data)
+        {
+            EslCmd cmd = new EslCmd(MAC, id, data);
+            if (cmd.Length() > cmd.MaxPacketSize)
+                return (byte)EslCmdError.IMAGE_OUT_OF_BOUNDS;
+            WaitResponse |= flag;
+            CmdStart = DateTime.UtcNow;
+            station.EnqueueCmd(cmd);
+            return (byte)EslCmdError.NONE;
+        }
+
+        private static byte[] Words(params ushort[] values)
+        {
+            byte[] b = new byte[values.Length * 2];
+            int offset = 0;
+            foreach (ushort v in values)
+                BinArray.WriteUInt16(b, v, ref offset);
+            return b;
+        }
+        #endregion
+
+        #region Settings and info
+        /// <summary>
+        /// Info entries: id, value length, value.
+        /// </summary>
+        private static void AddInfo(List<byte> info, EslInfoIds id, long? value, int length)
+        {
+            if (value == null)
+                return;
+            info.Add((byte)id);
+            info.Add((byte)length);
+            for (int i = length - 1; i >= 0; i--)
+                info.Add((byte)(value.Value >> (8 * i)));
+        }
+
+        private void ReadInfo(byte[] data)
+        {
+            LastInfo = DateTime.UtcNow;
+            for (int i = 0; i + 1 < data.Length && i + 2 + data[i + 1] <= data.Length; i += 2 + data[i + 1])
+            {
+                int length = data[i + 1];
+                ulong v = 0;
+                for (int j = 0; j < length; j++)
+                    v = (v << 8) | data[i + 2 + j];
+                string text = System.Text.Encoding.ASCII.GetString(data, i + 2, length);
+                switch ((EslInfoIds)data[i])
+                {
+                    case EslInfoIds.DISPLAY_VARIANT: Variant = (EslVariant)v; break;
+                    case EslInfoIds.ESL_VERSION: Version = text; break;
+                    case EslInfoIds.SUBPROCESSOR_VERSION: SubVersion = text; break;
+                    case EslInfoIds.ASSOCIATE_INTERVAL: AssociateInterval = (ushort)v; break;
+                    case EslInfoIds.POLLING_INTERVAL: PollInterval = (ushort)v; break;
+                    case EslInfoIds.POLLING_TIMEOUT: PollTimeout = (ushort)v; break;
+                    case EslInfoIds.REPORT_RATIO: PollInfoRatio = (ushort)v; break;
+                    case EslInfoIds.ACTIVE_POLL_INTERVALS: ActivePollInterval = (ushort)v; break;
+                    case EslInfoIds.RX_LQI: lqi_rx = (int)v; break;
+                    case EslInfoIds.IMAGE_ID: ImageId = (ushort)v; break;
+                    case EslInfoIds.BOOT_COUNTER: BootCounter = (ushort)v; break;
+                    case EslInfoIds.TEMPERATURE_FACT: TemperatureSetting = (byte)v; break;
+                    case EslInfoIds.CHANNEL_LIST_EXT: ScanChannels = (EslScanChannelType)v; break;
+                    case EslInfoIds.DISPLAY_OPTIONS: DisplayOptions = (EslDisplayOptionType)v; break;
+                    case EslInfoIds.BACKLIGHT: LedOptions = (EslLedOptionType)v; break;
+                    case EslInfoIds.WHITE_LIST_LAN_ID: WhiteListedLanId = (ushort)v; break;
+                    case EslInfoIds.POWER_SAVING_MODE: PowerSaving = (EslPowerSavingType)v; break;
+                    case EslInfoIds.CARD_OPTIONS: NfcOptions = (EslNfcOptionType)v; break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sends the settings that are set as one INFO frame.
+        /// </summary>
+        public void ApplySettings()
+        {
+            List<byte> info = new List<byte>();
+            AddInfo(info, EslInfoIds.ASSOCIATE_INTERVAL, AssociateInterval, 2);
+            AddInfo(info, EslInfoIds.POLLING_INTERVAL, PollInterval, 2);
+            AddInfo(info, EslInfoIds.POLLING_TIMEOUT, PollTimeout, 2);
+            AddInfo(info, EslInfoIds.REPORT_RATIO, PollInfoRatio, 2);
+            AddInfo(info, EslInfoIds.TEMPERATURE_FACT, TemperatureSetting, 1);
+            AddInfo(info, EslInfoIds.CHANNEL_LIST_EXT, (long?)ScanChannels, 4);
+            AddInfo(info, EslInfoIds.DISPLAY_OPTIONS, (long?)DisplayOptions, 1);
+            AddInfo(info, EslInfoIds.BACKLIGHT, (long?)LedOptions, 1);
+            AddInfo(info, EslInfoIds.POWER_SAVING_MODE, (long?)PowerSaving, 1);
+            AddInfo(info, EslInfoIds.CARD_OPTIONS, (long?)NfcOptions, 1);
+            if (info.Count > 0)
+                Send(EslCmdId.INFO, EslCmdFlag.RequestSetting, info.ToArray());
+        }
+
+        public void RequestSettings()
+        {
+            Send(EslCmdId.INFO, EslCmdFlag.RequestSetting);
+        }
+
+        public void RequestStatus()
+        {
+            RequestSettings();
+        }
+
+        public void UpdateWhiteList(List<EslBaseStation> BaseStations, ushort LanId)
+        {
+            List<byte> info = new List<byte>();
+            AddInfo(info, EslInfoIds.WHITE_LIST_LAN_ID, LanId, 2);
+            AddInfo(info, EslInfoIds.WHITE_LIST_CNT, BaseStations.Count, 1);
+            Send(EslCmdId.INFO, EslCmdFlag.UpdateLanId, info.ToArray());
+        }
+
+        /// <summary>
+        /// White-lists the label to its station's LAN.
+        /// </summary>
+        public void SetLanId()
+        {
+            UpdateWhiteList(new List<EslBaseStation> { station }, station.LanId ?? 0);
+        }
+
+        public void ClearLanId()
+        {
+            UpdateWhiteList(new List<EslBaseStation>(), 0);
+        }
+        #endregion
+
+        #region Images
+        public void AddImage(EslImage image)
+        {
+            lock (images)
+            {
+                images.RemoveAll(i => i.ImageId == image.ImageId);
+                images.Add(image);
+            }
+        }
+
+        public void RemoveImage()
+        {
+            lock (images)
+                images.Clear();
+        }
+
+        public void RemoveImage(byte ImageId)
+        {
+            lock (images)
+                images.RemoveAll(i => i.ImageId == ImageId);
+        }
+
+        /// <summary>
+        /// Uploads the folder of the next added image (its ImagePath, or the folder of that
+        /// file) to ET350/Images/MAC/ on the station; the upload ends in the image update event.
+        /// </summary>
+        /// <param name="DoRefresh">Not used: the ET350 shows the uploaded folder by itself</param>
+        /// <returns>True while the upload runs</returns>
+        public bool StartImageUpdate(bool DoRefresh)
+        {
+            lock (images)
+            {
+                if (IsBusy || images.Count == 0)
+                    return false;
+                sending = images[0];
+            }
+            string path = sending.ImagePath;
+            WaitResponse |= EslCmdFlag.SendImage;
+            CmdStart = DateTime.UtcNow;
+            station.UploadCompleteEvent -= UploadComplete;
+            station.UploadCompleteEvent += UploadComplete;
+            station.UploadDirectory(path == null || Directory.Exists(path) ? path : Path.GetDirectoryName(path), this);
+            return IsBusy;
+        }
+
+        private void UploadComplete(string path, EslLabel esl)
+        {
+            if (esl != this || (WaitResponse & EslCmdFlag.SendImage) == 0)
+                return;
+            station.UploadCompleteEvent -= UploadComplete;
+            WaitResponse &= ~EslCmdFlag.SendImage;
+            lock (images)
+                images.Remove(sending);
+            current = sending;
+            ImageId = sending.ImageId;
+            LastImage = DateTime.UtcNow;
+            station.OnImageUpdateEvent(this);
+        }
+
+        public Bitmap CurrentImage()
+        {
+            return current?.ImgBitmap;
+        }
+
+        public void RequestImageRefresh()
+        {
+            Send(EslCmdId.IMAGE_REFRESH, EslCmdFlag.ImageRefresh);
+        }
+
+        public void RequestErase(Color color, Rectangle rec, byte ImageId)
+        {
+            byte[] area = Words((ushort)rec.X, (ushort)rec.Y, (ushort)rec.Width, (ushort)rec.Height);
+            byte[] data = new byte[4 + area.Length];
+            data[0] = ImageId;
+            data[1] = color.R;
+            data[2] = color.G;
+            data[3] = color.B;
+            area.CopyTo(data, 4);
+            Send(EslCmdId.IMAGE_CLEAR, EslCmdFlag.ClearImage, data);
+        }
+
+        public void RequestSynchronizedImageUpdate(byte ImageId, byte SeqNr, ushort SyncTime)
+        {
+            Send(EslCmdId.SYNC_REQUEST_CMD, EslCmdFlag.None, ImageId, SeqNr, (byte)(SyncTime >> 8), (byte)SyncTime);
+        }
+
+        public byte ImageSectionUpdate(byte SectionID, List<Rectangle> Sections)
+        {
+            List<byte> data = new List<byte> { SectionID };
+            foreach (Rectangle r in Sections)
+                data.AddRange(Words((ushort)r.X, (ushort)r.Y, (ushort)r.Width, (ushort)r.Height));
+            return Send(EslCmdId.IMAGE_SECTION_CMD, EslCmdFlag.None, data.ToArray());
+        }
+        #endregion
+
+        #region Commands
+        public void Associate(byte Channel, ushort PanId, ushort LanId)
+        {
+            Send(EslCmdId.ASSOCIATE, EslCmdFlag.None, Channel, (byte)(PanId >> 8), (byte)PanId, (byte)(LanId >> 8), (byte)LanId);
+        }
+
+        /// <summary>
+        /// Deactivates the label: a reset of type DEACTIVATE.
+        /// </summary>
+        public void Disassociate()
+        {
+            Send(EslCmdId.RESET, EslCmdFlag.DisAssosiate, (byte)EslResetType.DEACTIVATE);
+        }
+
+        public void Disassociate(byte NrOfScans)
+        {
+            Send(EslCmdId.RESET, EslCmdFlag.DisAssosiate, (byte)EslResetType.DEACTIVATE, NrOfScans);
+        }
+
+        public void RequestReset(EslResetType Type)
+        {
+            Send(EslCmdId.RESET, EslCmdFlag.Reset, (byte)Type);
+        }
+
+        public void RequestRfTest(ushort time, byte channel, RfTestMode mode)
+        {
+            Send(EslCmdId.RF_TEST, EslCmdFlag.RfTransmitTest, (byte)(time >> 8), (byte)time, channel, (byte)mode);
+        }
+
+        public void RequestRfTest(ushort time, byte channel, RfTestMode mode, byte on_time, byte off_time)
+        {
+            Send(EslCmdId.RF_TEST, EslCmdFlag.RfTransmitTest, (byte)(time >> 8), (byte)time, channel, (byte)mode, on_time, off_time);
+        }
+
+        public void RequestAddressChange(MAC_Address Address)
+        {
+            byte[] data = new byte[8];
+            int offset = 0;
+            BinArray.WriteMAC(data, Address, ref offset);
+            Send(EslCmdId.ADDR_CHANGE, EslCmdFlag.RequestAddrChange, data);
+        }
+
+        public byte Sound(ushort Duration, SoundVolume Volume, List<ushort> Tones)
+        {
+            List<byte> data = new List<byte>(Words(Duration)) { (byte)Volume };
+            data.AddRange(Words(Tones.ToArray()));
+            return Send(EslCmdId.SOUND_CONTROL_CMD, EslCmdFlag.None, data.ToArray());
+        }
+
+        public byte MidiSound(ushort Duration, SoundVolume Volume, List<EslMidiSoundOptionType> Tones)
+        {
+            List<byte> data = new List<byte>(Words(Duration)) { (byte)Volume };
+            Tones.ForEach(t => data.Add((byte)t));
+            return Send(EslCmdId.MIDI_SOUND_CMD, EslCmdFlag.None, data.ToArray());
+        }
+
+        public byte LedCommand(byte SettingsSetLED, EslLedOptionType? Options, ushort Duration, byte Duty_Cycle, ushort Reps)
+        {
+            return Send(EslCmdId.LED_CONTROL_CMD, EslCmdFlag.SetLED, SettingsSetLED, (byte)(Options ?? EslLedOptionType.OFF),
+                        (byte)(Duration >> 8), (byte)Duration, Duty_Cycle, (byte)(Reps >> 8), (byte)Reps);
+        }
+
+        public byte InputResponse(byte Event, byte AckNak, uint SeqNumber, uint Control)
+        {
+            return Send(EslCmdId.INPUT_EVENT, EslCmdFlag.None, Event, AckNak,
+                        (byte)(SeqNumber >> 24), (byte)(SeqNumber >> 16), (byte)(SeqNumber >> 8), (byte)SeqNumber,
+                        (byte)(Control >> 24), (byte)(Control >> 16), (byte)(Control >> 8), (byte)Control);
+        }
+
+        /// <summary>
+        /// Asks the station to update this label with its loaded firmware.
+        /// </summary>
+        /// <returns>0 when queued, -1 when refused</returns>
+        public int FirmwareUpdate()
+        {
+            return station.FirmwareUpdateRequest(this) ? 0 : -1;
+        }
+
+        /// <summary>
+        /// Sends FIRMWARE_UPDATE_REQ with the name of the firmware file loaded on the station.
+        /// </summary>
+        public bool RequestFirmwareUpdate()
+        {
+            if (!station.HasFirmwareLoaded || IsFirmwareDirty)
+                return false;
+            IsFirmwareDirty = true;
+            Send(EslCmdId.FIRMWARE_UPDATE_REQ, EslCmdFlag.FirmwareUpdateRequest, System.Text.Encoding.ASCII.GetBytes(station.FirmwareLoaded));
+            return true;
+        }
+
+        /// <summary>
+        /// Set or read waveform
+        /// </summary>
+        /// <returns>Always FilewareFileNotValid: the ET350 display takes no waveform</returns>
+        public FirmwareUpdateState UpdateWaveForm(string FileName)
+        {
+            return FirmwareUpdateState.FilewareFileNotValid;
+        }
+
+        /// <summary>
+        /// Drops every command waiting for this label.
+        /// </summary>
+        public void Purge()
+        {
+            RemoveImage();
+            IsFirmwareDirty = false;
+            WaitResponse = EslCmdFlag.None;
+            station.Purge(this);
+        }
+
+        public void Purge(EslCmdType CmdType)
+        {
+            switch (CmdType)
+            {
+                case EslCmdType.IMAGE_CMDS:
+                    RemoveImage();
+                    WaitResponse &= ~EslCmdFlag.ImageUpdateBusy;
+                    break;
+                case EslCmdType.SETTINGS_CMDS:
+                    WaitResponse &= ~(EslCmdFlag.RequestSetting | EslCmdFlag.SetLED | EslCmdFlag.ActivePollUpdate | EslCmdFlag.UpdateLanId);
+                    break;
+                case EslCmdType.FIRMWARE_UPDATA_CMDS:
+                    IsFirmwareDirty = false;
+                    WaitResponse &= ~EslCmdFlag.FirmwareUpdateRequest;
+                    break;
+                case EslCmdType.RESET_CMDS:
+                    WaitResponse &= ~EslCmdFlag.Reset;
+                    break;
+                case EslCmdType.UNBIND_CMDS:
+                    WaitResponse &= ~EslCmdFlag.DisAssosiate;
+                    break;
+            }
+        }
+        #endregion
+
+        #region Properties
+        public ushort? AssociateInterval { get; set; }
+
+        public EslBaseStation BaseStation => station;
+
+        /// <summary>
+        /// The ET350 display has no battery, so these stay null.
+        /// </summary>
+        public float? BatteryVoltage { get; private set; }
+
+        public BatteryLevels? BatteryStatus { get; private set; }
+
+        public ushort? BootCounter { get; private set; }
+
+        public sbyte? Temperature { get; private set; }
+
+        public ushort? WhiteListedLanId { get; private set; }
+
+        public EslDisplayOptionType? DisplayOptions { get; set; }
+
+        public EslLedOptionType? LedOptions { get; set; }
+
+        public bool ForwardPolls { get; set; }
+
+        public bool HasInfo => LastInfo != DateTime.MinValue;
+
+        public bool HasDefaultImage => ImageId == null;
+
+        public int Width => EslVariantInfo.Info(Variant).Width;
+
+        public int Height => EslVariantInfo.Info(Variant).Height;
+
+        public ushort? ImageId { get; private set; }
+
+        public DateTime LastPoll { get; private set; } = DateTime.UtcNow;
+
+        public DateTime LastInfo { get; private set; } = DateTime.MinValue;
+
+        public DateTime LastImage { get; private set; } = DateTime.MinValue;
+
+        public int? lqi { get; private set; }
+
+        public int? lqi_rx { get; private set; }
+
+        public MAC_Address MAC { get; }
+
+        public ushort? PollInfoRatio { get; set; }
+
+        public ushort? PollInterval { get; set; }
+
+        public ushort ActivePollInterval { get; private set; }
+
+        public bool IsFirmwareDirty { get; private set; }
+
+        /// <summary>
+        /// An image transfer step is still waiting.
+        /// </summary>
+        public bool IsBusy => (WaitResponse & EslCmdFlag.ImageUpdateBusy) != 0;
+
+        /// <summary>
+        /// Images are added and not yet sent.
+        /// </summary>
+        public bool IsPending
+        {
+            get
+            {
+                lock (images)
+                    return images.Count > 0;
+            }
+        }
+
+        public ushort? PollTimeout { get; set; }
+
+        public bool Syncronized { get; set; }
+
+        public EslScanChannelType? ScanChannels { get; set; }
+
+        public EslStatus Status { get; set; } = EslStatus.UNKNOWN;
+
+        public byte? TemperatureSetting { get; set; }
+
+        public EslNfcOptionType? NfcOptions { get; set; }
+
+        public EslPowerSavingType? PowerSaving { get; set; }
+
+        public EslVariant Variant { get; set; } = EslVariant.ET350;
+
+        public string Version { get; set; }
+
+        public string SubVersion { get; private set; }
+
+        public bool Encrypted { get; set; }
+        #endregion
+
+        public override string ToString()
+        {
+            return MAC.ToString();
+        }
+
+        public void Dispose()
+        {
+            station.UploadCompleteEvent -= UploadComplete;
+            RemoveImage();
+        }
+    }
+}

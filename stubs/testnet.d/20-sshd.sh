@@ -1,0 +1,48 @@
+#!/usr/bin/env bash
+# Test-network hook: the one shared OpenSSH server on port 22 in the device namespace (its config,
+# host key and pid under $MVX_RUN/sshd; password logins for any local user), and on it the stand-in
+# ET350 device of stubs/ET350/ as user pi, home /home/pi. Login, password and the host key's
+# fingerprint go to $MVX_RUN/et350.env for the tests and the example.
+#   usage: 20-sshd.sh up|down   (run by stubs/testnet.sh)
+set -u
+run="$MVX_RUN/sshd" user=pi home=/home/pi stub="$MVX_ROOT/stubs/ET350"
+# The user is shared by test-network runs that overlap; the last one to end removes it.
+runs=/run/mvx-et350.runs password=/run/mvx-et350.password
+exec 9>/run/mvx-et350.lock && flock 9
+others() { grep -vxF "$MVX_RUN" "$runs" 2>/dev/null | while read -r r; do [ -d "$r" ] && echo "$r"; done; }
+case "${1:-}" in
+up)
+    mkdir -p "$run" /run/sshd
+    ssh-keygen -q -t rsa -b 2048 -N '' -f "$run/host_rsa_key" || exit 1
+    printf '%s\n' "Port 22" "HostKey $run/host_rsa_key" "PidFile $run/sshd.pid" "UsePAM no" \
+        "PasswordAuthentication yes" "PermitRootLogin no" "Subsystem sftp internal-sftp" >"$run/sshd_config"
+    if [ ! -s "$password" ]; then
+        id "$user" >/dev/null 2>&1 && { echo "20-sshd: user $user exists already"; exit 1; }
+        useradd -m -d "$home" -s /bin/bash "$user" && tr -dc A-Za-z0-9 </dev/urandom | head -c 16 >"$password" &&
+            echo "$user:$(cat "$password")" | chpasswd || exit 1
+        install -d -o "$user" -g "$user" "$home/ET350" "$home/ET350/lib_cpp" "$home/ET350/Images" "$home/ET350_linux" "$home/ET350_linux/lib_cpp"
+        echo '. ~/.bashrc' >"$home/.bash_profile"
+        # The device's radio address and name follow its interface's address.
+        id=$(ip -n "$MVX_DEV_NS" -o link show "$MVX_DEV_IF" | sed -n 's/.*link\/ether ..:..:..:\(..\):\(..\):\(..\).*/\1\2\3/p')
+        printf 'mac=00124B0000%s\nname=ET350-%s\n' "${id^^}" "${id^^}" >"$home/ET350/lib_cpp/ET350.conf"
+        echo IBCV0100 >"$home/ET350_linux/version" && chown "$user:$user" "$home/ET350_linux/version"
+        chmod a-w "$home/ET350_linux/lib_cpp"     # read-only until "rw"
+    fi
+    { others; echo "$MVX_RUN"; } >"$runs.new" && mv "$runs.new" "$runs"
+    install -m 755 -o "$user" -g "$user" "$stub/ET350" "$home/ET350/lib_cpp/ET350"
+    install -m 644 -o "$user" -g "$user" "$stub/bashrc" "$home/.bashrc"
+    ip netns exec "$MVX_DEV_NS" /usr/sbin/sshd -f "$run/sshd_config" -E "$MVX_RUN/sshd.log" 9>&- || exit 1
+    printf 'ET350_LOGIN=%s\nET350_PASSWORD=%s\nET350_HOME=%s\n' "$user" "$(cat "$password")" "$home" >"$MVX_RUN/et350.env"
+    sed 's/^mac=/ET350_MAC=/; s/^name=/ET350_NAME=/' "$home/ET350/lib_cpp/ET350.conf" >>"$MVX_RUN/et350.env"
+    ssh-keygen -l -E md5 -f "$run/host_rsa_key.pub" | awk '{ sub("MD5:", "", $2); print "ET350_FINGERPRINT=\"ssh-rsa " $1 " " $2 "\"" }' >>"$MVX_RUN/et350.env"
+    ;;
+down)
+    [ -s "$run/sshd.pid" ] && kill "$(cat "$run/sshd.pid")" 2>/dev/null
+    others >"$runs.new" && mv "$runs.new" "$runs"
+    if [ ! -s "$runs" ]; then
+        userdel -r -f "$user" 2>/dev/null
+        rm -f "$runs" "$password"
+    fi
+    ;;
+esac
+exit 0
