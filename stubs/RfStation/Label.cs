@@ -254,6 +254,10 @@ namespace RfStation
                         else
                             Send(EslCmdId.ERROR_REPORT, (byte)EslCmdError.SOFTWARE_UPDATE_ERROR);
                         break;
+                    case EslCmdId.PURGE_CMD:
+                        firmwareProgress = -1;
+                        Send(cmd.CmdId, 0);
+                        break;
                     case EslCmdId.INPUT_EVENT:
                         break;
                     default:

@@ -183,11 +183,12 @@ namespace RfStation
                     session.Restart();
                     return;
                 case BsCmdId.PURGE:
-                    // [] drops everything queued, [label MAC] that label's commands.
+                    // [] drops everything queued, [label MAC] that label's commands; the driver
+                    // waits for no answer, so it is only acknowledged.
                     foreach (Label l in session.Labels.Where(l => d.Length < 8 || l.Mac.Int64 == new MAC_Address(d, 0).Int64))
                         l.Purge();
-                    reply = new byte[0];
-                    break;
+                    session.Send(new BaseStationCmd(BsCmdId.ACKNOWLEDGED));
+                    return;
                 case BsCmdId.ACTIVATE:
                     // [time] opens the reactivation window for every label, [time][variant letter]
                     // [LAN u16][first MAC][last MAC] (MACs least significant byte first) for some.

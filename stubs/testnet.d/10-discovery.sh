@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Test-network hook (see stubs/testnet.sh): starts the discovery stand-ins of stubs/Discovery in the
-# device namespace with fixed test values (listed in README):
+# device namespace with fixed test values:
 #   EBS50-TEST1  advertised by mDNS (_mivanix-ebs-service._tcp.local.) and, with the same MAC, answering
 #                EBSfinder on UDP 23 under the name EBS50-FINDER1;
 #   EBS50-TEST2  advertised by mDNS only.

@@ -91,7 +91,8 @@ namespace Mivanix.EslControl.Tests
                 EslEventArgs timeout = associated.First(e => e.PollTimeout);
                 Assert.Same(label, timeout.esl);
                 Assert.True(timeout.Disassociated);
-                Assert.True(Until(() => bs.Count == 0 && label.Status == EslStatus.POLL_TIMEOUT), "and is removed");
+                Assert.True(Until(() => bs.Count == 0 && associated.Count(e => e.Disassociated) == 2), "and is removed");
+                Assert.Equal(EslStatus.DISASSOCIATED, label.Status);
             }
             finally
             {

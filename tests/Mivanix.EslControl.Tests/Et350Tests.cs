@@ -94,7 +94,7 @@ namespace Mivanix.EslControl.Tests
             EslBaseStation bs = Start();
             try
             {
-                Assert.True(Until(() => bs.Connected));
+                Assert.True(Pinged(bs));
                 int resets = 0;
                 bs.BaseStationResetEvent += (s, e) => resets++;
                 bs.SendReset();
@@ -113,7 +113,7 @@ namespace Mivanix.EslControl.Tests
             EslBaseStation bs = Start();
             try
             {
-                Assert.True(Until(() => bs.Connected));
+                Assert.True(Pinged(bs));
                 var states = new ConcurrentQueue<FirmwareUpdateState>();
                 bs.BeginFirmwareUpdate(file, (p, state, progress) => states.Enqueue(state));
                 Assert.True(Until(() => states.Contains(FirmwareUpdateState.UploadFirmwareComplete)));

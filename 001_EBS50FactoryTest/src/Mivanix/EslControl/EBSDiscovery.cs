@@ -78,7 +78,7 @@ namespace Mivanix.EslControl {
                             // Uses the MAC text after its first four characters, read as hex. For
                             // example, 0001E240 is 123456, so an ebs50 gets "061728" and other
                             // variants get "123456". A parse failure skips only this station.
-                            serial = string.Format("{0:000000}", long.Parse(ebs.Mac.ToString().Substring(4), System.Globalization.NumberStyles.HexNumber) / 1);
+                            serial = string.Format("{0:000000}", long.Parse(ebs.Mac.ToString().Substring(4), System.Globalization.NumberStyles.HexNumber) / 2);
                         }
                         else
                         {
@@ -107,7 +107,7 @@ namespace Mivanix.EslControl {
                             if (DiscoveredList.ContainsKey(ebs.Mac.Int64)) {
                                 if (DiscoveredList[ebs.Mac.Int64].FromZeroConf) {
                                     BaseStation.FromZeroConf = true;
-                                    
+                                    BaseStation.Name = DiscoveredList[ebs.Mac.Int64].Name;
                                 }
                                 DiscoveredList[ebs.Mac.Int64] = BaseStation;           // replace
                             }
@@ -150,14 +150,15 @@ namespace Mivanix.EslControl {
                         if (!properties.TryGetValue(key, out val))
                             continue;
                         // Empty values are skipped, so the defaults above stay.
-                        
+                        if (string.IsNullOrEmpty(val))
+                            continue;
 
                         // Keys match case-insensitively. When both "serial" and "mac" appear,
                         // whichever comes later sets the serial.
                         switch (key.ToLower()) {
                             case "serial":
                                 // Serials containing "000000" are ignored.
-                                BaseSerialNumber = val;
+                                if (!val.Contains("000000")) BaseSerialNumber = val;
                                 break;
                             case "mac":
                                 Mac = new MAC_Address(val);

@@ -324,9 +324,15 @@ namespace Mivanix.EslControl
                         else
                         {
                             FilesPending.Remove(ufi.SourcePath);
-                            // Completion is reported only when no file is pending, so one event
-                            // covers the whole batch and carries the path of the last file sent.
-                            if (FilesPending.Count == 0)
+                            // Completion is reported only when no file is pending or still queued,
+                            // so one event covers the whole batch and carries the path of the last
+                            // file sent.
+                            bool queued;
+                            lock (JobQueu)
+                            {
+                                queued = Array.Exists(JobQueu.ToArray(), job => job is UploadFileInfo);
+                            }
+                            if (FilesPending.Count == 0 && !queued)
                             {
                                 OnUploadComplete(LastUpload);
                                 LastUpload = null;
