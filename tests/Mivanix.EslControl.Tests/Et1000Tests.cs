@@ -205,6 +205,9 @@ namespace Mivanix.EslControl.Tests
             Assert.False(worker.IsAlive);
             Assert.False(bs.Connected);
             Assert.Equal(0, bs.Count);
+            // Past the next discovery run a stopped station has found no label (and no worker) again.
+            Thread.Sleep(25000);
+            Assert.Equal(0, bs.Count);
         }
     }
 }

@@ -65,9 +65,11 @@ namespace Mivanix.EslControl.Tests
         }
 
         [Fact]
-        public void LabelCommandsAreAnswered()
+        public void LabelPollsAndCommandsAreAnswered()
         {
             EslLabel label = rf.Label(rf.LabelMacs[0]);
+            label.ForwardPolls = true;
+            Await(station, nameof(station.EslPollEvent), e => e.esl == label && e.PollReceived, () => { });
             Command(label, EslCmdId.RESET, () => label.RequestReset(EslResetType.DEFAULT_IMAGE));
             Command(label, EslCmdId.INFO, label.RequestSettings);
             Assert.True(label.HasDefaultImage);

@@ -716,12 +716,13 @@ namespace Mivanix.EslControl
             return false;
         }
         /// <summary>
-        /// Only the timeout timer is disposed here; the discovery timer keeps running.
+        /// The timeout and discovery timers are disposed, so a stopped station finds no label again.
         /// </summary>
         public void Stop()
         {
             if (TimeoutCheckTimer != null)
                 TimeoutCheckTimer.Dispose();
+            ServiceBrowserCheck?.Dispose();
 
             StopThreads = true;
             EventQueuedEvent.Set();

@@ -17,6 +17,7 @@ namespace Mivanix.EslControl
         private readonly List<EslImage> images = new List<EslImage>();
         private EslImage sending = null;
         private EslImage current = null;
+        private bool associated = false;
 
         public ET350_Label(ET350_BaseStation bs, MAC_Address mac)
         {
@@ -40,12 +41,23 @@ namespace Mivanix.EslControl
         {
             byte[] data = cmd.Data ?? new byte[0];
             LastPoll = DateTime.UtcNow;
+            // A label that is not known yet and polls has joined the station before this driver.
+            if (!associated && cmd.CmdId != EslCmdId.ASSOCIATE && cmd.CmdId != EslCmdId.REACTIVATE_EVENT)
+            {
+                associated = true;
+                bs.OnAssociateEvent(this);
+            }
             switch (cmd.CmdId)
             {
                 case EslCmdId.ASSOCIATE:
+                    associated = true;
+                    ReadInfo(data);
                     bs.OnAssociateEvent(this);
                     break;
                 case EslCmdId.POLL:
+                    // POLL: [link quality at the station], optional.
+                    if (data.Length > 0)
+                        lqi = data[0];
                     bs.OnPollEvent(this);
                     break;
                 case EslCmdId.INPUT_EVENT:
@@ -104,17 +116,18 @@ namespace Mivanix.EslControl
         }
 
         /// <summary>
-        /// Queues one frame for this label through the station.
+        /// Queues one frame for this label through the station: 0, or 1 when the data doesn't fit
+        /// a frame.
         /// </summary>
         private byte Send(EslCmdId id, EslCmdFlag flag, params byte[] data)
         {
-            EslCmd cmd = new EslCmd(MAC, id, data);
-            if (cmd.Length() > cmd.MaxPacketSize)
-                return (byte)EslCmdError.IMAGE_OUT_OF_BOUNDS;
+            EslCmd cmd = new EslCmd(Encrypted) { CmdId = id, mac = MAC.Int64, Data = data };
+            if (data.Length > cmd.MaxPacketSize)
+                return 1;
             WaitResponse |= flag;
             CmdStart = DateTime.UtcNow;
             station.EnqueueCmd(cmd);
-            return (byte)EslCmdError.NONE;
+            return 0;
         }
 
         private static byte[] Words(params ushort[] values)
@@ -200,9 +213,15 @@ namespace Mivanix.EslControl
             Send(EslCmdId.INFO, EslCmdFlag.RequestSetting);
         }
 
+        /// <summary>
+        /// Asks for the status values: an entry of length 0 asks for that value.
+        /// </summary>
         public void RequestStatus()
         {
-            RequestSettings();
+            List<byte> info = new List<byte>();
+            foreach (EslInfoIds id in new[] { EslInfoIds.RX_LQI, EslInfoIds.IMAGE_ID, EslInfoIds.BOOT_COUNTER })
+                info.AddRange(new byte[] { (byte)id, 0 });
+            Send(EslCmdId.INFO, EslCmdFlag.RequestSetting, info.ToArray());
         }
 
         public void UpdateWhiteList(List<EslBaseStation> BaseStations, ushort LanId)
@@ -348,12 +367,18 @@ namespace Mivanix.EslControl
 
         public void RequestRfTest(ushort time, byte channel, RfTestMode mode)
         {
-            Send(EslCmdId.RF_TEST, EslCmdFlag.RfTransmitTest, (byte)(time >> 8), (byte)time, channel, (byte)mode);
+            Send(EslCmdId.RF_TEST, EslCmdFlag.RfTransmitTest, channel, (byte)(time >> 8), (byte)time, (byte)mode);
         }
 
+        /// <summary>
+        /// On and off times are sent for keyed random data only.
+        /// </summary>
         public void RequestRfTest(ushort time, byte channel, RfTestMode mode, byte on_time, byte off_time)
         {
-            Send(EslCmdId.RF_TEST, EslCmdFlag.RfTransmitTest, (byte)(time >> 8), (byte)time, channel, (byte)mode, on_time, off_time);
+            if (mode == RfTestMode.TX_NONSTOP_RANDOM && on_time != 0 && off_time != 0)
+                Send(EslCmdId.RF_TEST, EslCmdFlag.RfTransmitTest, channel, (byte)(time >> 8), (byte)time, (byte)mode, on_time, off_time);
+            else
+                RequestRfTest(time, channel, mode);
         }
 
         public void RequestAddressChange(MAC_Address Address)

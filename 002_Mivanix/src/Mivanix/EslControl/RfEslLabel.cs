@@ -166,7 +166,7 @@ namespace Mivanix.EslControl
         internal int PollsReceived { get; set; } = 0;
         internal ImageQueue Images { get; } = new ImageQueue();
         internal LabelSettings Settings { get; } = new LabelSettings();
-        internal bool IsFirmwareBusy { get; private set; } = false;
+        internal bool IsFirmwareBusy { get => (WaitResponse & EslCmdFlag.FirmwareUpdateRequest) != 0; }
         internal bool IsBootLoader { get; private set; } = false;
         internal bool DoRefresh { get; private set; } = false;
         public bool IsFirmwareDirty { get; internal set; } = false;
@@ -249,7 +249,6 @@ namespace Mivanix.EslControl
                     // FIRMWARE_UPDATE_DONE: [new version, ASCII].
                     if (data.Length > 0)
                         Version = Encoding.ASCII.GetString(data);
-                    IsFirmwareBusy = false;
                     WaitResponse &= ~EslCmdFlag.FirmwareUpdateRequest;
                     bs.OnEslFirmwareUpdateCompleteEvent(this);
                     break;
@@ -311,7 +310,7 @@ namespace Mivanix.EslControl
             }
             else if (error == EslCmdError.SOFTWARE_UPDATE_ERROR && IsFirmwareBusy)
             {
-                IsFirmwareBusy = false;
+                WaitResponse &= ~EslCmdFlag.FirmwareUpdateRequest;
                 bs.OnEslFirmwareUpdateError(this, error);
             }
             else
@@ -503,7 +502,6 @@ namespace Mivanix.EslControl
                     break;
                 case EslCmdType.FIRMWARE_UPDATA_CMDS:
                     IsFirmwareDirty = false;
-                    IsFirmwareBusy = false;
                     WaitResponse &= ~EslCmdFlag.FirmwareUpdateRequest;
                     break;
                 case EslCmdType.RESET_CMDS:
@@ -523,7 +521,6 @@ namespace Mivanix.EslControl
             if (IsFirmwareBusy || !station.HasFirmwareLoaded)
                 return false;
             Send(EslCmdId.FIRMWARE_UPDATE_REQ, Encoding.ASCII.GetBytes(station.FirmwareLoaded), EslCmdFlag.FirmwareUpdateRequest);
-            IsFirmwareBusy = true;
             return true;
         }
         #endregion
