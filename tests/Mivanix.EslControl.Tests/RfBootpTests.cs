@@ -42,7 +42,7 @@ namespace Mivanix.EslControl.Tests
             // The station reboots after the transfer; the driver reconnects and raises the reset event.
             Await(station, "BaseStationResetEvent", e => true, () =>
             {
-                var states = Update(station, Image("IBMV0019a"), out FirmwareUpdateParams p);
+                var states = Update(station, Image("IBMV0032a"), out FirmwareUpdateParams p);
                 Assert.True(FirmwareUpdateState.UploadFirmwareComplete == states[states.Count - 1], p.Message);
                 Assert.Contains(FirmwareUpdateState.UploadProgress, states);
                 Assert.Equal(100, station.FirmwareUpdateProgress);
@@ -54,7 +54,7 @@ namespace Mivanix.EslControl.Tests
         [Fact]
         public void ImageOfAnotherFamilyIsRefused()
         {
-            var states = Update(rf.Station, Image("IBUV0019a"), out FirmwareUpdateParams p);
+            var states = Update(rf.Station, Image("IBUV0060a"), out FirmwareUpdateParams p);
 
             Assert.Equal(FirmwareUpdateState.UploadError, Assert.Single(states));
             Assert.StartsWith("File not for EBS30", p.Message);
