@@ -58,6 +58,7 @@ namespace EslServer.Tests
         {
             DatabaseHelper.StopLogging();
             DatabaseHelper.LogFile = Path.Combine(folder, "events.txt");
+            Settings.Default.ConfigFile = "";
 
             Main("--console");
             DatabaseHelper.StopLogging();
