@@ -11,14 +11,14 @@ namespace EslExample
     internal static class Program
     {
         private const string Usage = "usage: EslExample.exe VARIANT ADDRESS PORT [--tty TTY] [--login NAME] [--password PASSWORD]\n" +
-                                     "       [--image FILE] [--seconds N]     (VARIANT: EBS30, EBS40, EBS50, TBS350 or TBS1000)";
+                                     "       [--fingerprint HOSTKEY] [--image FILE] [--seconds N]     (VARIANT: EBS30, EBS40, EBS50, TBS350 or TBS1000)";
 
         private static int Main(string[] args)
         {
             EslBaseStationVariant variant;
             IPAddress ip;
             ushort port;
-            string tty = null, login = null, password = null, image = null;
+            string tty = null, login = null, password = null, fingerprint = null, image = null;
             int seconds = 30;
             try
             {
@@ -32,6 +32,7 @@ namespace EslExample
                         case "--tty": tty = args[++i]; break;
                         case "--login": login = args[++i]; break;
                         case "--password": password = args[++i]; break;
+                        case "--fingerprint": fingerprint = args[++i]; break;
                         case "--image": image = args[++i]; break;
                         case "--seconds": seconds = int.Parse(args[++i]); break;
                         default: throw new ArgumentException(args[i]);
@@ -50,6 +51,10 @@ namespace EslExample
                 Mivanix.EslControl.Properties.Settings.Default.ET1000LoginName = login;
                 Mivanix.EslControl.Properties.Settings.Default.ET1000Password = password;
             }
+
+            // The ET350's SFTP side checks the station's host key against this setting.
+            if (fingerprint != null)
+                Mivanix.EslControl.Properties.Settings.Default.ET350HostKeyFingerprint = fingerprint;
 
             EslBaseStation station = EslNetworkController.AddBaseStation(variant, ip, port, null, tty, login, password);
             HashSet<string> sent = new HashSet<string>();
@@ -78,7 +83,7 @@ namespace EslExample
 
             Print("starting {0} {1}:{2}{3}", variant, ip, port, tty != null ? " on " + tty : "");
             station.Start();
-            for (int i = 0; i < 50 && !station.Connected; i++)
+            for (int i = 0; i < 100 && !station.Connected; i++)
                 Thread.Sleep(100);
             if (station.Connected)
                 Print("station {0}, version {1}", station.Name, station.Version);

@@ -63,7 +63,7 @@ namespace Mivanix.EslControl.Tests
 
         static EslEventArgs UploadImage(EslBaseStation bs, EslLabel label, byte imageId)
         {
-            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            string folder = Directory.CreateDirectory(Path.Combine(Run, Path.GetRandomFileName())).FullName;
             File.WriteAllText(Path.Combine(folder, "slshow.txt"), "show.png 5\n");
             File.WriteAllBytes(Path.Combine(folder, "show.png"), new byte[] { 0x89, 0x50, 0x4E, 0x47 });
             var updates = new ConcurrentQueue<EslEventArgs>();
@@ -108,7 +108,7 @@ namespace Mivanix.EslControl.Tests
         public void FirmwareUpload_CopiesIbcFile_DeviceRebootsHarmlessly_AndStationReconnects()
         {
             string version = "IBCV" + new Random().Next(1000, 9999);
-            string file = Path.Combine(Path.GetTempPath(), version + ".bin");
+            string file = Path.Combine(Run, version + ".bin");
             File.WriteAllText(file, "firmware " + version);
             EslBaseStation bs = Start();
             try
@@ -130,7 +130,7 @@ namespace Mivanix.EslControl.Tests
         [Fact]
         public void FirmwareUpload_OfInvalidFile_IsReportedAsError()
         {
-            string file = Path.Combine(Path.GetTempPath(), "notes.txt");
+            string file = Path.Combine(Run, "notes.txt");
             File.WriteAllText(file, "not firmware");
             EslBaseStation bs = Start();
             try
