@@ -2,8 +2,9 @@
 # Test network: runs a command in a "host" network namespace joined by one veth pair to a
 # "device" namespace where the device stand-ins run, so no discovery, mDNS or device traffic
 # reaches the machine's own network. Every stand-in is started by a hook in stubs/testnet.d/
-# ("NAME.sh up" starts it in the device namespace, "NAME.sh down" cleans up what it made).
-# Everything made here is removed on exit, also when a step fails.
+# ("NAME.sh up" starts it in the device namespace; on exit every process in both namespaces is
+# ended, then "NAME.sh down" removes what else it made). Everything made here is removed on exit,
+# also when a step fails.
 #   usage: bash stubs/testnet.sh COMMAND [ARGS...]   (as root)
 set -u
 cmd=("$@")
@@ -16,12 +17,12 @@ hooks=("$MVX_ROOT"/stubs/testnet.d/*.sh)
 [ -e "${hooks[0]}" ] || hooks=()
 
 cleanup() {
-    for ((i=${#hooks[@]}-1; i>=0; i--)); do bash "${hooks[$i]}" down >>"$MVX_RUN/hooks.log" 2>&1; done
     for ns in "$MVX_DEV_NS" "$MVX_HOST_NS"; do
         pids=$(ip netns pids "$ns" 2>/dev/null)
-        [ -n "$pids" ] && kill $pids 2>/dev/null && sleep 0.5 && kill -9 $(ip netns pids "$ns" 2>/dev/null) 2>/dev/null
+        [ -n "$pids" ] && { kill $pids; sleep 0.5; kill -9 $(ip netns pids "$ns"); } 2>/dev/null
         ip netns del "$ns" 2>/dev/null
     done
+    for ((i=${#hooks[@]}-1; i>=0; i--)); do bash "${hooks[$i]}" down >>"$MVX_RUN/hooks.log" 2>&1; done
     rm -rf "$MVX_RUN"
 }
 trap cleanup EXIT

@@ -47,7 +47,7 @@ namespace EslServer
         private void MoveTemplateRowDown(TemplateSelectRow row)
         {
             int index = eslController.Templates.IndexOf(row.Template);
-            if (index < 0 || index >= eslController.Templates.Count - 1)
+            if (index >= eslController.Templates.Count - 1)
                 return;
 
             eslController.Templates[index] = eslController.Templates[index + 1];

@@ -13,9 +13,9 @@ namespace EslServer
         /// <param name="text">Message</param>
         /// <param name="caption">Caption</param>
         /// <param name="error">true shows the error icon</param>
-        public static DialogResult Show(string text, string caption, bool error = false)
+        public static void Show(string text, string caption, bool error = false)
         {
-            return System.Windows.Forms.MessageBox.Show(text, caption, MessageBoxButtons.OK,
+            System.Windows.Forms.MessageBox.Show(text, caption, MessageBoxButtons.OK,
                 error ? MessageBoxIcon.Error : MessageBoxIcon.None);
         }
     }

@@ -9,7 +9,6 @@ namespace EslServer
     public class SplashScreen : Form
     {
         private Label labelTitle;
-        private Label labelVersion;
 
         /// <summary>
         /// SplashScreen
@@ -19,7 +18,6 @@ namespace EslServer
         {
             InitializeComponent();
             labelTitle.Text = title;
-            labelVersion.Text = "Version " + VersionInfo.AssemblyVersion;
         }
 
         /// <summary>
@@ -36,30 +34,21 @@ namespace EslServer
         private void InitializeComponent()
         {
             this.labelTitle = new Label();
-            this.labelVersion = new Label();
             this.SuspendLayout();
             // 
             // labelTitle
             // 
             this.labelTitle.Font = new Font(FontFamily.GenericSansSerif, 16F, FontStyle.Bold);
-            this.labelTitle.Location = new Point(12, 30);
+            this.labelTitle.Location = new Point(12, 55);
             this.labelTitle.Name = "labelTitle";
             this.labelTitle.Size = new Size(376, 40);
             this.labelTitle.TextAlign = ContentAlignment.MiddleCenter;
-            // 
-            // labelVersion
-            // 
-            this.labelVersion.Location = new Point(12, 90);
-            this.labelVersion.Name = "labelVersion";
-            this.labelVersion.Size = new Size(376, 20);
-            this.labelVersion.TextAlign = ContentAlignment.MiddleCenter;
             // 
             // SplashScreen
             // 
             this.BackColor = Color.White;
             this.ClientSize = new Size(400, 150);
             this.Controls.Add(this.labelTitle);
-            this.Controls.Add(this.labelVersion);
             this.FormBorderStyle = FormBorderStyle.FixedSingle;
             this.ControlBox = false;
             this.Name = "SplashScreen";

@@ -15,12 +15,12 @@ namespace RfStation
     {
         private const int Tries = 5;
         private readonly Func<ulong> stationMac;
-        private readonly Action<byte[]> reboot;
+        private readonly Action reboot;
 
         /// <summary>
-        /// stationMac gives the station's 64-bit MAC; reboot gets the fetched image once it is whole.
+        /// stationMac gives the station's 64-bit MAC; reboot is called once the image is whole.
         /// </summary>
-        internal BootpStation(Func<ulong> stationMac, Action<byte[]> reboot)
+        internal BootpStation(Func<ulong> stationMac, Action reboot)
         {
             this.stationMac = stationMac;
             this.reboot = reboot;
@@ -52,7 +52,7 @@ namespace RfStation
                     {
                         byte[] image = Update(mac, from.Address);
                         Console.WriteLine("bootp: " + image.Length + " bytes received, rebooting");
-                        reboot(image);
+                        reboot();
                     }
                     catch (Exception e)
                     {

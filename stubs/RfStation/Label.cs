@@ -40,7 +40,7 @@ namespace RfStation
         /// </summary>
         private Dictionary<EslInfoIds, byte[]> Defaults()
         {
-            ushort poll = (ushort)Math.Max(1, station.PollMs / 1000);
+            const ushort poll = Station.PollMs / 1000;
             return new Dictionary<EslInfoIds, byte[]>
             {
                 { EslInfoIds.DISPLAY_VARIANT, new byte[] { (byte)EslVariant.EE290 } },
@@ -54,7 +54,7 @@ namespace RfStation
                 { EslInfoIds.REPORT_RATIO, Station.U16(ReportRatio) },
                 { EslInfoIds.BOOT_COUNTER, Station.U16(1) },
                 { EslInfoIds.TEMPERATURE_FACT, new byte[] { 25 } },
-                { EslInfoIds.CHANNEL_LIST_EXT, U32((int)(EslScanChannelType.CH11 | EslScanChannelType.CH15 | EslScanChannelType.CH20 | EslScanChannelType.CH25)) },
+                { EslInfoIds.CHANNEL_LIST_EXT, Station.U32((int)(EslScanChannelType.CH11 | EslScanChannelType.CH15 | EslScanChannelType.CH20 | EslScanChannelType.CH25)) },
                 { EslInfoIds.DISPLAY_OPTIONS, new byte[] { 0 } },
                 { EslInfoIds.BACKLIGHT, new byte[] { 0 } },
                 { EslInfoIds.ACTIVE_POLL_INTERVALS, Station.U16(poll).Concat(Station.U16(10)).ToArray() },
@@ -165,7 +165,7 @@ namespace RfStation
                             reserved[d[2]] = need;
                             session.Reserved += need;
                         }
-                        Send(cmd.CmdId, U32(shortage).Concat(U32(left)).ToArray());
+                        Send(cmd.CmdId, Station.U32(shortage).Concat(Station.U32(left)).ToArray());
                         break;
                     case EslCmdId.IMAGE_DATA:
                         // [image id][frame nr u16][content]; a label that loses frames misses the
@@ -294,11 +294,6 @@ namespace RfStation
             }
             lost.RemoveWhere(k => k >> 16 == imageId);
             Send(id, imageId, (byte)EslCmdError.NONE);
-        }
-
-        private static byte[] U32(int v)
-        {
-            return new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
         }
     }
 }

@@ -12,8 +12,8 @@ namespace RfStation
 {
     internal static class Program
     {
-        private const string Usage = "usage: RfStation.exe [--port N] [--tty LINK] [--version IBMV0031] [--mac 16-HEX-DIGITS] [--name NAME]\n" +
-                                     "       [--labels MAC,MAC..] [--verify-error MAC,MAC..] [--poll MS] [--drop-file PATH] [--bootp]";
+        private const string Usage = "usage: RfStation.exe [--port N] [--tty LINK] [--mac 16-HEX-DIGITS] [--labels MAC,MAC..]\n" +
+                                     "       [--verify-error MAC,MAC..] [--drop-file PATH] [--bootp]";
 
         private static int Main(string[] args)
         {
@@ -29,12 +29,9 @@ namespace RfStation
                     {
                         case "--port": port = int.Parse(args[++i]); break;
                         case "--tty": tty = args[++i]; break;
-                        case "--version": station.Version = args[++i]; break;
                         case "--mac": station.Mac = new MAC_Address(args[++i]); break;
-                        case "--name": station.Name = args[++i]; break;
                         case "--labels": station.LabelMacs.AddRange(args[++i].Split(',')); break;
                         case "--verify-error": foreach (string m in args[++i].Split(',')) station.VerifyError.Add(new MAC_Address(m).Int64); break;
-                        case "--poll": station.PollMs = int.Parse(args[++i]); break;
                         case "--drop-file": dropFile = args[++i]; break;
                         case "--bootp": bootp = true; break;
                         default: throw new ArgumentException(args[i]);
@@ -61,7 +58,7 @@ namespace RfStation
                 if (File.Exists(dropFile))
                 {
                     File.Delete(dropFile);
-                    station.Reboot(null);
+                    station.Reboot();
                 }
             }, null, 200, 200);
 

@@ -39,7 +39,7 @@ namespace RfStation
         internal void Run()
         {
             station.Add(this);
-            pollTimer.Change(0, station.PollMs);
+            pollTimer.Change(0, Station.PollMs);
             try
             {
                 while (true)

@@ -23,7 +23,7 @@ namespace RfStation
         internal bool DynamicPoll = true;
         internal readonly List<string> LabelMacs = new List<string>();
         internal readonly HashSet<ulong> VerifyError = new HashSet<ulong>();
-        internal int PollMs = 1000;
+        internal const int PollMs = 1000;
 
         /// <summary>
         /// Firmware received by SOFTWARE_DATA and not yet executed.
@@ -38,7 +38,7 @@ namespace RfStation
         /// <summary>
         /// A restart of the networked station: its TCP clients are dropped.
         /// </summary>
-        internal void Reboot(byte[] image)
+        internal void Reboot()
         {
             Console.WriteLine("restart: dropping the TCP clients");
             lock (sessions)
@@ -140,8 +140,7 @@ namespace RfStation
                     reply = new[] { (byte)(DynamicPoll ? 1 : 0) };
                     break;
                 case BsCmdId.MEMORY_STATS:
-                    int heap = HeapFree;
-                    reply = new[] { (byte)(heap >> 24), (byte)(heap >> 16), (byte)(heap >> 8), (byte)heap };
+                    reply = U32(HeapFree);
                     break;
                 case BsCmdId.ENERGY_SCAN:
                     // [0] scans channels 11 to 26, [0][first][last] that range: one energy level each.
@@ -217,6 +216,11 @@ namespace RfStation
         internal static byte[] U16(ushort v)
         {
             return new[] { (byte)(v >> 8), (byte)v };
+        }
+
+        internal static byte[] U32(int v)
+        {
+            return new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
         }
     }
 }

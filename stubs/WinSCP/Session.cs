@@ -28,22 +28,23 @@ namespace WinSCP
         /// </summary>
         public void Open(SessionOptions sessionOptions)
         {
-            string seen = null;
+            string refused = null;
             SftpClient c = new SftpClient(new ConnectionInfo(sessionOptions.HostName, 22, sessionOptions.UserName,
                 new PasswordAuthenticationMethod(sessionOptions.UserName, sessionOptions.Password)));
             c.HostKeyReceived += (sender, e) =>
             {
-                seen = Fingerprint(e);
-                e.CanTrust = string.Equals(seen, sessionOptions.SshHostKeyFingerprint?.Trim(), StringComparison.OrdinalIgnoreCase);
+                string key = Fingerprint(e);
+                e.CanTrust = string.Equals(key, sessionOptions.SshHostKeyFingerprint?.Trim(), StringComparison.OrdinalIgnoreCase);
+                refused = e.CanTrust ? null : key;
             };
             try
             {
                 c.Connect();
             }
-            catch (SshConnectionException e) when (seen != null)
+            catch (SshConnectionException e) when (refused != null)
             {
                 c.Dispose();
-                throw new SshConnectionException("Host key " + seen + " does not match " + sessionOptions.SshHostKeyFingerprint + ": " + e.Message);
+                throw new SshConnectionException("Host key " + refused + " does not match " + sessionOptions.SshHostKeyFingerprint + ": " + e.Message);
             }
             catch
             {

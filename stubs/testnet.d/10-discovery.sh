@@ -4,15 +4,13 @@
 #   EBS50-TEST1  advertised by mDNS (_mivanix-ebs-service._tcp.local.) and, with the same MAC, answering
 #                EBSfinder on UDP 23 under the name EBS50-FINDER1;
 #   EBS50-TEST2  advertised by mDNS only.
-#   usage: 10-discovery.sh up|down
+#   usage: 10-discovery.sh up   (run by stubs/testnet.sh, which also ends them)
 set -u
-pids="$MVX_RUN/discovery.pids"
 exe=$(ls -t "$MVX_ROOT"/stubs/Discovery/bin/*/net48/Discovery.exe 2>/dev/null | head -n 1)
 
 start() {   # start LOGNAME ARGS...
     local log="$MVX_RUN/$1.log"; shift
     ip netns exec "$MVX_DEV_NS" mono "$exe" "$@" >"$log" 2>&1 &
-    echo $! >>"$pids"
 }
 
 case "${1:-}" in
@@ -29,7 +27,4 @@ up)
         sleep 0.1
     done
     echo "10-discovery: stand-ins did not start"; cat "$MVX_RUN"/discovery-*.log; exit 1 ;;
-down)
-    [ -f "$pids" ] && kill $(cat "$pids") 2>/dev/null
-    rm -f "$pids" ;;
 esac

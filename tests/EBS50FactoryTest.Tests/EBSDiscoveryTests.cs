@@ -14,19 +14,19 @@ namespace EBS50FactoryTest.Tests
     {
         public readonly Dictionary<ulong, BasestationInfo> Table;
 
+        private static void Until(Func<Dictionary<ulong, BasestationInfo>, bool> condition)
+        {
+            SpinWait.SpinUntil(() => { lock (EBSDiscovery.DiscoveredList) return condition(EBSDiscovery.DiscoveredList); }, 20000);
+        }
+
         public DiscoveryPass()
         {
             EBSDiscovery.Start();
-            for (int i = 0; i < 100; i++)
-            {
-                Thread.Sleep(200);
-                lock (EBSDiscovery.DiscoveredList)
-                    if (EBSDiscovery.DiscoveredList.ContainsKey(EBSDiscoveryTests.BothWays) &&
-                        EBSDiscovery.DiscoveredList.ContainsKey(EBSDiscoveryTests.MdnsOnly))
-                        break;
-            }
+            Until(list => list.ContainsKey(EBSDiscoveryTests.BothWays) && list.ContainsKey(EBSDiscoveryTests.MdnsOnly));
             EBSDiscovery.Stop();
-            Thread.Sleep(6000);
+            // A pass ends with EBSfinder's merge (the only source of a port), after the mDNS entries.
+            Until(list => list[EBSDiscoveryTests.BothWays].Port != 0 &&
+                          list[EBSDiscoveryTests.BothWays].LastPoll >= list[EBSDiscoveryTests.MdnsOnly].LastPoll);
             lock (EBSDiscovery.DiscoveredList)
                 Table = new Dictionary<ulong, BasestationInfo>(EBSDiscovery.DiscoveredList);
         }

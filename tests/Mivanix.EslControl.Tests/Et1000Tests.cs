@@ -133,19 +133,25 @@ namespace Mivanix.EslControl.Tests
         }
 
         [Fact]
-        public void ImageFolderWithoutPlaylist_FailsWithContentError()
+        public void ImageFolderWithoutPlaylistAndMissingFirmwareFile_FailWithContentError()
         {
             EslBaseStation bs = Start(out var associated);
             try
             {
                 var updates = new ConcurrentQueue<EslEventArgs>();
+                var errors = new ConcurrentQueue<EslEventArgs>();
                 bs.EslImageUpdateEvent += (s, e) => updates.Enqueue(e);
+                bs.EslFirmwareUpdateEvent += (s, e) => errors.Enqueue(e);
                 EslLabel label = associated.Single().esl;
                 label.AddImage(new EslImage { ImageId = 3, ImagePath = Path.GetTempPath() + Path.GetRandomFileName() });
                 label.StartImageUpdate(false);
                 Assert.True(updates.Single().ImageUpdateFailed);
                 Assert.Equal(EslCmdError.IMAGE_CONTENT_ERROR, updates.Single().error);
                 Assert.False(label.IsBusy);
+
+                bs.BeginFirmwareUpdate(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()), null);
+                Assert.True(errors.Single().FirmwareUpdateFailed);
+                Assert.Equal(EslCmdError.IMAGE_CONTENT_ERROR, errors.Single().error);
             }
             finally { bs.Stop(); }
         }
@@ -184,18 +190,6 @@ namespace Mivanix.EslControl.Tests
         }
 
         [Fact]
-        public void FirmwareUpload_OfMissingFile_IsReportedAsError()
-        {
-            EslBaseStation bs = EslNetworkController.AddBaseStation(EslBaseStationVariant.TBS1000,
-                IPAddress.Parse(Environment.GetEnvironmentVariable("MVX_HOST_IP")), 22);
-            var errors = new ConcurrentQueue<EslEventArgs>();
-            bs.EslFirmwareUpdateEvent += (s, e) => errors.Enqueue(e);
-            bs.BeginFirmwareUpdate(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()), null);
-            Assert.True(errors.Single().FirmwareUpdateFailed);
-            Assert.Equal(EslCmdError.IMAGE_CONTENT_ERROR, errors.Single().error);
-        }
-
-        [Fact]
         public void Stop_EndsEachLabelsSftpWorker()
         {
             EslBaseStation bs = Start(out var associated);
@@ -205,9 +199,8 @@ namespace Mivanix.EslControl.Tests
             Assert.False(worker.IsAlive);
             Assert.False(bs.Connected);
             Assert.Equal(0, bs.Count);
-            // Past the next discovery run a stopped station has found no label (and no worker) again.
-            Thread.Sleep(25000);
-            Assert.Equal(0, bs.Count);
+            // Nor does the next discovery run, 20 s on, find a label (and start a worker) again.
+            Assert.False(Until(() => bs.Count > 0, 25));
         }
     }
 }

@@ -45,7 +45,9 @@ namespace Mivanix.EslControl.Tests
             string file = Write(
                 Record(0x0890, 0, Encoding.ASCII.GetBytes("IB10")),
                 Record(0x6890, 0, Encoding.ASCII.GetBytes("IBVV0042")),
-                Record(0x68A0, 0, new byte[] { 0x5A }),
+                // A type 5 record's eight digits: its upper half moves the next data to 0x100A0.
+                Record(0, 5, new byte[] { 0x00, 0x01, 0xC0, 0xDE }),
+                Record(0x00A0, 0, new byte[] { 0x5A }),
                 Record(0, 1, new byte[0]));
 
             IntellHexReader reader = new IntellHexReader(file, 0);
@@ -54,8 +56,8 @@ namespace Mivanix.EslControl.Tests
             Assert.Equal("IBVV0042", reader.Version);
             Assert.Equal(0x6800u, reader.StartOffset);
             Assert.Equal(EslVariant.EE290, reader.vInfo.Variant);
-            Assert.Equal(0x68A1u, reader.TopAddress);
-            Assert.Equal(0x5A, reader[0x68A0]);
+            Assert.Equal(0x100A1u, reader.TopAddress);
+            Assert.Equal(0x5A, reader[0x100A0]);
         }
 
         [Theory]
@@ -70,15 +72,6 @@ namespace Mivanix.EslControl.Tests
 
             Assert.Equal(FirmwareUpdateState.FilewareFileNotValid, reader.Status);
             Assert.Contains(message, reader.Message);
-        }
-
-        [Fact]
-        public void GetUInt32_ReadsEightDigits()
-        {
-            int offset = 9;
-
-            Assert.Equal(0x0001C0DEu, HexRecord.GetUInt32(":04000005" + "0001C0DE" + "16", ref offset));
-            Assert.Equal(17, offset);
         }
     }
 }

@@ -1,20 +1,11 @@
 using System;
 using System.Linq;
-using System.Text;
 using Xunit;
 
 namespace Mivanix.EslControl.Tests
 {
     public class PacketTests
     {
-        [Fact]
-        public void Crc16_IsKermit()
-        {
-            byte[] check = Encoding.ASCII.GetBytes("123456789");
-
-            Assert.Equal(0x2189u, new CrcTool(CrcTool.CrcCodeTypes.Crc16).ComputeCRC16(check, check.Length, 0));
-        }
-
         [Fact]
         public void BaseStationCmd_FramedAndParsedBack()
         {

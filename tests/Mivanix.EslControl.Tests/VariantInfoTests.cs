@@ -5,7 +5,7 @@ namespace Mivanix.EslControl.Tests
     public class VariantInfoTests
     {
         [Fact]
-        public void Info_FindsVariantByLetterStringOrValue()
+        public void Info_FindsVariantByLetterStringOrValue_OrUnknown()
         {
             Assert.Equal(EslVariant.EE290, EslVariantInfo.Info('V').Variant);
             Assert.Equal(EslVariant.ET350, EslVariantInfo.Info("S2").Variant);
@@ -15,13 +15,9 @@ namespace Mivanix.EslControl.Tests
             Assert.Equal(296, info.Width);
             Assert.Equal(128, info.Height);
             Assert.Equal(2, info.Bpp);
-        }
 
-        [Fact]
-        public void Info_UnsupportedVariant_GivesEmptyUnknown()
-        {
-            VariantInfo info = EslVariantInfo.Info('C');
-
+            // An unsupported variant gives an empty UNKNOWN entry.
+            info = EslVariantInfo.Info('C');
             Assert.Equal(EslVariant.UNKNOWN, info.Variant);
             Assert.Equal(0, info.Width);
         }

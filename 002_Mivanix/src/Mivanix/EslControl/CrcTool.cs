@@ -11,11 +11,11 @@ namespace Mivanix.EslControl
             Crc16,
         }
 
-        private readonly CrcCodeTypes codeType;
-
+        /// <summary>
+        /// Crc16 is the only type.
+        /// </summary>
         internal CrcTool(CrcCodeTypes type)
         {
-            codeType = type;
         }
 
         /// <summary>

@@ -26,7 +26,7 @@ namespace Mivanix.EslControl
             {
                 if (logWriter != null)
                     return;
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(LogFile)));
+                Directory.CreateDirectory(Path.GetDirectoryName(LogFile));
                 logWriter = new StreamWriter(LogFile, true) { AutoFlush = true };
             }
         }
@@ -38,8 +38,7 @@ namespace Mivanix.EslControl
         {
             lock (logLock)
             {
-                if (logWriter != null)
-                    logWriter.Dispose();
+                logWriter?.Dispose();
                 logWriter = null;
             }
         }
@@ -47,15 +46,11 @@ namespace Mivanix.EslControl
         /// <summary>
         /// Writes one record when the log is open.
         /// </summary>
-        /// <returns>false if the log is closed</returns>
-        internal static bool WriteRecord(params string[] fields)
+        internal static void WriteRecord(params string[] fields)
         {
             lock (logLock)
             {
-                if (logWriter == null)
-                    return false;
-                logWriter.WriteLine(string.Join("\t", fields));
-                return true;
+                logWriter?.WriteLine(string.Join("\t", fields));
             }
         }
     }

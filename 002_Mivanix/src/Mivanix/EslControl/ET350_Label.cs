@@ -2,14 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 
 namespace Mivanix.EslControl
 {
     /// <summary>
-    /// A label behind an ET350 base station. Its commands go to the station as ESL frames, its
-    /// images as a folder over SFTP, and the station's frames from it raise the station's events.
-    /// Payloads hold the command's fields in order, most significant byte first; settings and
-    /// info carry (EslInfoIds id, length, value) entries.
+    /// A label behind an ET350 base station. Its commands go to the station as ESL frames with
+    /// RfEslLabel's payloads, its images as a folder over SFTP, and the station's frames from it
+    /// raise the station's events.
     /// </summary>
     internal class ET350_Label : EslLabel
     {
@@ -90,28 +90,10 @@ namespace Mivanix.EslControl
                         ReadInfo(data);
                     else if (cmd.CmdId == EslCmdId.ACTIVE_POLL_INTERVAL && data.Length >= 2)
                         ActivePollInterval = (ushort)((data[0] << 8) | data[1]);
-                    WaitResponse &= ~AnswerFlag(cmd.CmdId);
+                    WaitResponse &= ~RfEslLabel.AnswerFlag(cmd.CmdId);
                     Status = EslStatus.COMMAND_COMPLETED;
                     bs.OnCommandCompleteEvent(this, cmd.CmdId, data);
                     break;
-            }
-        }
-
-        /// <summary>
-        /// Flag that a label's answer with this command id clears.
-        /// </summary>
-        private static EslCmdFlag AnswerFlag(EslCmdId id)
-        {
-            switch (id)
-            {
-                case EslCmdId.INFO: return EslCmdFlag.RequestSetting | EslCmdFlag.UpdateLanId;
-                case EslCmdId.RESET: return EslCmdFlag.Reset | EslCmdFlag.DisAssosiate;
-                case EslCmdId.ACTIVE_POLL_INTERVAL: return EslCmdFlag.ActivePollUpdate;
-                case EslCmdId.IMAGE_REFRESH: return EslCmdFlag.ImageRefresh;
-                case EslCmdId.IMAGE_CLEAR: return EslCmdFlag.ClearImage;
-                case EslCmdId.LED_CONTROL_CMD: return EslCmdFlag.SetLED;
-                case EslCmdId.ADDR_CHANGE: return EslCmdFlag.RequestAddrChange;
-                default: return EslCmdFlag.None;
             }
         }
 
@@ -128,15 +110,6 @@ namespace Mivanix.EslControl
             CmdStart = DateTime.UtcNow;
             station.EnqueueCmd(cmd);
             return 0;
-        }
-
-        private static byte[] Words(params ushort[] values)
-        {
-            byte[] b = new byte[values.Length * 2];
-            int offset = 0;
-            foreach (ushort v in values)
-                BinArray.WriteUInt16(b, v, ref offset);
-            return b;
         }
         #endregion
 
@@ -157,14 +130,11 @@ namespace Mivanix.EslControl
         private void ReadInfo(byte[] data)
         {
             LastInfo = DateTime.UtcNow;
-            for (int i = 0; i + 1 < data.Length && i + 2 + data[i + 1] <= data.Length; i += 2 + data[i + 1])
+            foreach (KeyValuePair<EslInfoIds, byte[]> entry in RfEslLabel.InfoEntries(data))
             {
-                int length = data[i + 1];
-                ulong v = 0;
-                for (int j = 0; j < length; j++)
-                    v = (v << 8) | data[i + 2 + j];
-                string text = System.Text.Encoding.ASCII.GetString(data, i + 2, length);
-                switch ((EslInfoIds)data[i])
+                ulong v = RfEslLabel.BigEndian(entry.Value);
+                string text = System.Text.Encoding.ASCII.GetString(entry.Value);
+                switch (entry.Key)
                 {
                     case EslInfoIds.DISPLAY_VARIANT: Variant = (EslVariant)v; break;
                     case EslInfoIds.ESL_VERSION: Version = text; break;
@@ -317,26 +287,22 @@ namespace Mivanix.EslControl
 
         public void RequestErase(Color color, Rectangle rec, byte ImageId)
         {
-            byte[] area = Words((ushort)rec.X, (ushort)rec.Y, (ushort)rec.Width, (ushort)rec.Height);
-            byte[] data = new byte[4 + area.Length];
-            data[0] = ImageId;
-            data[1] = color.R;
-            data[2] = color.G;
-            data[3] = color.B;
-            area.CopyTo(data, 4);
-            Send(EslCmdId.IMAGE_CLEAR, EslCmdFlag.ClearImage, data);
+            Send(EslCmdId.IMAGE_CLEAR, EslCmdFlag.ClearImage, RfEslLabel.EraseData(color, rec, ImageId));
         }
 
         public void RequestSynchronizedImageUpdate(byte ImageId, byte SeqNr, ushort SyncTime)
         {
-            Send(EslCmdId.SYNC_REQUEST_CMD, EslCmdFlag.None, ImageId, SeqNr, (byte)(SyncTime >> 8), (byte)SyncTime);
+            Send(EslCmdId.SYNC_REQUEST_CMD, EslCmdFlag.None, RfEslLabel.SyncData(ImageId, SeqNr, SyncTime));
         }
 
+        /// <summary>
+        /// IMAGE_SECTION_CMD: [section id][x u16][y u16][width u16][height u16] each.
+        /// </summary>
         public byte ImageSectionUpdate(byte SectionID, List<Rectangle> Sections)
         {
             List<byte> data = new List<byte> { SectionID };
             foreach (Rectangle r in Sections)
-                data.AddRange(Words((ushort)r.X, (ushort)r.Y, (ushort)r.Width, (ushort)r.Height));
+                data.AddRange(RfEslLabel.Words(r.X, r.Y, r.Width, r.Height));
             return Send(EslCmdId.IMAGE_SECTION_CMD, EslCmdFlag.None, data.ToArray());
         }
         #endregion
@@ -344,7 +310,7 @@ namespace Mivanix.EslControl
         #region Commands
         public void Associate(byte Channel, ushort PanId, ushort LanId)
         {
-            Send(EslCmdId.ASSOCIATE, EslCmdFlag.None, Channel, (byte)(PanId >> 8), (byte)PanId, (byte)(LanId >> 8), (byte)LanId);
+            Send(EslCmdId.ASSOCIATE, EslCmdFlag.None, RfEslLabel.AssociateData(Channel, PanId, LanId));
         }
 
         /// <summary>
@@ -367,53 +333,37 @@ namespace Mivanix.EslControl
 
         public void RequestRfTest(ushort time, byte channel, RfTestMode mode)
         {
-            Send(EslCmdId.RF_TEST, EslCmdFlag.RfTransmitTest, channel, (byte)(time >> 8), (byte)time, (byte)mode);
+            RequestRfTest(time, channel, mode, 0, 0);
         }
 
-        /// <summary>
-        /// On and off times are sent for keyed random data only.
-        /// </summary>
         public void RequestRfTest(ushort time, byte channel, RfTestMode mode, byte on_time, byte off_time)
         {
-            if (mode == RfTestMode.TX_NONSTOP_RANDOM && on_time != 0 && off_time != 0)
-                Send(EslCmdId.RF_TEST, EslCmdFlag.RfTransmitTest, channel, (byte)(time >> 8), (byte)time, (byte)mode, on_time, off_time);
-            else
-                RequestRfTest(time, channel, mode);
+            Send(EslCmdId.RF_TEST, EslCmdFlag.RfTransmitTest, RfEslLabel.RfTestData(time, channel, mode, on_time, off_time));
         }
 
         public void RequestAddressChange(MAC_Address Address)
         {
-            byte[] data = new byte[8];
-            int offset = 0;
-            BinArray.WriteMAC(data, Address, ref offset);
-            Send(EslCmdId.ADDR_CHANGE, EslCmdFlag.RequestAddrChange, data);
+            Send(EslCmdId.ADDR_CHANGE, EslCmdFlag.RequestAddrChange, RfEslLabel.AddressData(Address));
         }
 
         public byte Sound(ushort Duration, SoundVolume Volume, List<ushort> Tones)
         {
-            List<byte> data = new List<byte>(Words(Duration)) { (byte)Volume };
-            data.AddRange(Words(Tones.ToArray()));
-            return Send(EslCmdId.SOUND_CONTROL_CMD, EslCmdFlag.None, data.ToArray());
+            return Send(EslCmdId.SOUND_CONTROL_CMD, EslCmdFlag.None, RfEslLabel.SoundData(Duration, Volume, Tones.SelectMany(t => RfEslLabel.Words(t))));
         }
 
         public byte MidiSound(ushort Duration, SoundVolume Volume, List<EslMidiSoundOptionType> Tones)
         {
-            List<byte> data = new List<byte>(Words(Duration)) { (byte)Volume };
-            Tones.ForEach(t => data.Add((byte)t));
-            return Send(EslCmdId.MIDI_SOUND_CMD, EslCmdFlag.None, data.ToArray());
+            return Send(EslCmdId.MIDI_SOUND_CMD, EslCmdFlag.None, RfEslLabel.SoundData(Duration, Volume, Tones.Select(t => (byte)t)));
         }
 
         public byte LedCommand(byte SettingsSetLED, EslLedOptionType? Options, ushort Duration, byte Duty_Cycle, ushort Reps)
         {
-            return Send(EslCmdId.LED_CONTROL_CMD, EslCmdFlag.SetLED, SettingsSetLED, (byte)(Options ?? EslLedOptionType.OFF),
-                        (byte)(Duration >> 8), (byte)Duration, Duty_Cycle, (byte)(Reps >> 8), (byte)Reps);
+            return Send(EslCmdId.LED_CONTROL_CMD, EslCmdFlag.SetLED, RfEslLabel.LedData(SettingsSetLED, Options, Duration, Duty_Cycle, Reps));
         }
 
         public byte InputResponse(byte Event, byte AckNak, uint SeqNumber, uint Control)
         {
-            return Send(EslCmdId.INPUT_EVENT, EslCmdFlag.None, Event, AckNak,
-                        (byte)(SeqNumber >> 24), (byte)(SeqNumber >> 16), (byte)(SeqNumber >> 8), (byte)SeqNumber,
-                        (byte)(Control >> 24), (byte)(Control >> 16), (byte)(Control >> 8), (byte)Control);
+            return Send(EslCmdId.INPUT_EVENT, EslCmdFlag.None, RfEslLabel.InputResponseData(Event, AckNak, SeqNumber, Control));
         }
 
         /// <summary>
@@ -438,9 +388,8 @@ namespace Mivanix.EslControl
         }
 
         /// <summary>
-        /// Set or read waveform
+        /// The ET350 display takes no waveform.
         /// </summary>
-        /// <returns>Always FilewareFileNotValid: the ET350 display takes no waveform</returns>
         public FirmwareUpdateState UpdateWaveForm(string FileName)
         {
             return FirmwareUpdateState.FilewareFileNotValid;
@@ -459,26 +408,11 @@ namespace Mivanix.EslControl
 
         public void Purge(EslCmdType CmdType)
         {
-            switch (CmdType)
-            {
-                case EslCmdType.IMAGE_CMDS:
-                    RemoveImage();
-                    WaitResponse &= ~EslCmdFlag.ImageUpdateBusy;
-                    break;
-                case EslCmdType.SETTINGS_CMDS:
-                    WaitResponse &= ~(EslCmdFlag.RequestSetting | EslCmdFlag.SetLED | EslCmdFlag.ActivePollUpdate | EslCmdFlag.UpdateLanId);
-                    break;
-                case EslCmdType.FIRMWARE_UPDATA_CMDS:
-                    IsFirmwareDirty = false;
-                    WaitResponse &= ~EslCmdFlag.FirmwareUpdateRequest;
-                    break;
-                case EslCmdType.RESET_CMDS:
-                    WaitResponse &= ~EslCmdFlag.Reset;
-                    break;
-                case EslCmdType.UNBIND_CMDS:
-                    WaitResponse &= ~EslCmdFlag.DisAssosiate;
-                    break;
-            }
+            WaitResponse &= ~RfEslLabel.PurgeFlags(CmdType);
+            if (CmdType == EslCmdType.IMAGE_CMDS)
+                RemoveImage();
+            else if (CmdType == EslCmdType.FIRMWARE_UPDATA_CMDS)
+                IsFirmwareDirty = false;
         }
         #endregion
 
@@ -488,15 +422,15 @@ namespace Mivanix.EslControl
         public EslBaseStation BaseStation => station;
 
         /// <summary>
-        /// The ET350 display has no battery, so these stay null.
+        /// The ET350 display reports no battery or temperature, so these stay null.
         /// </summary>
-        public float? BatteryVoltage { get; private set; }
+        public float? BatteryVoltage { get; }
 
-        public BatteryLevels? BatteryStatus { get; private set; }
+        public BatteryLevels? BatteryStatus { get; }
+
+        public sbyte? Temperature { get; }
 
         public ushort? BootCounter { get; private set; }
-
-        public sbyte? Temperature { get; private set; }
 
         public ushort? WhiteListedLanId { get; private set; }
 

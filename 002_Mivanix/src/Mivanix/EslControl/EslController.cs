@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
-using System.Linq;
 using System.Xml.Linq;
 
 namespace Mivanix.EslControl
@@ -51,19 +50,17 @@ namespace Mivanix.EslControl
             {
                 DatabaseHelper.StartLogging();
 
-                Templates.Clear();
-                EnabledTemplates.Clear();
                 if (!string.IsNullOrEmpty(Settings.Default.ConfigFile))
                     ReadTemplates(XDocument.Load(Settings.Default.ConfigFile), Templates, EnabledTemplates);
 
                 if (startBaseStations)
-                    foreach (EslBaseStation station in EslNetworkController.BaseStations.ToArray())
+                    foreach (EslBaseStation station in EslNetworkController.BaseStations)
                         station.Start();
             }
             catch (Exception ex)
             {
                 LogException("EslController, Start: " + ex.Message);
-                EslFatalExceptionEvent?.Invoke(new EslLogEventArgs() { Message = ex.Message, TimeStamp = DateTime.Now });
+                EslFatalExceptionEvent?.Invoke(new EslLogEventArgs() { Message = ex.Message });
             }
         }
 
@@ -99,8 +96,6 @@ namespace Mivanix.EslControl
                     foreach (XElement setting in doc.Root.Elements("Setting"))
                     {
                         string name = (string)setting.Attribute("Name");
-                        if (Settings.Default.Properties[name] == null)
-                            continue;
                         reload |= name == nameof(Settings.ApplicationLanguage) && setting.Value != Settings.Default.ApplicationLanguage;
                         Settings.Default[name] = setting.Value;
                     }
@@ -123,9 +118,6 @@ namespace Mivanix.EslControl
 
         private static void ReadTemplates(XDocument doc, List<EslTemplate> templates, HashSet<EslTemplate> enabled)
         {
-            if (doc.Root.Name != "Config")
-                throw new InvalidDataException("Not a config file: " + doc.Root.Name);
-
             foreach (XElement element in doc.Root.Elements("Template"))
             {
                 EslTemplate template = new EslTemplate()

@@ -71,44 +71,37 @@ namespace Mivanix.EslControl
         #region Logging
         public static void LogMessage(string message)
         {
-            Trace.WriteLineIf(Config.LogMessages, message);
+            Log(Config.LogMessages, null, null, message);
         }
 
         public static void LogMessage(EslBaseStation ebs, string message)
         {
-            LogMessage(ebs, null, message);
+            Log(Config.LogMessages, ebs, null, message);
         }
 
         public static void LogMessage(EslLabel esl, string message)
         {
-            LogMessage(esl?.BaseStation, esl, message);
+            Log(Config.LogMessages, esl?.BaseStation, esl, message);
         }
 
         public static void LogMessage(EslBaseStation ebs, EslLabel esl, string message)
         {
-            if (Config.LogMessages)
-                Trace.WriteLine(Format(ebs, esl, message));
+            Log(Config.LogMessages, ebs, esl, message);
         }
 
         public static void LogException(string message)
         {
-            Trace.WriteLineIf(Config.LogExceptions, message);
+            Log(Config.LogExceptions, null, null, message);
         }
 
         public static void LogException(EslBaseStation ebs, string message)
         {
-            LogException(ebs, null, message);
+            Log(Config.LogExceptions, ebs, null, message);
         }
 
         public static void LogException(EslLabel esl, string message)
         {
-            LogException(esl?.BaseStation, esl, message);
-        }
-
-        public static void LogException(EslBaseStation ebs, EslLabel esl, string message)
-        {
-            if (Config.LogExceptions)
-                Trace.WriteLine(Format(ebs, esl, message));
+            Log(Config.LogExceptions, esl?.BaseStation, esl, message);
         }
 
         /// <summary>
@@ -120,12 +113,15 @@ namespace Mivanix.EslControl
         }
 
         /// <summary>
-        /// Prefixes the message with the station and label it concerns, e.g. "10.0.0.5 A0000123456: Purge()".
+        /// When on, writes the message prefixed with the station and label it concerns, e.g.
+        /// "10.0.0.5 A0000123456: Purge()".
         /// </summary>
-        private static string Format(EslBaseStation ebs, EslLabel esl, string message)
+        private static void Log(bool on, EslBaseStation ebs, EslLabel esl, string message)
         {
+            if (!on)
+                return;
             string prefix = (ebs != null ? ebs.ToString() + " " : "") + (esl != null ? esl.MAC + " " : "");
-            return prefix.Length > 0 ? prefix.TrimEnd() + ": " + message : message;
+            Trace.WriteLine(prefix.Length > 0 ? prefix.TrimEnd() + ": " + message : message);
         }
         #endregion
     }

@@ -15,8 +15,5 @@ namespace Mivanix.EslControl
         /// any other text is a free condition.
         /// </summary>
         public string Condition { get; set; }
-
-        public EslTemplate()
-        { }
     }
 }

@@ -20,12 +20,8 @@ namespace Mivanix.EslControl
         /// </summary>
         internal static IPInfo GetIPInfo(IPAddress ip, string device)
         {
-            const string table = "/proc/net/arp";
-            if (!File.Exists(table))
-                return null;
-
             // Columns: IP address, HW type, Flags, HW address, Mask, Device; flag 0x2 = complete.
-            foreach (string line in File.ReadAllLines(table))
+            foreach (string line in File.ReadAllLines("/proc/net/arp"))
             {
                 string[] f = line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 if (f.Length >= 6 && f[0] == ip.ToString() && (Convert.ToInt32(f[2], 16) & 2) != 0 &&

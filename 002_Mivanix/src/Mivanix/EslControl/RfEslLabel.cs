@@ -113,10 +113,7 @@ namespace Mivanix.EslControl
                 byte[] v = Value(id);
                 if (v == null || v.Length == 0)
                     return null;
-                ulong n = 0;
-                foreach (byte b in v)
-                    n = (n << 8) | b;
-                return n;
+                return BigEndian(v);
             }
 
             internal string Text(EslInfoIds id)
@@ -273,13 +270,15 @@ namespace Mivanix.EslControl
         }
 
         /// <summary>
-        /// The wait flag that a command's answer clears.
+        /// The wait flags that a command's answer clears.
         /// </summary>
-        private static EslCmdFlag AnswerFlag(EslCmdId CmdId)
+        internal static EslCmdFlag AnswerFlag(EslCmdId CmdId)
         {
             switch (CmdId)
             {
-                case EslCmdId.RESET: return EslCmdFlag.Reset;
+                case EslCmdId.INFO: return EslCmdFlag.RequestSetting | EslCmdFlag.UpdateLanId;
+                case EslCmdId.RESET: return EslCmdFlag.Reset | EslCmdFlag.DisAssosiate;
+                case EslCmdId.ADDR_CHANGE: return EslCmdFlag.RequestAddrChange;
                 case EslCmdId.ACTIVE_POLL_INTERVAL: return EslCmdFlag.ActivePollUpdate;
                 case EslCmdId.IMAGE_CLEAR: return EslCmdFlag.ClearImage;
                 case EslCmdId.IMAGE_REFRESH: return EslCmdFlag.ImageRefresh;
@@ -355,21 +354,36 @@ namespace Mivanix.EslControl
         /// <summary>
         /// INFO and ASSOCIATE payload: [info id][length][value] for each value.
         /// </summary>
+        internal static IEnumerable<KeyValuePair<EslInfoIds, byte[]>> InfoEntries(byte[] data)
+        {
+            for (int i = 0; i + 2 <= data.Length && i + 2 + data[i + 1] <= data.Length; i += 2 + data[i + 1])
+                yield return new KeyValuePair<EslInfoIds, byte[]>((EslInfoIds)data[i], data.Skip(i + 2).Take(data[i + 1]).ToArray());
+        }
+
+        /// <summary>
+        /// A big-endian number; 0 for no bytes.
+        /// </summary>
+        internal static ulong BigEndian(byte[] value)
+        {
+            ulong n = 0;
+            foreach (byte b in value)
+                n = (n << 8) | b;
+            return n;
+        }
+
         private void ReadInfo(byte[] data)
         {
-            int i = 0;
+            List<KeyValuePair<EslInfoIds, byte[]>> entries = InfoEntries(data).ToList();
+            if (entries.Count == 0)
+                return;
             lock (Settings)
             {
-                while (i + 2 <= data.Length && i + 2 + data[i + 1] <= data.Length)
+                foreach (KeyValuePair<EslInfoIds, byte[]> e in entries)
                 {
-                    EslInfoIds id = (EslInfoIds)data[i];
-                    Settings.Reported[id] = data.Skip(i + 2).Take(data[i + 1]).ToArray();
-                    Settings.Pending.Remove(id);
-                    i += 2 + data[i + 1];
+                    Settings.Reported[e.Key] = e.Value;
+                    Settings.Pending.Remove(e.Key);
                 }
             }
-            if (i == 0)
-                return;
 
             if (Settings.Reported.ContainsKey(EslInfoIds.DISPLAY_VARIANT))
                 Variant = (EslVariant)Settings.Number(EslInfoIds.DISPLAY_VARIANT);
@@ -434,7 +448,7 @@ namespace Mivanix.EslControl
         internal bool ResendImageData(byte ImageId, byte[] frames)
         {
             EslImage image = Images.ActiveImage;
-            if (image == null || image.ImageId != ImageId || image.ImagePacketList == null || frames == null || frames.Length < 2)
+            if (image == null || image.ImageId != ImageId || frames.Length < 2)
                 return false;
             List<Cmd> resend = new List<Cmd>();
             for (int i = 0; i + 1 < frames.Length; i += 2)
@@ -488,28 +502,33 @@ namespace Mivanix.EslControl
         /// </summary>
         public void Purge(EslCmdType CmdType)
         {
+            WaitResponse &= ~PurgeFlags(CmdType);
+            if (CmdType == EslCmdType.IMAGE_CMDS)
+                Images.Clear();
+            else if (CmdType == EslCmdType.SETTINGS_CMDS)
+            {
+                lock (Settings)
+                    Settings.Pending.Clear();
+            }
+            else if (CmdType == EslCmdType.FIRMWARE_UPDATA_CMDS)
+                IsFirmwareDirty = false;
+        }
+
+        /// <summary>
+        /// The wait flags of one kind of command.
+        /// </summary>
+        internal static EslCmdFlag PurgeFlags(EslCmdType CmdType)
+        {
             switch (CmdType)
             {
-                case EslCmdType.IMAGE_CMDS:
-                    Images.Clear();
-                    WaitResponse &= ~EslCmdFlag.ImageUpdateBusy;
-                    break;
+                case EslCmdType.IMAGE_CMDS: return EslCmdFlag.ImageUpdateBusy;
                 case EslCmdType.SETTINGS_CMDS:
-                    lock (Settings)
-                        Settings.Pending.Clear();
-                    WaitResponse &= ~(EslCmdFlag.RequestSetting | EslCmdFlag.SetLED | EslCmdFlag.ImageSetBackLight | EslCmdFlag.ActivePollUpdate
-                                      | EslCmdFlag.UpdateLanId | EslCmdFlag.RfTransmitTest);
-                    break;
-                case EslCmdType.FIRMWARE_UPDATA_CMDS:
-                    IsFirmwareDirty = false;
-                    WaitResponse &= ~EslCmdFlag.FirmwareUpdateRequest;
-                    break;
-                case EslCmdType.RESET_CMDS:
-                    WaitResponse &= ~EslCmdFlag.Reset;
-                    break;
-                case EslCmdType.UNBIND_CMDS:
-                    WaitResponse &= ~(EslCmdFlag.DisAssosiate | EslCmdFlag.RequestAddrChange);
-                    break;
+                    return EslCmdFlag.RequestSetting | EslCmdFlag.SetLED | EslCmdFlag.ImageSetBackLight | EslCmdFlag.ActivePollUpdate
+                           | EslCmdFlag.UpdateLanId | EslCmdFlag.RfTransmitTest;
+                case EslCmdType.FIRMWARE_UPDATA_CMDS: return EslCmdFlag.FirmwareUpdateRequest;
+                case EslCmdType.RESET_CMDS: return EslCmdFlag.Reset;
+                case EslCmdType.UNBIND_CMDS: return EslCmdFlag.DisAssosiate | EslCmdFlag.RequestAddrChange;
+                default: return EslCmdFlag.None;
             }
         }
 
@@ -678,22 +697,9 @@ namespace Mivanix.EslControl
             Send(EslCmdId.IMAGE_CLEAR, new byte[] { ImageId }, EslCmdFlag.ClearImage);
         }
 
-        /// <summary>
-        /// IMAGE_CLEAR of an area: [image id][red][green][blue][x u16][y u16][width u16][height u16].
-        /// </summary>
         public void RequestErase(Color color, Rectangle rec, byte ImageId)
         {
-            int i = 0;
-            byte[] data = new byte[12];
-            BinArray.WriteByte(data, ImageId, ref i);
-            BinArray.WriteByte(data, color.R, ref i);
-            BinArray.WriteByte(data, color.G, ref i);
-            BinArray.WriteByte(data, color.B, ref i);
-            BinArray.WriteUInt16(data, (ushort)rec.X, ref i);
-            BinArray.WriteUInt16(data, (ushort)rec.Y, ref i);
-            BinArray.WriteUInt16(data, (ushort)rec.Width, ref i);
-            BinArray.WriteUInt16(data, (ushort)rec.Height, ref i);
-            Send(EslCmdId.IMAGE_CLEAR, data, EslCmdFlag.ClearImage);
+            Send(EslCmdId.IMAGE_CLEAR, EraseData(color, rec, ImageId), EslCmdFlag.ClearImage);
         }
 
         public void RequestImageRefresh()
@@ -701,18 +707,10 @@ namespace Mivanix.EslControl
             Send(EslCmdId.IMAGE_REFRESH, new byte[0], EslCmdFlag.ImageRefresh);
         }
 
-        /// <summary>
-        /// SYNC_REQUEST_CMD: [image id][sequence nr][sync time u16].
-        /// </summary>
         public void RequestSynchronizedImageUpdate(byte ImageId, byte SeqNr, ushort SyncTime)
         {
-            int i = 0;
-            byte[] data = new byte[4];
-            BinArray.WriteByte(data, ImageId, ref i);
-            BinArray.WriteByte(data, SeqNr, ref i);
-            BinArray.WriteUInt16(data, SyncTime, ref i);
             Syncronized = true;
-            Send(EslCmdId.SYNC_REQUEST_CMD, data, EslCmdFlag.None);
+            Send(EslCmdId.SYNC_REQUEST_CMD, SyncData(ImageId, SeqNr, SyncTime), EslCmdFlag.None);
         }
 
         /// <summary>
@@ -723,9 +721,8 @@ namespace Mivanix.EslControl
         {
             List<byte> data = new List<byte> { SectionID, (byte)Sections.Count };
             foreach (Rectangle r in Sections)
-                foreach (int v in new[] { r.X, r.Y, r.Width, r.Height })
-                    data.AddRange(new[] { (byte)(v >> 8), (byte)v });
-            return SendIfFits(EslCmdId.IMAGE_SECTION_CMD, data, EslCmdFlag.None);
+                data.AddRange(Words(r.X, r.Y, r.Width, r.Height));
+            return SendIfFits(EslCmdId.IMAGE_SECTION_CMD, data.ToArray(), EslCmdFlag.None);
         }
 
         /// <summary>
@@ -741,17 +738,9 @@ namespace Mivanix.EslControl
         #endregion
 
         #region Commands
-        /// <summary>
-        /// ASSOCIATE to the label: [channel][PAN u16][LAN u16] of the network to join.
-        /// </summary>
         public void Associate(byte Channel, ushort PanId, ushort LanId)
         {
-            int i = 0;
-            byte[] data = new byte[5];
-            BinArray.WriteByte(data, Channel, ref i);
-            BinArray.WriteUInt16(data, PanId, ref i);
-            BinArray.WriteUInt16(data, LanId, ref i);
-            Send(EslCmdId.ASSOCIATE, data, EslCmdFlag.None);
+            Send(EslCmdId.ASSOCIATE, AssociateData(Channel, PanId, LanId), EslCmdFlag.None);
         }
 
         public void Disassociate()
@@ -814,40 +803,32 @@ namespace Mivanix.EslControl
 
         public void ApplySettings()
         {
-            List<byte> data = new List<byte>();
-            lock (Settings)
-            {
-                foreach (KeyValuePair<EslInfoIds, byte[]> v in Settings.Pending)
-                {
-                    data.Add((byte)v.Key);
-                    data.Add((byte)v.Value.Length);
-                    data.AddRange(v.Value);
-                }
-            }
-            if (data.Count > 0)
-                Send(EslCmdId.INFO, data.ToArray(), EslCmdFlag.RequestSetting);
+            SendSettings(EslCmdFlag.RequestSetting, Settings.Pending.Keys);
         }
 
         public void UpdateWhiteList(List<EslBaseStation> BaseStations, ushort LanId)
         {
             Settings.Set(EslInfoIds.WHITE_LIST_LAN_ID, LanId, 2);
             Settings.Set(EslInfoIds.WHITE_LIST_CNT, BaseStations.Count, 1);
-            SendSettings(EslInfoIds.WHITE_LIST_LAN_ID, EslInfoIds.WHITE_LIST_CNT);
+            SendSettings(EslCmdFlag.UpdateLanId, new[] { EslInfoIds.WHITE_LIST_LAN_ID, EslInfoIds.WHITE_LIST_CNT });
         }
 
         public void SetLanId()
         {
             Settings.Set(EslInfoIds.WHITE_LIST_LAN_ID, (station.CurrentLanId ?? station.LanId) ?? 0, 2);
-            SendSettings(EslInfoIds.WHITE_LIST_LAN_ID);
+            SendSettings(EslCmdFlag.UpdateLanId, new[] { EslInfoIds.WHITE_LIST_LAN_ID });
         }
 
         public void ClearLanId()
         {
             Settings.Set(EslInfoIds.WHITE_LIST_LAN_ID, 0, 2);
-            SendSettings(EslInfoIds.WHITE_LIST_LAN_ID);
+            SendSettings(EslCmdFlag.UpdateLanId, new[] { EslInfoIds.WHITE_LIST_LAN_ID });
         }
 
-        private void SendSettings(params EslInfoIds[] ids)
+        /// <summary>
+        /// Sends the staged values of the ids, if any, as one INFO.
+        /// </summary>
+        private void SendSettings(EslCmdFlag flag, IEnumerable<EslInfoIds> ids)
         {
             List<byte> data = new List<byte>();
             lock (Settings)
@@ -859,12 +840,10 @@ namespace Mivanix.EslControl
                     data.AddRange(Settings.Pending[id]);
                 }
             }
-            Send(EslCmdId.INFO, data.ToArray(), EslCmdFlag.UpdateLanId);
+            if (data.Count > 0)
+                Send(EslCmdId.INFO, data.ToArray(), flag);
         }
 
-        /// <summary>
-        /// RF_TEST: [channel][time u16][mode], plus [on time][off time] for keyed random data.
-        /// </summary>
         public void RequestRfTest(ushort time, byte channel, RfTestMode mode)
         {
             RequestRfTest(time, channel, mode, 0, 0);
@@ -872,93 +851,130 @@ namespace Mivanix.EslControl
 
         public void RequestRfTest(ushort time, byte channel, RfTestMode mode, byte on_time, byte off_time)
         {
-            bool keyed = mode == RfTestMode.TX_NONSTOP_RANDOM && on_time != 0 && off_time != 0;
-            int i = 0;
-            byte[] data = new byte[keyed ? 6 : 4];
-            BinArray.WriteByte(data, channel, ref i);
-            BinArray.WriteUInt16(data, time, ref i);
-            BinArray.WriteByte(data, (byte)mode, ref i);
-            if (keyed)
-            {
-                BinArray.WriteByte(data, on_time, ref i);
-                BinArray.WriteByte(data, off_time, ref i);
-            }
-            Send(EslCmdId.RF_TEST, data, EslCmdFlag.RfTransmitTest);
+            Send(EslCmdId.RF_TEST, RfTestData(time, channel, mode, on_time, off_time), EslCmdFlag.RfTransmitTest);
         }
 
-        /// <summary>
-        /// ADDR_CHANGE: [new MAC]; the label answers with it.
-        /// </summary>
         public void RequestAddressChange(MAC_Address Address)
         {
-            int i = 0;
-            byte[] data = new byte[8];
-            BinArray.WriteMAC(data, Address, ref i);
-            Send(EslCmdId.ADDR_CHANGE, data, EslCmdFlag.RequestAddrChange);
+            Send(EslCmdId.ADDR_CHANGE, AddressData(Address), EslCmdFlag.RequestAddrChange);
         }
 
         /// <summary>
-        /// SOUND_CONTROL_CMD: [duration u16][volume][tone u16 each]; 1 when it doesn't fit a frame.
+        /// 1 when the tones don't fit a frame.
         /// </summary>
         public byte Sound(ushort Duration, SoundVolume Volume, List<ushort> Tones)
         {
-            List<byte> data = new List<byte> { (byte)(Duration >> 8), (byte)Duration, (byte)Volume };
-            foreach (ushort t in Tones)
-                data.AddRange(new[] { (byte)(t >> 8), (byte)t });
-            return SendIfFits(EslCmdId.SOUND_CONTROL_CMD, data, EslCmdFlag.None);
+            return SendIfFits(EslCmdId.SOUND_CONTROL_CMD, SoundData(Duration, Volume, Tones.SelectMany(t => Words(t))), EslCmdFlag.None);
         }
 
         /// <summary>
-        /// MIDI_SOUND_CMD: [duration u16][volume][note each]; 1 for a note out of range or too many.
+        /// 1 for a note out of range or too many.
         /// </summary>
         public byte MidiSound(ushort Duration, SoundVolume Volume, List<EslMidiSoundOptionType> Tones)
         {
             if (Tones.Any(t => (t & (EslMidiSoundOptionType.TOO_LOW | EslMidiSoundOptionType.TOO_HIGH)) != 0))
                 return 1;
-            List<byte> data = new List<byte> { (byte)(Duration >> 8), (byte)Duration, (byte)Volume };
-            data.AddRange(Tones.Select(t => (byte)t));
-            return SendIfFits(EslCmdId.MIDI_SOUND_CMD, data, EslCmdFlag.None);
+            return SendIfFits(EslCmdId.MIDI_SOUND_CMD, SoundData(Duration, Volume, Tones.Select(t => (byte)t)), EslCmdFlag.None);
+        }
+
+        public byte LedCommand(byte SettingsSetLED, EslLedOptionType? Options, ushort Duration, byte Duty_Cycle, ushort Reps)
+        {
+            Send(EslCmdId.LED_CONTROL_CMD, LedData(SettingsSetLED, Options, Duration, Duty_Cycle, Reps), EslCmdFlag.SetLED);
+            return 0;
+        }
+
+        public byte InputResponse(byte Event, byte AckNak, uint SeqNumber, uint Control)
+        {
+            Send(EslCmdId.INPUT_EVENT, InputResponseData(Event, AckNak, SeqNumber, Control), EslCmdFlag.None);
+            return 0;
+        }
+
+        private byte SendIfFits(EslCmdId CmdId, byte[] data, EslCmdFlag flag)
+        {
+            if (data.Length > new EslCmd(Encrypted).MaxPacketSize)
+                return 1;
+            Send(CmdId, data, flag);
+            return 0;
+        }
+        #endregion
+
+        #region Payloads
+        /// <summary>
+        /// Big-endian u16 of each value.
+        /// </summary>
+        internal static byte[] Words(params int[] values)
+        {
+            return values.SelectMany(v => new[] { (byte)(v >> 8), (byte)v }).ToArray();
+        }
+
+        /// <summary>
+        /// ASSOCIATE to the label: [channel][PAN u16][LAN u16] of the network to join.
+        /// </summary>
+        internal static byte[] AssociateData(byte Channel, ushort PanId, ushort LanId)
+        {
+            return new byte[] { Channel, (byte)(PanId >> 8), (byte)PanId, (byte)(LanId >> 8), (byte)LanId };
+        }
+
+        /// <summary>
+        /// IMAGE_CLEAR of an area: [image id][red][green][blue][x u16][y u16][width u16][height u16].
+        /// </summary>
+        internal static byte[] EraseData(Color color, Rectangle rec, byte ImageId)
+        {
+            return new byte[] { ImageId, color.R, color.G, color.B }.Concat(Words(rec.X, rec.Y, rec.Width, rec.Height)).ToArray();
+        }
+
+        /// <summary>
+        /// SYNC_REQUEST_CMD: [image id][sequence nr][sync time u16].
+        /// </summary>
+        internal static byte[] SyncData(byte ImageId, byte SeqNr, ushort SyncTime)
+        {
+            return new byte[] { ImageId, SeqNr, (byte)(SyncTime >> 8), (byte)SyncTime };
+        }
+
+        /// <summary>
+        /// RF_TEST: [channel][time u16][mode], plus [on time][off time] for keyed random data.
+        /// </summary>
+        internal static byte[] RfTestData(ushort time, byte channel, RfTestMode mode, byte on_time, byte off_time)
+        {
+            if (mode == RfTestMode.TX_NONSTOP_RANDOM && on_time != 0 && off_time != 0)
+                return new byte[] { channel, (byte)(time >> 8), (byte)time, (byte)mode, on_time, off_time };
+            return new byte[] { channel, (byte)(time >> 8), (byte)time, (byte)mode };
+        }
+
+        /// <summary>
+        /// ADDR_CHANGE: [new MAC]; the label answers with it.
+        /// </summary>
+        internal static byte[] AddressData(MAC_Address Address)
+        {
+            byte[] data = new byte[8];
+            Address.CopyTo(data, 0);
+            return data;
+        }
+
+        /// <summary>
+        /// SOUND_CONTROL_CMD and MIDI_SOUND_CMD: [duration u16][volume], then the tones (u16 each)
+        /// or the notes (a byte each).
+        /// </summary>
+        internal static byte[] SoundData(ushort Duration, SoundVolume Volume, IEnumerable<byte> tones)
+        {
+            return Words(Duration).Concat(new[] { (byte)Volume }).Concat(tones).ToArray();
         }
 
         /// <summary>
         /// LED_CONTROL_CMD: [settings][options][duration u16][duty cycle][repetitions u16].
         /// </summary>
-        public byte LedCommand(byte SettingsSetLED, EslLedOptionType? Options, ushort Duration, byte Duty_Cycle, ushort Reps)
+        internal static byte[] LedData(byte SettingsSetLED, EslLedOptionType? Options, ushort Duration, byte Duty_Cycle, ushort Reps)
         {
-            int i = 0;
-            byte[] data = new byte[7];
-            BinArray.WriteByte(data, SettingsSetLED, ref i);
-            BinArray.WriteByte(data, (byte)(Options ?? EslLedOptionType.OFF), ref i);
-            BinArray.WriteUInt16(data, Duration, ref i);
-            BinArray.WriteByte(data, Duty_Cycle, ref i);
-            BinArray.WriteUInt16(data, Reps, ref i);
-            Send(EslCmdId.LED_CONTROL_CMD, data, EslCmdFlag.SetLED);
-            return 0;
+            return new byte[] { SettingsSetLED, (byte)(Options ?? EslLedOptionType.OFF), (byte)(Duration >> 8), (byte)Duration, Duty_Cycle, (byte)(Reps >> 8), (byte)Reps };
         }
 
         /// <summary>
         /// INPUT_EVENT to the label: [event][ack/nak][sequence nr u32][control u32].
         /// </summary>
-        public byte InputResponse(byte Event, byte AckNak, uint SeqNumber, uint Control)
+        internal static byte[] InputResponseData(byte Event, byte AckNak, uint SeqNumber, uint Control)
         {
-            byte[] data = new byte[10];
-            data[0] = Event;
-            data[1] = AckNak;
-            for (int i = 0; i < 4; i++)
-            {
-                data[2 + i] = (byte)(SeqNumber >> (24 - 8 * i));
-                data[6 + i] = (byte)(Control >> (24 - 8 * i));
-            }
-            Send(EslCmdId.INPUT_EVENT, data, EslCmdFlag.None);
-            return 0;
-        }
-
-        private byte SendIfFits(EslCmdId CmdId, List<byte> data, EslCmdFlag flag)
-        {
-            if (data.Count > new EslCmd(Encrypted).MaxPacketSize)
-                return 1;
-            Send(CmdId, data.ToArray(), flag);
-            return 0;
+            return new byte[] { Event, AckNak, (byte)(SeqNumber >> 24), (byte)(SeqNumber >> 16), (byte)(SeqNumber >> 8), (byte)SeqNumber,
+                                (byte)(Control >> 24), (byte)(Control >> 16), (byte)(Control >> 8), (byte)Control };
         }
         #endregion
 

@@ -39,18 +39,15 @@ namespace Mivanix.EslControl
             TcpClient c = new TcpClient(ip.AddressFamily);
             try
             {
-                if (!c.ConnectAsync(ip, port).Wait(Timeout))
+                IAsyncResult connect = c.BeginConnect(ip, port, null, null);
+                if (!connect.AsyncWaitHandle.WaitOne(Timeout))
                     throw new IOException("Connect to " + GetName() + " timed out");
+                c.EndConnect(connect);
                 c.NoDelay = true;
                 stream = c.GetStream();
                 // A frame that stops half way fails the read instead of blocking the comm thread.
                 stream.ReadTimeout = Timeout;
                 client = c;
-            }
-            catch (AggregateException ex)
-            {
-                c.Close();
-                throw ex.InnerException;
             }
             catch
             {

@@ -1,5 +1,3 @@
-using System.Reflection;
-
 namespace Mivanix.EslControl
 {
     /// <summary>
@@ -14,7 +12,7 @@ namespace Mivanix.EslControl
         {
             get
             {
-                return Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                return EslNetworkController.AssemblyVersion;
             }
         }
     }
