@@ -146,11 +146,16 @@ namespace EslServer
             try
             {
                 SplashScreen splashScreen = null;
-                DesignerMode = true;
-                splashScreen = new SplashScreen("Mivanix Template Designer");
+                // A start with a window is the designer, with its splash; console and service
+                // operation start the base stations without a splash.
+                if (!ConsoleMode && !ServiceMode)
+                {
+                    DesignerMode = true;
+                    splashScreen = new SplashScreen("Mivanix Template Designer");
 
-                splashScreen.Show();
-                splashScreen.Update();
+                    splashScreen.Show();
+                    splashScreen.Update();
+                }
 
                 // Subscribing before Start lets fatal errors raised during startup show a message
                 // box.

@@ -3,7 +3,8 @@
 # device namespace with fixed test values:
 #   EBS50-TEST1  advertised by mDNS (_mivanix-ebs-service._tcp.local.) and, with the same MAC, answering
 #                EBSfinder on UDP 23 under the name EBS50-FINDER1;
-#   EBS50-TEST2  advertised by mDNS only.
+#   EBS50-TEST2  advertised by mDNS only;
+#   EBS50-TEST3  advertised by mDNS only, with a model of "EBS-50" and nothing after it.
 #   usage: 10-discovery.sh up   (run by stubs/testnet.sh, which also ends them)
 set -u
 exe=$(ls -t "$MVX_ROOT"/stubs/Discovery/bin/*/net48/Discovery.exe 2>/dev/null | head -n 1)
@@ -21,9 +22,11 @@ up)
         serial=596523 mac=00:12:4B:12:34:56 "model=EBS-50 IBG1.05_eth" panid=1A2B lanid=0042 channel=15 version=IBG1.05_eth
     start discovery-mdns2 mdns _mivanix-ebs-service._tcp.local. EBS50-TEST2 8080 "$MVX_DEV_IP" \
         mac=00:12:4B:65:43:21 serial=12000000 "model=EBS-50 IBG1.06" panid=2B3C lanid=0043 channel=20 version=
+    start discovery-mdns3 mdns _mivanix-ebs-service._tcp.local. EBS50-TEST3 8080 "$MVX_DEV_IP" \
+        mac=00:12:4B:AB:CD:EF model=EBS-50
     # Ready when each has printed its first line.
     for i in $(seq 80); do
-        [ "$(cat "$MVX_RUN"/discovery-*.log 2>/dev/null | grep -c -E '^(finder|mdns):')" -ge 3 ] && exit 0
+        [ "$(cat "$MVX_RUN"/discovery-*.log 2>/dev/null | grep -c -E '^(finder|mdns):')" -ge 4 ] && exit 0
         sleep 0.1
     done
     echo "10-discovery: stand-ins did not start"; cat "$MVX_RUN"/discovery-*.log; exit 1 ;;

@@ -22,10 +22,11 @@ namespace EBS50FactoryTest.Tests
         public DiscoveryPass()
         {
             EBSDiscovery.Start();
-            Until(list => list.ContainsKey(EBSDiscoveryTests.BothWays) && list.ContainsKey(EBSDiscoveryTests.MdnsOnly));
+            Until(list => list.ContainsKey(EBSDiscoveryTests.BothWays) && list.ContainsKey(EBSDiscoveryTests.MdnsOnly) &&
+                          list.ContainsKey(EBSDiscoveryTests.BareModel));
             EBSDiscovery.Stop();
-            // A pass ends with EBSfinder's merge (the only source of a port), after the mDNS entries.
-            Until(list => list[EBSDiscoveryTests.BothWays].Port != 0 &&
+            // A pass ends with EBSfinder's merge (the only source of port 8080), after the mDNS entries.
+            Until(list => list[EBSDiscoveryTests.BothWays].Port == 8080 &&
                           list[EBSDiscoveryTests.BothWays].LastPoll >= list[EBSDiscoveryTests.MdnsOnly].LastPoll);
             lock (EBSDiscovery.DiscoveredList)
                 Table = new Dictionary<ulong, BasestationInfo>(EBSDiscovery.DiscoveredList);
@@ -35,8 +36,8 @@ namespace EBS50FactoryTest.Tests
     public class EBSDiscoveryTests : IClassFixture<DiscoveryPass>
     {
         // The stations that stubs/testnet.d/10-discovery.sh publishes: one answers EBSfinder and
-        // is advertised by mDNS, the other is only advertised.
-        internal const ulong BothWays = 0x00124B0000123456, MdnsOnly = 0x00124B0000654321;
+        // is advertised by mDNS, the others are only advertised.
+        internal const ulong BothWays = 0x00124B0000123456, MdnsOnly = 0x00124B0000654321, BareModel = 0x00124B0000ABCDEF;
         private readonly Dictionary<ulong, BasestationInfo> table;
 
         public EBSDiscoveryTests(DiscoveryPass pass)
@@ -50,7 +51,7 @@ namespace EBS50FactoryTest.Tests
             BasestationInfo station = table[BothWays];
             Assert.Equal("EBS50-TEST1", station.Name);
             Assert.True(station.FromZeroConf);
-            Assert.Equal(8080, station.Port);      // only the EBSfinder pass sets the port
+            Assert.Equal(8080, station.Port);      // from the EBSfinder pass; mDNS has no port key
             Assert.Equal(Environment.GetEnvironmentVariable("MVX_DEV_IP"), station.IpAddress.ToString());
         }
 
@@ -65,6 +66,13 @@ namespace EBS50FactoryTest.Tests
         public void EmptyTxtValueKeepsDefault()
         {
             Assert.Equal("IBG1.06", table[MdnsOnly].Version);
+        }
+
+        [Fact]
+        public void ModelWithoutVersionTextIsListed()
+        {
+            Assert.Equal(EslBaseStationVariant.EBS50, table[BareModel].Variant);
+            Assert.Null(table[BareModel].Version);
         }
 
         [Fact]

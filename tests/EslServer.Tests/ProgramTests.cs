@@ -65,6 +65,7 @@ namespace EslServer.Tests
 
             Assert.Contains("\tSYSTEM\tApplicationRestarted\tApplication restarted (", File.ReadAllText(DatabaseHelper.LogFile));
             Assert.Empty(Application.OpenForms);
+            Assert.False((bool)typeof(MainForm).Assembly.GetType("EslServer.Program").GetProperty("DesignerMode").GetValue(null));
         }
     }
 }

@@ -24,9 +24,10 @@ namespace Mivanix.EslControl.Tests
         static bool Until(Func<bool> condition, int seconds = 15) => SpinWait.SpinUntil(condition, seconds * 1000);
 
         /// <summary>
-        /// Starts a station on this host and waits until it has found the display.
+        /// Starts a station on this host and waits until it has found the display; next, when
+        /// given, handles the associate events after the test's own handler.
         /// </summary>
-        static EslBaseStation Start(out ConcurrentQueue<EslEventArgs> associated)
+        static EslBaseStation Start(out ConcurrentQueue<EslEventArgs> associated, EventHandler<EslEventArgs> next = null)
         {
             Properties.Settings.Default.ET1000LoginName = Display["ET1000_LOGIN"];
             Properties.Settings.Default.ET1000Password = Display["ET1000_PASSWORD"];
@@ -34,6 +35,7 @@ namespace Mivanix.EslControl.Tests
                 IPAddress.Parse(Environment.GetEnvironmentVariable("MVX_HOST_IP")), 22);
             var events = associated = new ConcurrentQueue<EslEventArgs>();
             bs.EslAssociateEvent += (s, e) => events.Enqueue(e);
+            bs.EslAssociateEvent += next;
             bs.Start();
             Assert.True(Until(() => events.Any(e => e.Associated)), "the display is found");
             return bs;
@@ -62,7 +64,8 @@ namespace Mivanix.EslControl.Tests
         [Fact]
         public void Rediscovery_CountsAsPoll_RaisedWithForwardPolls()
         {
-            EslBaseStation bs = Start(out var associated);
+            // A handler that fails leaves the events that follow to be handled.
+            EslBaseStation bs = Start(out var associated, (s, e) => { if (e.Associated) throw new InvalidOperationException("handler fails"); });
             try
             {
                 var polls = new ConcurrentQueue<EslEventArgs>();

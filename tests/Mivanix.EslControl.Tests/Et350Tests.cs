@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Mivanix.EslControl.Tests
@@ -138,6 +139,13 @@ namespace Mivanix.EslControl.Tests
                 FirmwareUpdateParams failed = null;
                 bs.BeginFirmwareUpdate(file, (p, state, progress) => failed = state == FirmwareUpdateState.UploadError ? p : null);
                 Assert.Contains("Incompatible firmware file", failed?.Message);
+
+                // A file that is missing is reported by the firmware update event, without a label.
+                EslEventArgs missing = null;
+                bs.EslFirmwareUpdateEvent += (s, e) => missing = e;
+                bs.BeginFirmwareUpdate(Path.Combine(Run, "missing.bin"), null);
+                Assert.True(missing.FirmwareUpdateFailed);
+                Assert.Null(missing.esl);
             }
             finally { bs.Stop(); }
         }
@@ -164,6 +172,80 @@ namespace Mivanix.EslControl.Tests
                 Assert.Same(label, polls.Single().esl);
                 Assert.Equal(new byte[] { 1, 2 }, inputs.Single().data);
                 Assert.True(reactivated.Single().Reactivated);
+            }
+            finally { bs.Stop(); }
+        }
+
+        [Fact]
+        public void StationRequest_FromEventHandler_IsAnswered_WhileLabelFramesArrive()
+        {
+            EslBaseStation bs = Start();
+            try
+            {
+                Assert.True(Pinged(bs));
+                // The handler asks the station while the label's next frame comes in.
+                string asked = null;
+                bs.EslAssociateEvent += (s, e) =>
+                {
+                    if (!e.Associated || asked != null)
+                        return;
+                    DeviceSends("POLL");
+                    Thread.Sleep(1000);
+                    asked = bs.Version;
+                };
+                DeviceSends("ASSOCIATE");
+                Assert.True(Until(() => asked != null));
+                Assert.Equal(File.ReadAllText(Path.Combine(Home, "ET350_linux", "version")).Trim(), asked);
+            }
+            finally { bs.Stop(); }
+        }
+
+        [Fact]
+        public void FrameBrokenOff_DoesNotHoldUpStop()
+        {
+            EslBaseStation bs = Start();
+            Assert.True(Pinged(bs));
+            File.AppendAllText(Path.Combine(Home, "ET350", "send"), "RAW >4501\n");
+            Thread.Sleep(1000);
+            Assert.True(Task.Run(() => bs.Stop()).Wait(10000), "Stop waits for the frame's end");
+        }
+
+        [Fact]
+        public void Dispose_OfDisconnectedStation_EndsReconnects()
+        {
+            // Nothing listens on port 1 of the device: each start fails, and a reconnect follows.
+            EslBaseStation bs = EslNetworkController.AddBaseStation(EslBaseStationVariant.TBS350,
+                IPAddress.Parse(Environment.GetEnvironmentVariable("MVX_DEV_IP")), 1, null, null, "nobody", "none");
+            int resets = 0;
+            bs.BaseStationResetEvent += (s, e) => resets++;
+            bs.Start();
+            Assert.True(Until(() => resets > 0, 10));
+            bs.Dispose();
+            int after = resets;
+            // A reconnect comes within 10 s, as the ping's reset event re-arms it once.
+            Thread.Sleep(12000);
+            Assert.Equal(after, resets);
+        }
+
+        [Fact]
+        public void UploadFiles_WithNoFileOrMissingFile_LeavesLaterUploadsGoing()
+        {
+            EslBaseStation bs = Start();
+            try
+            {
+                var sftp = new ET350_SFTPClient((ET350_BaseStation)bs, Device["ET350_LOGIN"], Device["ET350_PASSWORD"]);
+                string file = Path.Combine(Run, Path.GetRandomFileName());
+                File.WriteAllText(file, "upload");
+                string done = null;
+                sftp.UploadCompleteEvent += (path, esl) => done = path;
+
+                Assert.ThrowsAny<IOException>(() => sftp.UploadFiles(new[] { file + ".missing" }, "ET350/Images/" + LabelMac + "/", null));
+                sftp.UploadFiles(new string[0], "ET350/Images/" + LabelMac + "/", null);
+                sftp.UploadFiles(new[] { file }, "ET350/Images/" + LabelMac + "/", null);
+
+                Assert.True(Until(() => done == file));
+                Assert.Equal("upload", File.ReadAllText(Path.Combine(Home, "ET350", "Images", LabelMac, Path.GetFileName(file))));
+                sftp.Disconnect();
             }
             finally { bs.Stop(); }
         }

@@ -44,6 +44,15 @@ namespace Mivanix.EslControl.Tests
             Assert.True(mac8.Equals(mac6));
         }
 
+        [Fact]
+        public void CopyTo_WritesSixByteFormAtOffset()
+        {
+            byte[] b = new byte[8];
+            new MAC_Address(0x00124B0000123456UL).CopyTo(b, 2);
+
+            Assert.Equal(new byte[] { 0, 0, 0x00, 0x12, 0x4B, 0x12, 0x34, 0x56 }, b);
+        }
+
         [Theory]
         [InlineData("12345")]
         [InlineData("00124B00001234G6")]

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 using static Mivanix.EslControl.Tests.RfStationFixture;
 
@@ -72,6 +74,118 @@ namespace Mivanix.EslControl.Tests
             {
                 Await(station, nameof(station.BaseStationResetEvent), e => true, station.SendReset, 15000);
                 Until(() => station.Connected, 8000, "no reconnect after the reset");
+            }
+            finally
+            {
+                station.Stop();
+            }
+        }
+
+        /// <summary>
+        /// A station of the test's own on this host's port: it answers each station command with
+        /// reply(command), a frame of the same id, and counts the connections it accepts.
+        /// </summary>
+        private sealed class OwnStation : IDisposable
+        {
+            internal int Connections;
+            internal readonly int Port;
+            private readonly TcpListener listener;
+
+            internal OwnStation(Func<BaseStationCmd, byte[]> reply, int port = 0)
+            {
+                listener = new TcpListener(IPAddress.Parse(Environment.GetEnvironmentVariable("MVX_HOST_IP")), port);
+                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                listener.Start();
+                Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                new Thread(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            TcpClient client = listener.AcceptTcpClient();
+                            Interlocked.Increment(ref Connections);
+                            new Thread(() => Serve(client, reply)) { IsBackground = true }.Start();
+                        }
+                    }
+                    catch (SocketException) { }     // stopped
+                }) { IsBackground = true }.Start();
+            }
+
+            private static void Serve(TcpClient client, Func<BaseStationCmd, byte[]> reply)
+            {
+                using (client)
+                {
+                    NetworkStream s = client.GetStream();
+                    byte[] b = new byte[260];
+                    Func<int, int, bool> read = (offset, count) =>
+                    {
+                        for (int n; count > 0; offset += n, count -= n)
+                            if ((n = s.Read(b, offset, count)) <= 0)
+                                return false;
+                        return true;
+                    };
+                    try
+                    {
+                        while (read(0, 3) && read(3, b[2] + 2))
+                        {
+                            byte[] r = reply(new BaseStationCmd(b.Take(5 + b[2]).ToArray()));
+                            s.Write(r, 0, r.Length);
+                        }
+                    }
+                    catch (IOException) { }
+                }
+            }
+
+            public void Dispose()
+            {
+                listener.Stop();
+            }
+        }
+
+        private static byte[] Answer(BaseStationCmd cmd) =>
+            new BaseStationCmd(cmd.CmdId, cmd.CmdId == BsCmdId.VERSION ? new byte[] { 0x49, 0x42, 0x4D, 0x56 } : new byte[] { 15 }).ToByteArray();
+
+        [Fact]
+        public void ReplyWithOneWrongCrcByteIsRejected()
+        {
+            using (OwnStation own = new OwnStation(cmd =>
+            {
+                byte[] r = Answer(cmd);
+                r[r.Length - 1] ^= 0x01;
+                return r;
+            }))
+            {
+                EslBaseStation station = EslNetworkController.AddBaseStation(EslBaseStationVariant.EBS30,
+                    IPAddress.Parse(Environment.GetEnvironmentVariable("MVX_HOST_IP")), (ushort)own.Port);
+                station.Start();
+                try
+                {
+                    Assert.Throws<BaseStationException>(() => station.Version);
+                }
+                finally
+                {
+                    station.Stop();
+                }
+            }
+        }
+
+        [Fact]
+        public void ReconnectGoesOnWhileStationIsNotYetBack()
+        {
+            OwnStation own = new OwnStation(Answer);
+            int port = own.Port;
+            EslBaseStation station = EslNetworkController.AddBaseStation(EslBaseStationVariant.EBS30,
+                IPAddress.Parse(Environment.GetEnvironmentVariable("MVX_HOST_IP")), (ushort)port);
+            Start(station);
+            try
+            {
+                // The reset arms the reconnect, 5 s on; the station is gone then and back 8 s on.
+                station.SendReset();
+                own.Dispose();
+                Thread.Sleep(8000);
+                using (own = new OwnStation(Answer, port))
+                    Until(() => own.Connections > 0, 8000, "no reconnect once the station is back");
             }
             finally
             {

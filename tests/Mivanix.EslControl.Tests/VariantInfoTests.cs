@@ -22,6 +22,13 @@ namespace Mivanix.EslControl.Tests
             Assert.Equal(0, info.Width);
         }
 
+        [Fact]
+        public void FeatureMask_KeepsYellowAndNewHousing()
+        {
+            Assert.Equal(EslVariant.HAS_YELLOW, EslVariant.EE213Y & EslVariant.FEATURE_MASK);
+            Assert.Equal(EslVariant.NEW_HOUSING, EslVariant.EE153 & EslVariant.FEATURE_MASK);
+        }
+
         [Theory]
         [InlineData(EslVariant.EE290R, "V", EslVariants.EE290)]
         [InlineData(EslVariant.UNKNOWN, "", EslVariants.UNKNOWN)]

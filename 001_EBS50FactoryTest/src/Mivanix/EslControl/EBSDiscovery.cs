@@ -66,7 +66,6 @@ namespace Mivanix.EslControl {
             }
             catch (Exception e) {
                 Trace.WriteLine(e.Message);
-                ServiceBrowserCheck.Dispose();
             }
             try {
                 var EbsList = EBSfinder.Discover();
@@ -144,7 +143,7 @@ namespace Mivanix.EslControl {
                     String PanIdStr = "";
                     String LanIdStr = "";
                     UInt16 Channel = 0;
-                    String Port = "443";
+                    UInt16 Port = 443;
                     foreach (string key in properties.Keys) {
                         string val;
                         if (!properties.TryGetValue(key, out val))
@@ -169,9 +168,9 @@ namespace Mivanix.EslControl {
                                 if (val.IndexOf("EBS-50") >= 0) {
                                     BaseVariant = EslBaseStationVariant.EBS50;
                                     // Takes the text from seven characters past "EBS-50" only if
-                                    // no version was seen yet. A later "version" key still
-                                    // overwrites it.
-                                    if (BaseStationType == null) BaseStationType = val.Substring(val.IndexOf("EBS-50") + 7);
+                                    // no version was seen yet and there is such text. A later
+                                    // "version" key still overwrites it.
+                                    if (BaseStationType == null && val.Length > val.IndexOf("EBS-50") + 7) BaseStationType = val.Substring(val.IndexOf("EBS-50") + 7);
                                 }
                                 else if (val.IndexOf("EBS") >= 0) {
                                     // The text must match an enum name exactly. If not, the
@@ -190,7 +189,8 @@ namespace Mivanix.EslControl {
                                 UInt16.TryParse(val, out Channel);
                                 break;
                             case "port":
-                                Port = val;
+                                // A non-numeric port leaves 0.
+                                UInt16.TryParse(val, out Port);
                                 break;
                             case "version":
                                 BaseStationType = val;
@@ -206,6 +206,7 @@ namespace Mivanix.EslControl {
                         Variant = BaseVariant,
                         MAC = Mac,
                         IpAddress = IpAddr,
+                        Port = Port,
                         LanId = LanIdStr,
                         PanId = PanIdStr,
                         Channel = Channel,

@@ -71,7 +71,8 @@ namespace Mivanix.EslControl
             var macId = new StringBuilder();
             foreach (NetworkInterface n in NetworkInterface.GetAllNetworkInterfaces())
             {
-                if (n.OperationalStatus == OperationalStatus.Up)
+                // Interfaces without a hardware address, such as loopback, are passed over.
+                if (n.OperationalStatus == OperationalStatus.Up && n.GetPhysicalAddress().GetAddressBytes().Length >= 6)
                 {
                     macId.Append(n.GetPhysicalAddress().ToString());
                     break;
@@ -79,8 +80,8 @@ namespace Mivanix.EslControl
             }
 
             var mac = macId.ToString();
-            // This expects at least 12 hex characters. If no interface is up, or the address is
-            // shorter, Substring throws, and the constructor catch handles it.
+            // This expects at least 12 hex characters. If no interface with a hardware address is
+            // up, Substring throws, and the constructor catch handles it.
             return $"{mac.Substring(0,2)}:{mac.Substring(2,2)}:{mac.Substring(4,2)}:{mac.Substring(6,2)}:{mac.Substring(8,2)}:{mac.Substring(10,2)}";
         }
 
@@ -155,10 +156,10 @@ namespace Mivanix.EslControl
                         }
                     }
 
-                    // A host entry without a valid serial ends the whole method, so any later
-                    // services or property sets on the same host are not processed.
+                    // A property set without a valid serial is skipped; later services or property
+                    // sets on the same host are still processed.
                     if (!MAC.IsValid)
-                        return;
+                        continue;
 
                     lock (_LabelList)
                     {
@@ -254,15 +255,21 @@ namespace Mivanix.EslControl
                         while (EventQueue.Count > 0)
                         {
                             ET1000Event ev = EventQueue.Dequeue();
-                            switch (ev.Cmd)
+                            // An unhandled command id or a failing handler is logged, and the
+                            // next event is handled.
+                            try
                             {
-                                case EslCmdId.POLL: OnPollEvent(ev.Label); break;
-                                case EslCmdId.ASSOCIATE: OnAssociateEvent(ev.Label); break;
-                                case EslCmdId.IMAGE_UPDATE_REQ: OnImageUpdateEvent(ev.Label); break;
-                                // An unhandled command id throws and ends the loop through the
-                                // catch below, so no further events are handled until Start runs
-                                // again.
-                                default: throw new NotImplementedException($"ET1100 Basestation {ev.Cmd} event not implementd");
+                                switch (ev.Cmd)
+                                {
+                                    case EslCmdId.POLL: OnPollEvent(ev.Label); break;
+                                    case EslCmdId.ASSOCIATE: OnAssociateEvent(ev.Label); break;
+                                    case EslCmdId.IMAGE_UPDATE_REQ: OnImageUpdateEvent(ev.Label); break;
+                                    default: throw new NotImplementedException($"ET1100 Basestation {ev.Cmd} event not implementd");
+                                }
+                            }
+                            catch (Exception e)
+                            {
+                                Trace.WriteLine(e.Message);
                             }
                         }
                     }
@@ -304,10 +311,9 @@ namespace Mivanix.EslControl
 
         private bool SendAndWaitForResponse(ET1000_Label label, string TxCommand, string OkResponse, string ErrorResponse, out string Response)
         {
-            // This turns the shared timeout timer into a one-shot 5 s check while waiting. On the
-            // success and error-response paths it is switched off afterwards, so the periodic 3 s
-            // check stops until Start creates a new timer.
-            TimeoutCheckTimer.Change(5000, 0);
+            // The shared timeout timer's next check comes 5 s into the wait; the periodic 3 s
+            // check goes on, and the success and error-response paths restart it afterwards.
+            TimeoutCheckTimer.Change(5000, 3000);
 
             SSHClientPortComm sshClient = label.SshClient;
 
@@ -339,7 +345,7 @@ namespace Mivanix.EslControl
             } while (!Response.Contains(OkResponse));
 
             Trace.WriteLineIf(Config.LogComm, Response);
-            TimeoutCheckTimer.Change(-1, -1);
+            TimeoutCheckTimer.Change(3000, 3000);
 
             // If ErrorResponse was seen, the result is true only when OkResponse also arrived in
             // the same buffer.
@@ -451,10 +457,13 @@ namespace Mivanix.EslControl
         }
 		internal void RemoveFromLabelList(ET1000_Label e)
         {
-            if (_LabelList.ContainsValue(e))
+            lock (_LabelList)
             {
-                // Removal is by value, which finds the label by a linear search of the values.
-                _LabelList.RemoveAt(_LabelList.IndexOfValue(e));
+                if (_LabelList.ContainsValue(e))
+                {
+                    // Removal is by value, which finds the label by a linear search of the values.
+                    _LabelList.RemoveAt(_LabelList.IndexOfValue(e));
+                }
             }
         }
 
@@ -963,7 +972,8 @@ namespace Mivanix.EslControl
                 return;
             }
 
-            // The handler is added on every call, so repeated updates add further subscriptions.
+            // Removed first, so repeated updates keep one subscription.
+            UploadCompleteEvent -= FirmwareUploadCallback;
             UploadCompleteEvent += FirmwareUploadCallback;
 
             if (!File.Exists(Params.FileName))
@@ -1040,8 +1050,7 @@ namespace Mivanix.EslControl
         }
         public virtual void Dispose()
         {
-            if (Connected)
-                Stop();
+            Stop();
         }
 
         public int CompareTo(object bs)

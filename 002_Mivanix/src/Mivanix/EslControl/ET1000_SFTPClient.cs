@@ -182,6 +182,7 @@ namespace Mivanix.EslControl
                                 else
                                     FilesPending.Add(ufi.SourcePath, ufi);
                             }
+                            LastUpload = ufi.SourcePath;
 
                             // Breaking here leaves the while loop for good, so after this no
                             // further jobs run until a new client is built; Disconnect below still
@@ -201,9 +202,10 @@ namespace Mivanix.EslControl
 
                             // Connect errors are logged and swallowed inside sftpClientConnect, so
                             // the connection state is checked here and turned into an exception
-                            // the outer catch reports.
+                            // the outer catch reports; the file is queued again first.
                             if (sftpClient.IsConnected == false)
                             {
+                                sftpClient_Callback(0xffff);
                                 throw new IOException("Failed to open SFTP connection");
                             }
 
@@ -230,7 +232,6 @@ namespace Mivanix.EslControl
                             {
                                 using (FileStream fs = File.OpenRead(ufi.SourcePath))
                                 {
-                                    LastUpload = ufi.SourcePath;
                                     sftpClient.UploadFile(fs, RemoteFile, null);
                                     // Reaching this line means UploadFile returned without
                                     // throwing, so it reports success.
@@ -316,9 +317,15 @@ namespace Mivanix.EslControl
                     {
                         if (uploaded == 0xffff)
                         {
+                            // The retry goes to the head of the queue, ahead of the batch's start
+                            // and image id jobs.
                             lock (JobQueu)
                             {
+                                Command[] rest = JobQueu.ToArray();
+                                JobQueu.Clear();
                                 JobQueu.Enqueue(ufi);
+                                foreach (Command job in rest)
+                                    JobQueu.Enqueue(job);
                             }
                         }
                         else
@@ -423,8 +430,8 @@ namespace Mivanix.EslControl
                             case EslResetType.FACTORY_DEFAULT:
                                 JobQueu.Enqueue(new ExecuteCommand("/home/player/stop.sh"));
                                 JobQueu.Enqueue(new ExecuteCommand("rm -rf /home/player/nxplay.ini"));
-                                JobQueu.Enqueue(new ExecuteCommand("echo 'ctrl_interface=/var/run/wpa_supplicant > /etc/wpa_supplicant/wpa_supplicant.conf' "));
-                                JobQueu.Enqueue(new ExecuteCommand("echo 'ctrl_interface_group=wheel >> /etc/wpa_supplicant/wpa_supplicant.conf' "));
+                                JobQueu.Enqueue(new ExecuteCommand("echo 'ctrl_interface=/var/run/wpa_supplicant' > /etc/wpa_supplicant/wpa_supplicant.conf"));
+                                JobQueu.Enqueue(new ExecuteCommand("echo 'ctrl_interface_group=wheel' >> /etc/wpa_supplicant/wpa_supplicant.conf"));
                                 JobQueu.Enqueue(new ExecuteCommand("reboot"));
                                 break;
                             case EslResetType.RESET:

@@ -437,10 +437,12 @@ namespace Mivanix.EslControl
                                 // not kept. Characters 4 and 5 hold the payload length in hex.
                                 for (int i = 0; i < 6; i++)
                                 {
-                                    // Busy-waits for each byte; a stream that ends mid-frame keeps
-                                    // this thread here until more data arrives.
+                                    // Busy-waits for each byte; a stream that ends mid-frame or a
+                                    // stop ends the frame through the catch below.
                                     while (!comm.DataAvailable())
                                     {
+                                        if (p.StopThreads || !comm.IsOpen())
+                                            throw new IOException("Connection closed within a frame");
                                     }
                                     comm.Read(data, i, 1);
                                 }
@@ -461,6 +463,8 @@ namespace Mivanix.EslControl
                                 {
                                     while (!comm.DataAvailable())
                                     {
+                                        if (p.StopThreads || !comm.IsOpen())
+                                            throw new IOException("Connection closed within a frame");
                                     }
                                     comm.Read(data, i, 1);
                                 }
@@ -812,13 +816,16 @@ namespace Mivanix.EslControl
         }
 
         /// <summary>
-        /// Uses a linear search by value; callers hold no lock here.
+        /// Uses a linear search by value, under the list's lock.
         /// </summary>
         internal void RemoveFromLabelList(ET350_Label e)
         {
-            if (_LabelList.ContainsValue(e))
+            lock (_LabelList)
             {
-                _LabelList.RemoveAt(_LabelList.IndexOfValue(e));
+                if (_LabelList.ContainsValue(e))
+                {
+                    _LabelList.RemoveAt(_LabelList.IndexOfValue(e));
+                }
             }
         }
 
@@ -978,7 +985,8 @@ namespace Mivanix.EslControl
             Args.FirmwareUpdateFailed = true;
             Args.esl = esl;
             Args.error = error;
-            esl.Status = EslStatus.FIRMWARE_UPDATE_FAILED;
+            if (esl != null)
+                esl.Status = EslStatus.FIRMWARE_UPDATE_FAILED;
 
             if (h != null)
             {
@@ -1398,6 +1406,9 @@ namespace Mivanix.EslControl
                 Thread.Sleep(1);
             while (ESLCommThread != null && ESLCommThread.IsAlive == true)
                 Thread.Sleep(1);
+            // The reply watchdog of this Start goes too, so it cannot close the next Start's channel.
+            if (timeoutTimer != null)
+                this.timeoutTimer.Dispose();
 
             if (comm != null && comm.IsOpen())
                 comm.Close();
@@ -1485,30 +1496,34 @@ namespace Mivanix.EslControl
         /// </summary>
         private bool SendAndWaitForResponse(BaseStationCmd cmd, int timeout)
         {
-            // Resetting before queuing drops any earlier signal, so an old reply cannot satisfy
-            // this request.
-            rxBsEvent.Reset();
-            lock (txQueu)
+            // Callers on other threads wait here, so each request gets its own reply signal.
+            lock (rxBsEvent)
             {
-                txQueu.Enqueue(cmd);
-            }
-
-            if (rxBsEvent.WaitOne(timeout))
-            {
-                if (rxBsResponse.CmdId == cmd.CmdId)
-                {
-                    OnBaseStationConnectionEvent(true);
-                    return true;
-                }
-                else return false;
-            }
-            else
-            {
-                // A missing reply is reported as a base-station timeout, which marks the station
-                // disconnected and disassociates all labels.
-                OnBaseStationTimeoutEvent(cmd.CmdId);
+                // Resetting before queuing drops any earlier signal, so an old reply cannot satisfy
+                // this request.
                 rxBsEvent.Reset();
-                return false;
+                lock (txQueu)
+                {
+                    txQueu.Enqueue(cmd);
+                }
+
+                if (rxBsEvent.WaitOne(timeout))
+                {
+                    if (rxBsResponse.CmdId == cmd.CmdId)
+                    {
+                        OnBaseStationConnectionEvent(true);
+                        return true;
+                    }
+                    else return false;
+                }
+                else
+                {
+                    // A missing reply is reported as a base-station timeout, which marks the station
+                    // disconnected and disassociates all labels.
+                    OnBaseStationTimeoutEvent(cmd.CmdId);
+                    rxBsEvent.Reset();
+                    return false;
+                }
             }
         }
 
@@ -1614,15 +1629,16 @@ namespace Mivanix.EslControl
                     rxQueuEvent.WaitOne();
                     if (rxQueu.Count > 0)
                     {
-                        // The lock is taken per item, so ESLCommThread can enqueue between items.
-                        // Handlers run while rxQueu is locked.
+                        // The lock is taken per item and released before the handlers run, so
+                        // ESLCommThread can enqueue while a handler waits on the station.
                         while (rxQueu.Count > 0)
                         {
+                            Cmd cmd;
                             lock (rxQueu)
                             {
-                                Cmd cmd = rxQueu.Dequeue();
-                                HandleBaseStationCommand(cmd);
+                                cmd = rxQueu.Dequeue();
                             }
+                            HandleBaseStationCommand(cmd);
                         }
                     }
                 }
@@ -1864,8 +1880,8 @@ namespace Mivanix.EslControl
 
             else
             {
-                // Adds this handler again on every call, so repeated updates call
-                // FirmwareUploadCallback more than once per upload.
+                // Removed first, so repeated updates call FirmwareUploadCallback once per upload.
+                UploadCompleteEvent -= FirmwareUploadCallback;
                 UploadCompleteEvent += FirmwareUploadCallback;
 
                 if (!File.Exists(Params.FileName))
@@ -1940,10 +1956,8 @@ namespace Mivanix.EslControl
 
         public void Dispose()
         {
-            // Stop runs only while connected, so Dispose of a disconnected station leaves the
-            // timers it created in place.
-            if (Connected)
-                Stop();
+            // Stop also runs while disconnected, so the timers cannot reconnect a disposed station.
+            Stop();
         }
 
         public int CompareTo(object bs)

@@ -108,7 +108,9 @@ namespace Mivanix.EslControl
 					// head file again before the first upload is reported.
 					if (!SftpTxSending && (ufiQueue != null))
 					{
-						UploadFileInfo ufi = ufiQueue.Peek();
+						UploadFileInfo ufi;
+						lock (UploadQueues)
+							ufi = ufiQueue.Peek();
 						sftpClientConnect();
 
 						if (sftpClient.Opened)
@@ -150,8 +152,9 @@ namespace Mivanix.EslControl
 				catch (System.Exception e)
 				{
 					// Any failure is logged and reported as a lost connection, and the loop keeps
-					// running until StopThreads is set.
+					// running until StopThreads is set. The head file is tried again on the next pass.
 					EslNetworkController.LogException(parent, "SFTPClient: " + e.Message);
+					SftpTxSending = false;
 
 					// Connection to base station lost; close the tcp connection
                     parent.OnBaseStationConnectionEvent(false);
@@ -163,7 +166,11 @@ namespace Mivanix.EslControl
 		internal void sftpClient_FileTransferred(object sender, TransferEventArgs e)
 		{
 			if (UploadQueues.Count == 0)
+			{
+				// The queue was purged during the upload; the worker goes on with later uploads.
+				SftpTxSending = false;
 				return;
+			}
 
 			lock (UploadQueues)
 			{
@@ -239,10 +246,11 @@ namespace Mivanix.EslControl
 					}
 				}
 
+				// A new queue joins the list with its first file, so no empty queue is left there
+				// when there is no file or a file is missing.
 				if (ufiQueue == null)
 				{
 					ufiQueue = new Queue<UploadFileInfo>();
-					UploadQueues.Add(ufiQueue);
 				}
 
 				for (int index = 0; index < files.Length; index ++)
@@ -257,6 +265,8 @@ namespace Mivanix.EslControl
 					ufi.Esl = esl;
 
 					ufiQueue.Enqueue(ufi);
+					if (!UploadQueues.Contains(ufiQueue))
+						UploadQueues.Add(ufiQueue);
 				}
 			}
 		}

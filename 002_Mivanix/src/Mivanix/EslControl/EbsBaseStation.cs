@@ -1304,7 +1304,7 @@ namespace Mivanix.EslControl
                     break;
                 }
             }
-            if (cnt == 0 && !rc)
+            if (cnt < 0 && !rc)
                 throw new BaseStationException("Firmware update: No response from base station!", this);
 
             return rc;
@@ -1731,6 +1731,7 @@ namespace Mivanix.EslControl
             {
                 if (BootpServer != null)
                 {
+                    BootpServer.Abort();
                     BootpServer = null;
                 }
                 UpdateFirmware.Interrupt();
@@ -2392,8 +2393,9 @@ namespace Mivanix.EslControl
                         // This mirrors the station's memory use for one label, two bytes plus one
                         // per packet, so later requests can be sized locally. Example: 40 packets
                         // reserve 42.
+                        // With less left than that, 0 makes the next request ask the station.
                         uint s = (uint)(2 + e.Images.PacketCount); // Pkt length + Pkt count
-                        MemoryLeft -= s;
+                        MemoryLeft = s < MemoryLeft ? MemoryLeft - s : 0;
                     }
 
                     if (!ImageUpdateList.ContainsKey(e.MAC64))
@@ -2720,18 +2722,18 @@ namespace Mivanix.EslControl
                                 // low][CRC high]. With a payload length of 4, size is 6, and the
                                 // six bytes read land in b[3..8]. The CRC then sits in b[7] and
                                 // b[8], which are b[size+1] and b[size+2]. The checksum is not
-                                // checked when either CRC byte is zero.
-                                if (b[size + 2] != 0 && b[size + 1] != 0)
+                                // checked when both CRC bytes are zero.
+                                if (b[size + 2] != 0 || b[size + 1] != 0)
                                 {
                                     // The CRC covers the header and payload, size+1 bytes from
                                     // b[0]. For a payload of 4 that is 7 bytes, b[0..6].
                                     crc = crcTool.ComputeCRC16(b, size + 3 - 2, 0);
                                     crc &= 0xFFFF;
 
-                                    // A frame is rejected here only when both stored CRC bytes
-                                    // differ from the computed value. On rejection both flags are
+                                    // A frame is rejected here when either stored CRC byte
+                                    // differs from the computed value. On rejection both flags are
                                     // cleared so the next queued command can go out.
-                                    if (b[size + 2] != (((crc & 0xFF00) >> 8)) && b[size + 1] != (crc & 0xFF))
+                                    if (b[size + 2] != (((crc & 0xFF00) >> 8)) || b[size + 1] != (crc & 0xFF))
                                     {
                                         expectResponse = false;
                                         txHold = false;
@@ -3012,6 +3014,13 @@ namespace Mivanix.EslControl
                 // Reset performs Stop(false) and Start, and Start sets PingBaseStation to 2. The 5
                 // here overrides it, so the first keepalive comes about 5 s after the reconnect.
                 Reset();
+                // Start creates the reconnect timer only once the port is open; a station still
+                // rebooting is tried again 5 s later.
+                if (AutoReconnectTimer == null)
+                {
+                    AutoReconnectTimer = new Timer(AutoReconnectTimer_Tick, this, 5000, 5000);
+                    return;
+                }
                 PingBaseStation = 5;
                 BaseStationResetEvent?.Invoke(this, new EslEventArgs());
             }

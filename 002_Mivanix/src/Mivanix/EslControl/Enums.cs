@@ -308,10 +308,10 @@ namespace Mivanix.EslControl
         PURGE_CMD = 0x20,
 
         /// <summary>
-        /// Shares 0x20 with PURGE_CMD, so casting 0x20 back gives whichever name the runtime picks;
-        /// compare by value, not by name.
+        /// 0x22, the one code between FIRMWARE_UPDATE_REQ and INPUT_EVENT_ENCRYPTED, so it differs
+        /// from PURGE_CMD.
         /// </summary>
-        IMAGE_COMP_N_RCV_REQ = 0x20,
+        IMAGE_COMP_N_RCV_REQ = 0x22,
         FIRMWARE_UPDATE_REQ = 0x21,
         INPUT_EVENT_ENCRYPTED = 0x23,
         MIDI_SOUND_CMD = 0x24,
@@ -899,10 +899,10 @@ namespace Mivanix.EslControl
         /// </summary>
         VARIANT_MASK = (1 << 5) - 1,
         /// <summary>
-        /// Bits above the model number are features; 0x17FA0 covers bits 5, 7 to 12, 13, 14 and 16,
-        /// so NEW_HOUSING at bit 15 is outside it.
+        /// Bits above the model number are features; 0x1FFE0 covers bits 5 to 16, HAS_YELLOW and
+        /// NEW_HOUSING included.
         /// </summary>
-        FEATURE_MASK = 0x17FA0,
+        FEATURE_MASK = 0x1FFE0,
         NEW_HOUSING = (1 << 15),
         EXTERNAL_FLASH = (1 << 16),
         UNKNOWN = (0x0000),

@@ -102,6 +102,7 @@ namespace Mivanix.EslControl
                 IsPending = IsPending,
                 IsReleased = IsReleased,
                 IsQueued = IsQueued,
+                DoRefresh = DoRefresh,
                 X = X,
                 Y = Y,
                 CompactImage = CompactImage,

@@ -82,9 +82,14 @@ namespace Mivanix.EslControl
 				{
 					StreamReader sr = File.OpenText(FileName);
 
-					Load(sr, AddressOffset);
-
-					sr.Close();
+					try
+					{
+						Load(sr, AddressOffset);
+					}
+					finally
+					{
+						sr.Close();
+					}
 
 					// Each candidate pair of StartOffset and ReadBlock below is checked in turn,
 					// and the first one whose marker byte matches is kept. Any index past the

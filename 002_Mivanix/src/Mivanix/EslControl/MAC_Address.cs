@@ -92,12 +92,15 @@ namespace Mivanix.EslControl
 			{
 				if (data.Contains(":"))
 				{
+					// Groups given with one digit get their leading zero first.
+					data = string.Join(":", data.Split(':').Select(g => g.PadLeft(2, '0')));
 					data = data.Substring(0, 9) + "00:00:" + data.Substring(9);
 					DataArray = data.Split(':');
 
 				}
 				else if (data.Contains("-"))
 				{
+					data = string.Join("-", data.Split('-').Select(g => g.PadLeft(2, '0')));
 					data = data.Substring(0, 9) + "00-00-" + data.Substring(9);
 					DataArray = data.Split('-');
 				}
@@ -265,7 +268,7 @@ namespace Mivanix.EslControl
 			//
 			if ((b.Length - offset) == 6)
 			{
-				int i = 0;
+				int i = offset;
 				b[i++] = (byte)(_MAC >> 56);
 				b[i++] = (byte)(_MAC >> 48);
 
