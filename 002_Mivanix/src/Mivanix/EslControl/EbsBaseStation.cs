@@ -728,7 +728,7 @@ namespace Mivanix.EslControl
             {
                 // Below 11 the command is sent without data, which only reads the channel. A reset
                 // event follows only when the station accepted a different value.
-                if (value < 11 || value > 28)
+                if (value < 11 || value > 26)
                     throw new BaseStationException("Invalid channel specified. Allowed range 11...26", this);
 
                 bool setchange = false;
