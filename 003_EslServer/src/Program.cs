@@ -117,8 +117,8 @@ namespace EslServer
                 new SecurityIdentifier(WellKnownSidType.WorldSid, null),
                 MutexRights.FullControl,
                 AccessControlType.Allow);
-            MutexSecurity mSec = new MutexSecurity();
-            mSec.AddAccessRule(accessRule);
+            MutexSecurity mutexSecurity = new MutexSecurity();
+            mutexSecurity.AddAccessRule(accessRule);
             RunApplication();
         }
 

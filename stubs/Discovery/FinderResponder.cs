@@ -43,26 +43,26 @@ namespace Discovery
         /// </summary>
         private static byte[] BuildReply(string[] args)
         {
-            byte[] r = new byte[ReplyLength];
-            r[0] = 0xFE;
-            r[1] = ReplyLength;
-            r[2] = 2;
-            r[3] = (byte)args[2][0];
-            IPAddress.Parse(args[4]).GetAddressBytes().CopyTo(r, 5);
+            byte[] reply = new byte[ReplyLength];
+            reply[0] = 0xFE;
+            reply[1] = ReplyLength;
+            reply[2] = 2;
+            reply[3] = (byte)args[2][0];
+            IPAddress.Parse(args[4]).GetAddressBytes().CopyTo(reply, 5);
             string mac = new string(args[3].Where(Uri.IsHexDigit).ToArray());
             for (int i = 0; i < 6; i++)
-                r[9 + i] = Convert.ToByte(mac.Substring(i * 2, 2), 16);
-            WriteUInt16(r, 15, ushort.Parse(args[5]));
-            WriteUInt16(r, 17, Convert.ToUInt16(args[6], 16));
-            Encoding.ASCII.GetBytes(args[1], 0, Math.Min(32, args[1].Length), r, 19);
+                reply[9 + i] = Convert.ToByte(mac.Substring(i * 2, 2), 16);
+            WriteUInt16(reply, 15, ushort.Parse(args[5]));
+            WriteUInt16(reply, 17, Convert.ToUInt16(args[6], 16));
+            Encoding.ASCII.GetBytes(args[1], 0, Math.Min(32, args[1].Length), reply, 19);
             string[] version = args[9].Split(new[] { '_' }, 2);
-            Encoding.ASCII.GetBytes(version[0], 0, Math.Min(6, version[0].Length), r, 51);
-            r[57] = byte.Parse(args[8]);
-            WriteUInt16(r, 58, Convert.ToUInt16(args[7], 16));
+            Encoding.ASCII.GetBytes(version[0], 0, Math.Min(6, version[0].Length), reply, 51);
+            reply[57] = byte.Parse(args[8]);
+            WriteUInt16(reply, 58, Convert.ToUInt16(args[7], 16));
             if (version.Length > 1)
-                Encoding.ASCII.GetBytes(version[1], 0, Math.Min(8, version[1].Length), r, 60);
-            r[ReplyLength - 1] = (byte)-r.Sum(b => b);
-            return r;
+                Encoding.ASCII.GetBytes(version[1], 0, Math.Min(8, version[1].Length), reply, 60);
+            reply[ReplyLength - 1] = (byte)-reply.Sum(b => b);
+            return reply;
         }
 
         private static void WriteUInt16(byte[] data, int offset, ushort value)

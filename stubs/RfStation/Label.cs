@@ -199,10 +199,10 @@ namespace RfStation
                                 break;
                             case EslResetType.SETTINGS:
                             case EslResetType.FACTORY_DEFAULT:
-                                byte[] image = info[EslInfoIds.IMAGE_ID];
+                                byte[] imageId = info[EslInfoIds.IMAGE_ID];
                                 info = Defaults();
                                 if ((EslResetType)d[0] == EslResetType.SETTINGS)
-                                    info[EslInfoIds.IMAGE_ID] = image;
+                                    info[EslInfoIds.IMAGE_ID] = imageId;
                                 break;
                             case EslResetType.DEFAULT_IMAGE:
                                 info[EslInfoIds.IMAGE_ID] = Station.U16(0);
@@ -282,9 +282,9 @@ namespace RfStation
                 Send(id, new byte[] { imageId, (byte)EslCmdError.IMAGE_MISSING_FRAME_ERROR }.Concat(missing.SelectMany(n => Station.U16((ushort)n))).ToArray());
                 return;
             }
-            byte[] h = frames[0];
+            byte[] header = frames[0];
             Console.WriteLine("label {0}: image {1} complete, {2} frames, format {3}, {4}x{5} at {6},{7}{8}", Mac, imageId, count,
-                              (EslImageFormat)h[0], h[5] << 8 | h[6], h[7] << 8 | h[8], h[1] << 8 | h[2], h[3] << 8 | h[4],
+                              (EslImageFormat)header[0], header[5] << 8 | header[6], header[7] << 8 | header[8], header[1] << 8 | header[2], header[3] << 8 | header[4],
                               id == EslCmdId.VERIFY_N_REFRESH ? ", shown" : "");
             info[EslInfoIds.IMAGE_ID] = Station.U16(imageId);
             if (reserved.TryGetValue(imageId, out int units))

@@ -137,7 +137,7 @@ namespace Mivanix.EslControl {
             foreach (KeyValuePair<string, IService> service in zeroconfHost.Services) {
                 foreach (IReadOnlyDictionary<String, String> properties in service.Value.Properties) {
                     var Mac = new MAC_Address();
-                    String BaseStationType = null;
+                    String BaseVersion = null;
                     String BaseSerialNumber = "";
                     EslBaseStationVariant BaseVariant = EslBaseStationVariant.UNKNOWN;
                     String PanIdStr = "";
@@ -170,7 +170,7 @@ namespace Mivanix.EslControl {
                                     // Takes the text from seven characters past "EBS-50" only if
                                     // no version was seen yet and there is such text. A later
                                     // "version" key still overwrites it.
-                                    if (BaseStationType == null && val.Length > val.IndexOf("EBS-50") + 7) BaseStationType = val.Substring(val.IndexOf("EBS-50") + 7);
+                                    if (BaseVersion == null && val.Length > val.IndexOf("EBS-50") + 7) BaseVersion = val.Substring(val.IndexOf("EBS-50") + 7);
                                 }
                                 else if (val.IndexOf("EBS") >= 0) {
                                     // The text must match an enum name exactly. If not, the
@@ -193,7 +193,7 @@ namespace Mivanix.EslControl {
                                 UInt16.TryParse(val, out Port);
                                 break;
                             case "version":
-                                BaseStationType = val;
+                                BaseVersion = val;
                                 break;
                         }
                     }
@@ -210,7 +210,7 @@ namespace Mivanix.EslControl {
                         LanId = LanIdStr,
                         PanId = PanIdStr,
                         Channel = Channel,
-                        Version = BaseStationType,
+                        Version = BaseVersion,
                         LastPoll = DateTime.Now,
                         Connected = false,
                         FromZeroConf = true

@@ -217,9 +217,9 @@ namespace Mivanix.EslControl
                 ProtocolType.Udp ) )
             {
                 IPEndPoint localEndPoint = new ( IP4Address, SrcPort );
-                IPEndPoint sourceEndPoint = new ( BroadcastAddress, DstPort );
+                IPEndPoint targetEndPoint = new ( BroadcastAddress, DstPort );
 
-                EndPoint newClientEndPoint = sourceEndPoint;
+                EndPoint newClientEndPoint = targetEndPoint;
 
                 // DontRoute keeps the broadcast on the local link; Broadcast is needed for SendTo
                 // to a broadcast address.
@@ -235,7 +235,7 @@ namespace Mivanix.EslControl
                     // takes at least 500 ms.
                     sendSocket.ReceiveTimeout = 500;
 
-                    sendSocket.SendTo ( discover_eb, sourceEndPoint );
+                    sendSocket.SendTo ( discover_eb, targetEndPoint );
                     int bytesReceived = -1;
                     do
                     {

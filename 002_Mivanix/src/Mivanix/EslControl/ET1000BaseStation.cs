@@ -20,7 +20,7 @@ namespace Mivanix.EslControl
 
         internal bool StopThreads = false;
         private string LastException = null;
-        private string[] s = new string[5];
+        private string[] stats = new string[5];
 
         private readonly Queue<ET1000Event> EventQueue = new Queue<ET1000Event>();
         private readonly AutoResetEvent EventQueuedEvent = new AutoResetEvent(false);
@@ -111,7 +111,7 @@ namespace Mivanix.EslControl
         private void Service_Resolved(IZeroconfHost host)
         {
             // Hosts whose address does not parse are ignored.
-            if (!IPAddress.TryParse(host.IPAddress, out var IpAddress))
+            if (!IPAddress.TryParse(host.IPAddress, out var hostAddress))
                 return;
 
             foreach (var service in host.Services)
@@ -119,8 +119,8 @@ namespace Mivanix.EslControl
                 foreach (var service_prop in service.Value.Properties)
                 {
                     // Decode the data
-                    MAC_Address MAC = new MAC_Address();
-                    EslVariant Variant = EslVariant.UNKNOWN;
+                    MAC_Address labelMac = new MAC_Address();
+                    EslVariant labelVariant = EslVariant.UNKNOWN;
                     string version = null;
                     string serialString = "";
 
@@ -143,12 +143,12 @@ namespace Mivanix.EslControl
                                 // The last 7 characters of the serial, prefixed with "A", form the
                                 // label MAC text. Serials shorter than 7 characters leave MAC at
                                 // its default value, which fails the IsValid check below.
-                                MAC = new MAC_Address("A" + serialString.Substring(serialString.Length - 7));
-                                if (!MAC.IsValid) Trace.WriteLine("Failed to parse ET1xxx MAC address " + serialString);
+                                labelMac = new MAC_Address("A" + serialString.Substring(serialString.Length - 7));
+                                if (!labelMac.IsValid) Trace.WriteLine("Failed to parse ET1xxx MAC address " + serialString);
                                 break;
                             case "variant":
                                 if (Enum.IsDefined(typeof(EslVariant), property_value))
-                                    Variant = (EslVariant)Enum.Parse(typeof(EslVariant), property_value);
+                                    labelVariant = (EslVariant)Enum.Parse(typeof(EslVariant), property_value);
                                 break;
                             case "version":
                                 version = property_value;
@@ -158,7 +158,7 @@ namespace Mivanix.EslControl
 
                     // A property set without a valid serial is skipped; later services or property
                     // sets on the same host are still processed.
-                    if (!MAC.IsValid)
+                    if (!labelMac.IsValid)
                         continue;
 
                     lock (_LabelList)
@@ -167,22 +167,22 @@ namespace Mivanix.EslControl
                         ET1000_Label label;
                         // An unknown MAC becomes a new label and an ASSOCIATE event; a known MAC
                         // only refreshes its IP address and queues a POLL.
-                        if (!_LabelList.ContainsKey(MAC.Int64))
+                        if (!_LabelList.ContainsKey(labelMac.Int64))
                         {
                             // A new label with no known variant is taken to be an ET1002.
-                            if (Variant == EslVariant.UNKNOWN)
-                                Variant = EslVariant.ET1002;
+                            if (labelVariant == EslVariant.UNKNOWN)
+                                labelVariant = EslVariant.ET1002;
 
-                            Trace.WriteLine($"ESL MAC = {MAC}");
-                            label = new ET1000_Label(this, MAC, IpAddress, Variant, serialString);
+                            Trace.WriteLine($"ESL MAC = {labelMac}");
+                            label = new ET1000_Label(this, labelMac, hostAddress, labelVariant, serialString);
 
                             _LabelList.Add(label.MAC.Int64, label);
                             cmd = EslCmdId.ASSOCIATE;
                         }
                         else
                         {
-                            label = _LabelList[MAC.Int64];
-                            label.UpdateIP(IpAddress);
+                            label = _LabelList[labelMac.Int64];
+                            label.UpdateIP(hostAddress);
                             cmd = EslCmdId.POLL;
                         }
 
@@ -653,17 +653,17 @@ namespace Mivanix.EslControl
             }
         }
 
-        void LogException(string Exception)
+        void LogException(string message)
         {
             // Only a new exception text is logged as an exception; a repeat of the same text is
             // logged as a plain message.
-            if (LastException == null || !LastException.Equals(Exception))
+            if (LastException == null || !LastException.Equals(message))
             {
-                EslNetworkController.LogException(this, "ET1002: " + Exception);
-                LastException = Exception;
+                EslNetworkController.LogException(this, "ET1002: " + message);
+                LastException = message;
             }
             else
-                EslNetworkController.LogMessage(this, "ET1002: " + Exception);
+                EslNetworkController.LogMessage(this, "ET1002: " + message);
         }
         
 		public event EventHandler<EslEventArgs> BaseStationConnectionEvent;
@@ -679,7 +679,7 @@ namespace Mivanix.EslControl
 
         public String[] GetStats()
         {
-            return s;
+            return stats;
         }
 
         public MAC_Address MAC { get; set; }

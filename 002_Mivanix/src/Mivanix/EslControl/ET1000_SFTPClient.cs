@@ -74,9 +74,9 @@ namespace Mivanix.EslControl
                 sftpClient = new Renci.SshNet.SftpClient(ip, user, pass);
                 sshclient = new SSHClientPortComm(IPAddress.Parse(ip), 22, user, pass);
             }
-            catch (Exception sex)
+            catch (Exception ex)
             {
-                EslNetworkController.LogException("SFTPClient: " + sex.Message);
+                EslNetworkController.LogException("SFTPClient: " + ex.Message);
             }
 
             SftpSessionThread = new Thread(new ParameterizedThreadStart(SftpSessionThread_DoWork));
@@ -272,14 +272,14 @@ namespace Mivanix.EslControl
                         Trace.WriteLine(interrupt.Message);
                     }
                 }
-                catch (Exception sex)
+                catch (Exception ex)
                 {
-                    EslNetworkController.LogException("SFTPClient: " + sex.Message);
+                    EslNetworkController.LogException("SFTPClient: " + ex.Message);
                     try
                     {
                         if (sftpClient.IsConnected)
                             sftpClient.Disconnect();
-                        OnSftpTransferFailed(sex);
+                        OnSftpTransferFailed(ex);
                     }
                     catch (Exception e2)
                     {
@@ -304,7 +304,7 @@ namespace Mivanix.EslControl
         /// The argument is a marker, not a byte count: 0xffff means the last upload failed and is
         /// put back on the queue, and any other value means it succeeded.
         /// </summary>
-        private void sftpClient_Callback(ulong uploaded)
+        private void sftpClient_Callback(ulong result)
         {
             lock (FilesPending)
             {
@@ -315,7 +315,7 @@ namespace Mivanix.EslControl
                     UploadFileInfo ufi = FilesPending[LastUpload];
                     if (ufi != null)
                     {
-                        if (uploaded == 0xffff)
+                        if (result == 0xffff)
                         {
                             // The retry goes to the head of the queue, ahead of the batch's start
                             // and image id jobs.

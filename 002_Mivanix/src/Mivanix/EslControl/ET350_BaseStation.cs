@@ -64,7 +64,7 @@ namespace Mivanix.EslControl
 
         EslVariant EslVariant = EslVariant.UNKNOWN;
         string SoftwareCode = "";
-        string[] s = new string[5];
+        string[] stats = new string[5];
 
         private int ResetCounter = RESET_COUNTDOWN;
         private int PingBaseStation = PING_INTERVAL;
@@ -149,21 +149,21 @@ namespace Mivanix.EslControl
                 {
                     // Takes the first line of the listing that starts at the software code, for
                     // example "IBCV..." up to the first CR, LF or NUL.
-                    var s = Response.Substring(Response.ToUpper().IndexOf(SoftwareCode)).Split(new char[] { '\r', '\n', '\0' })[0];
+                    var firmwareFile = Response.Substring(Response.ToUpper().IndexOf(SoftwareCode)).Split(new char[] { '\r', '\n', '\0' })[0];
                     // The filesystem is switched to read-write for chmod and cp, and back to
                     // read-only with "ro" when nothing was copied.
                     SendAndWaitForResponse("rw", "(rw)", null, out Response);
-                    SendAndWaitForResponse("sudo chmod a+x ./" + EslVariant + "/" + s, "(rw)", "No such file", out Response);
+                    SendAndWaitForResponse("sudo chmod a+x ./" + EslVariant + "/" + firmwareFile, "(rw)", "No such file", out Response);
                     bool copy = false;
-                    if (s.ToLower().EndsWith("broadcaster.bin"))
+                    if (firmwareFile.ToLower().EndsWith("broadcaster.bin"))
                     {
                         if (SendAndWaitForResponse("sudo pkill broadcaster", "(rw)", "Operation not permitted", out Response))
                         {
-                            copy = SendAndWaitForResponse("sudo cp ./" + EslVariant + "/" + s + " /home/pi/" + Variant + "_linux/Broadcaster/broadcaster", "(rw)", "No such file", out Response);
+                            copy = SendAndWaitForResponse("sudo cp ./" + EslVariant + "/" + firmwareFile + " /home/pi/" + Variant + "_linux/Broadcaster/broadcaster", "(rw)", "No such file", out Response);
                         }
                     }
                     else {
-                    copy = SendAndWaitForResponse("sudo cp ./" + EslVariant + "/" + s + " /home/pi/" + EslVariant + "_linux/lib_cpp/"+EslVariant, "(rw)", "No such file", out Response);
+                    copy = SendAndWaitForResponse("sudo cp ./" + EslVariant + "/" + firmwareFile + " /home/pi/" + EslVariant + "_linux/lib_cpp/"+EslVariant, "(rw)", "No such file", out Response);
                     }
                     // After a successful copy the station reboots; SendReset drops the connection
                     // and arms the auto-reconnect timer, so Start runs again later instead of
@@ -368,7 +368,7 @@ namespace Mivanix.EslControl
             byte[] crcValue = new byte[2];
             byte[] txData = new byte[2048];
             Cmd cmd;
-            Cmd cmd1 = null;
+            Cmd txCmd = null;
             int TxCount = 0;
 
             while (p.StopThreads == false)
@@ -391,9 +391,9 @@ namespace Mivanix.EslControl
                             {
                                 // Peek, then Dequeue after the write, keeps the command in the
                                 // queue while it is being sent.
-                                cmd1 = txQueu.Peek();
+                                txCmd = txQueu.Peek();
                             }
-                            txData = cmd1.ToByteArray();
+                            txData = txCmd.ToByteArray();
 
                             // Outgoing frame format: "<" then two lowercase hex digits per byte,
                             // then CRLF. For example, bytes 0x42 0x01 become "<4201".
@@ -408,7 +408,7 @@ namespace Mivanix.EslControl
 
                             // Only BS commands are answered by a BaseStationCmd, so only they arm
                             // the reply watchdog.
-                            if (cmd1.Type == CmdType.BS)
+                            if (txCmd.Type == CmdType.BS)
                             {
                                 timeoutTimer.Change(TIMEOUT_CHECK, 0);
                                 expectResponse = true;
@@ -416,7 +416,7 @@ namespace Mivanix.EslControl
 
                             lock (txQueu)
                             {
-                                txQueu.Dequeue(cmd1);
+                                txQueu.Dequeue(txCmd);
                                 TxCount = txQueu.Count;
                             }
                         }
@@ -432,7 +432,7 @@ namespace Mivanix.EslControl
                             if (data[0] == '>')
                             {
                                 int length;
-                                string sp = "";
+                                string lengthHex = "";
                                 // The six header characters overwrite data[0..5], so the '>' is
                                 // not kept. Characters 4 and 5 hold the payload length in hex.
                                 for (int i = 0; i < 6; i++)
@@ -446,13 +446,13 @@ namespace Mivanix.EslControl
                                     }
                                     comm.Read(data, i, 1);
                                 }
-                                sp += ((char)data[4]).ToString();
-                                sp += ((char)data[5]).ToString();
+                                lengthHex += ((char)data[4]).ToString();
+                                lengthHex += ((char)data[5]).ToString();
                                 try
                                 {
                                     // Example: header characters "..0A" give length 10, so 20 more
                                     // hex characters are read into data[6..25].
-                                    length = Convert.ToInt32(sp, 16);
+                                    length = Convert.ToInt32(lengthHex, 16);
                                 }
                                 catch
                                 {
@@ -472,15 +472,15 @@ namespace Mivanix.EslControl
                                 // The whole 516-byte buffer is decoded. Leftover bytes from the
                                 // frame, unused zero bytes, and CR/LF are removed before the hex
                                 // is parsed.
-                                string s = Encoding.UTF8.GetString(data);
-                                s = s.Replace("\r", "");
-                                s = s.Replace("\n", "");
-                                s = s.Replace("\0", "");
+                                string hex = Encoding.UTF8.GetString(data);
+                                hex = hex.Replace("\r", "");
+                                hex = hex.Replace("\n", "");
+                                hex = hex.Replace("\0", "");
 
                                 // Converts hex pairs back to bytes in place. Writes at i/2 never
                                 // reach characters that have not been read yet, because i/2 <= i.
-                                for (int i = 0; i < s.Length; i += 2)
-                                    data[i / 2] = Convert.ToByte(s.Substring(i, 2), 16);
+                                for (int i = 0; i < hex.Length; i += 2)
+                                    data[i / 2] = Convert.ToByte(hex.Substring(i, 2), 16);
 
                                 // The first decoded byte marks the frame type: 'B' for a
                                 // base-station response, 'E' for an ESL event.
@@ -1138,15 +1138,15 @@ namespace Mivanix.EslControl
             }
         }
 
-        private void LogException(string Exception)
+        private void LogException(string message)
         {
-            if (LastException == null || !LastException.Equals(Exception))
+            if (LastException == null || !LastException.Equals(message))
             {
-                EslNetworkController.LogException(this, "ET350 "+Exception);
-                LastException = Exception;
+                EslNetworkController.LogException(this, "ET350 "+message);
+                LastException = message;
             }
             else
-                EslNetworkController.LogMessage(this, "ET350 " + Exception);
+                EslNetworkController.LogMessage(this, "ET350 " + message);
         }
 
 
@@ -1207,7 +1207,7 @@ namespace Mivanix.EslControl
         /// <returns></returns>
         public string[] GetStats()
         {
-            return s;
+            return stats;
         }
 
         /// <summary>
@@ -1427,24 +1427,24 @@ namespace Mivanix.EslControl
             // Each OnDisassociateEvent removes its label from the list.
             while (Count > 0)
             {
-                List<ET350_Label> ll = new List<ET350_Label>();
+                List<ET350_Label> labels = new List<ET350_Label>();
                 try
                 {
                     Monitor.Enter(_LabelList);
                     foreach (KeyValuePair<UInt64, ET350_Label> l in _LabelList)
                     {
-                        ll.Add(l.Value);
+                        labels.Add(l.Value);
                     }
                 }
                 finally
                 {
                     Monitor.Exit(_LabelList);
                 }
-                foreach (ET350_Label e in ll)
+                foreach (ET350_Label e in labels)
                 {
                     OnDisassociateEvent(e);
                 }
-                ll.Clear();
+                labels.Clear();
             }
         }
 
@@ -1676,29 +1676,29 @@ namespace Mivanix.EslControl
         /// <param name="state"></param>
         private void CheckForEslTimeout(object state)
         {
-            List<ET350_Label> ll = new List<ET350_Label>();
-            Dictionary<UInt64, EslLabel> e = new Dictionary<UInt64, EslLabel>();
+            List<ET350_Label> labels = new List<ET350_Label>();
+            Dictionary<UInt64, EslLabel> cloned_labels = new Dictionary<UInt64, EslLabel>();
 
             try
             {
                 Monitor.Enter(_LabelList);
                 foreach (KeyValuePair<UInt64, ET350_Label> l in _LabelList)
                 {
-                    e.Add(l.Key, l.Value);
+                    cloned_labels.Add(l.Key, l.Value);
                 }
             }
             finally
             {
                 Monitor.Exit(_LabelList);
             }
-            foreach (ET350_Label l in e.Values)
+            foreach (ET350_Label l in cloned_labels.Values)
             {
                 try
                 {
                     if (l.Status == EslStatus.DISASSOCIATED || l.Status == EslStatus.DEACTIVATED || l.Status == EslStatus.ADDRESS_CHANGED ||
                         l.Status == EslStatus.REACTIVATED)
                     {   // Disassociated, deactivated or address changed
-                        ll.Add(l);
+                        labels.Add(l);
                     }
                     else
                     if (l.Status != EslStatus.POLL_TIMEOUT)
@@ -1712,7 +1712,7 @@ namespace Mivanix.EslControl
                         {
                             l.Status = EslStatus.POLL_TIMEOUT;
                             OnPollTimeOut(l);
-                            ll.Add(l);
+                            labels.Add(l);
                         }
                     }
                     // Uses the same 15-minute or 5-minute/PollTimeout rule, measured from
@@ -1748,21 +1748,21 @@ namespace Mivanix.EslControl
                         }
                     }
                 }
-                catch (Exception s)
+                catch (Exception ex)
                 {
-                    Trace.WriteLine("ET350 timeout check: " + s.Message);
+                    Trace.WriteLine("ET350 timeout check: " + ex.Message);
                 }
             }
             // Labels are disassociated after the scan so the list is not changed while it is being
             // checked.
-            if (ll.Count > 0)
+            if (labels.Count > 0)
             {
-                foreach (ET350_Label l in ll)
+                foreach (ET350_Label l in labels)
                 {
                     OnDisassociateEvent(l);
                 }
             }
-            ll.Clear();
+            labels.Clear();
         }
 
         /// <summary>
@@ -1893,16 +1893,16 @@ namespace Mivanix.EslControl
                 {
                     try
                     {
-                        string s;
-                        s = Path.GetFileName(Params.FileName);
+                        string fileName;
+                        fileName = Path.GetFileName(Params.FileName);
                         // The version is the eight characters starting at the software code, for
                         // example "IBCV1234". Throws if fewer remain, which is reported as
                         // incompatible.
-                        if (s.ToUpper().Contains(SoftwareCode))     
+                        if (fileName.ToUpper().Contains(SoftwareCode))     
                         {
-                            Params.Version = s.Substring(s.ToUpper().IndexOf(SoftwareCode), 8);
+                            Params.Version = fileName.Substring(fileName.ToUpper().IndexOf(SoftwareCode), 8);
                         }
-                        else if (s.ToLower().Contains("broadcaster"))     
+                        else if (fileName.ToLower().Contains("broadcaster"))     
                         {
                             Params.Version = "broadcaster.bin";
                         }
@@ -1918,17 +1918,17 @@ namespace Mivanix.EslControl
                                 throw new InvalidDataException("File not for this base station");
                             }
                             codeAddressOffset = 0;
-                            StringBuilder str1 = new StringBuilder(9);
-                            str1.Append((char)ihr[codeAddressOffset]);
-                            str1.Append((char)ihr[codeAddressOffset + 1]);
-                            str1.Append((char)ihr[codeAddressOffset + 2]);
-                            str1.Append((char)ihr[codeAddressOffset + 3]);
-                            str1.Append((char)ihr[codeAddressOffset + 4]);
-                            str1.Append((char)ihr[codeAddressOffset + 5]);
-                            str1.Append((char)ihr[codeAddressOffset + 6]);
-                            str1.Append((char)ihr[codeAddressOffset + 7]);
-                            str1.Append((char)ihr[codeAddressOffset + 8]);
-                            Params.Version = str1.ToString();
+                            StringBuilder version = new StringBuilder(9);
+                            version.Append((char)ihr[codeAddressOffset]);
+                            version.Append((char)ihr[codeAddressOffset + 1]);
+                            version.Append((char)ihr[codeAddressOffset + 2]);
+                            version.Append((char)ihr[codeAddressOffset + 3]);
+                            version.Append((char)ihr[codeAddressOffset + 4]);
+                            version.Append((char)ihr[codeAddressOffset + 5]);
+                            version.Append((char)ihr[codeAddressOffset + 6]);
+                            version.Append((char)ihr[codeAddressOffset + 7]);
+                            version.Append((char)ihr[codeAddressOffset + 8]);
+                            Params.Version = version.ToString();
                             VariantInfo vi = EslVariantInfo.Info(Params.Version[2]);
 
                             if (vi.Variant != EslVariant.ET350 && vi.Variant != EslVariant.ET1002 && vi.Variant != EslVariant.ET1100)

@@ -118,7 +118,7 @@ namespace Mivanix.EslControl
 							TransferOptions options = new TransferOptions();
 							options.TransferMode = TransferMode.Binary;
 
-                            TransferOperationResult trr;
+                            TransferOperationResult transferResult;
                             // Path.GetDirectoryName gives backslashes on Windows, but the remote
                             // path needs forward slashes. The remote file name comes from
                             // SourcePath, which matches the name UploadFiles put into DestPath.
@@ -129,7 +129,7 @@ namespace Mivanix.EslControl
 
                             SftpTxSending = true;
 
-                            trr = sftpClient.PutFiles
+                            transferResult = sftpClient.PutFiles
                             (
 							    ufi.SourcePath,
                                 destinationSubDir + "/" + Path.GetFileName(ufi.SourcePath),
@@ -137,7 +137,7 @@ namespace Mivanix.EslControl
 						    );
 
 						    // Throw on any error
-						    trr.Check();
+						    transferResult.Check();
                         }
 						else
 						{

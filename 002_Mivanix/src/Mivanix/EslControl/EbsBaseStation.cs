@@ -27,7 +27,7 @@ namespace Mivanix.EslControl
     {
         private const int PING_CHECK = 1000;
         private const int ResponseTimeout = 2500; //! < COMMAND timeout to 2500ms
-        private const int DEFAULT_POLL_INTERVAL = 20;
+        private const int ACTIVATE_DATA_LENGTH = 20;
         private const int RETRY_VERIFY_POLL_INTERVALS = 4;
         private const int VARIANT_TYPE_MASK = 0x1F;
         private const int VARIANT_COMPARE_MASK = 0x17FBF;
@@ -1189,7 +1189,7 @@ namespace Mivanix.EslControl
             }
             else
             {
-                cmd = new BaseStationCmd(BsCmdId.ACTIVATE, DEFAULT_POLL_INTERVAL);
+                cmd = new BaseStationCmd(BsCmdId.ACTIVATE, ACTIVATE_DATA_LENGTH);
                 BinArray.WriteByte(cmd.Data, (byte)time, ref i);
                 BinArray.WriteByte(cmd.Data, (byte)Variant.ToShortString()[0], ref i);
                 BinArray.WriteUInt16(cmd.Data, (ushort)_lanId, ref i);
@@ -1382,10 +1382,10 @@ namespace Mivanix.EslControl
                     return;
                 }
 
-                List<string> vl = new List<string> { "IB", "IR", "IL", "IS", "IY", "IZ" };
+                List<string> validPrefixes = new List<string> { "IB", "IR", "IL", "IS", "IY", "IZ" };
                 // The version's first two characters must be one of these prefixes, and the file
                 // must declare a variant.
-                if (reader.vInfo.Variant == 0 || !vl.Contains(reader.Version.Substring(0,2)))
+                if (reader.vInfo.Variant == 0 || !validPrefixes.Contains(reader.Version.Substring(0,2)))
                 {
                     p.Message = "Firmware file not compatible";
                     CallUpdateProgressCallBack(p, FirmwareUpdateState.UploadError, 0);
@@ -1536,7 +1536,7 @@ namespace Mivanix.EslControl
             try
             {
                 FileStream f = File.Open(p.FileName, FileMode.Open);
-                byte[] h = new byte[9];
+                byte[] versionBytes = new byte[9];
                 // The version string is read as 9 ASCII bytes at a fixed file offset, which
                 // depends on the station variant.
                 if (Variant == EslBaseStationVariant.EBS30)
@@ -1550,9 +1550,9 @@ namespace Mivanix.EslControl
                     f.Close();
                     return;
                 }
-                f.Read(h, 0, 9);
+                f.Read(versionBytes, 0, 9);
                 f.Close();
-                p.Version = Encoding.ASCII.GetString(h);
+                p.Version = Encoding.ASCII.GetString(versionBytes);
             }
             catch (Exception ex)
             {
@@ -1652,24 +1652,24 @@ namespace Mivanix.EslControl
                 if (mac != null)
                 {
                     string[] target = this.comm.GetName().Split(new char[] { ':' });
-                    byte[] bDummyMac = new byte[6];
-                    IPAddress.TryParse(target[0], out var bImage);
+                    byte[] stationMac = new byte[6];
+                    IPAddress.TryParse(target[0], out var stationIp);
                     //Ethernet connected base stations
                     if (mac.Int64 == 0xFFFFFF0000FFFFFF || mac.Int64 == 0)
                     {
                         //0, 26, 182 Silex
-                        bDummyMac[0] = 0;
-                        bDummyMac[1] = 0x1a;
-                        bDummyMac[2] = 0xb6;
-                        bDummyMac[3] = 0;
-                        bDummyMac[4] = 100;
-                        bDummyMac[5] = 0;
+                        stationMac[0] = 0;
+                        stationMac[1] = 0x1a;
+                        stationMac[2] = 0xb6;
+                        stationMac[3] = 0;
+                        stationMac[4] = 100;
+                        stationMac[5] = 0;
                     }
                     else
                     {
-                        this.CurrentMacAddress.CopyTo(bDummyMac, 0);
+                        this.CurrentMacAddress.CopyTo(stationMac, 0);
                     }
-                    this.BootpServer = new bootp_server(this, bDummyMac, ips[0], bImage);
+                    this.BootpServer = new bootp_server(this, stationMac, ips[0], stationIp);
                     // The first ping is doubled to 60 s while the station reboots through BOOTP.
                     // This prevents the keepalive from declaring it lost too early.
                     PingBaseStation = PING_INTERVAL * 2;
@@ -2394,8 +2394,8 @@ namespace Mivanix.EslControl
                         // per packet, so later requests can be sized locally. Example: 40 packets
                         // reserve 42.
                         // With less left than that, 0 makes the next request ask the station.
-                        uint s = (uint)(2 + e.Images.PacketCount); // Pkt length + Pkt count
-                        MemoryLeft = s < MemoryLeft ? MemoryLeft - s : 0;
+                        uint size = (uint)(2 + e.Images.PacketCount); // Pkt length + Pkt count
+                        MemoryLeft = size < MemoryLeft ? MemoryLeft - size : 0;
                     }
 
                     if (!ImageUpdateList.ContainsKey(e.MAC64))
@@ -2634,10 +2634,10 @@ namespace Mivanix.EslControl
             CrcTool crcTool = new CrcTool(CrcTool.CrcCodeTypes.Crc16);
             timeoutTimer = new Timer(this.timeoutTimerCallback, this, -1, -1);
             // Holds the largest frame: a 3-byte header, up to 255 payload bytes and a 2-byte CRC.
-            byte[] b = new byte[3 + byte.MaxValue + 2];
+            byte[] frame = new byte[3 + byte.MaxValue + 2];
             ulong crc;
             Cmd cmd = null;
-            Cmd c;
+            Cmd rxCmd;
             int nread;
             int nbytes = 0;
             int outstanding_tx = 0;
@@ -2698,13 +2698,13 @@ namespace Mivanix.EslControl
 
                         if (this.comm.BytesToRead() >= 3)
                         {
-                            this.comm.Read(b, 0, 1);
-                            if (b[0] == 'B' || b[0] == 'E')
+                            this.comm.Read(frame, 0, 1);
+                            if (frame[0] == 'B' || frame[0] == 'E')
                             {
-                                this.comm.Read(b, 1, 2);
+                                this.comm.Read(frame, 1, 2);
 
-                                // b[2] is the payload length, and the 2 CRC bytes follow it.
-                                size = b[2];
+                                // frame[2] is the payload length, and the 2 CRC bytes follow it.
+                                size = frame[2];
                                 size += 2;
                                 nbytes = 0;
                                 do
@@ -2712,7 +2712,7 @@ namespace Mivanix.EslControl
                                     // Reads can return short, so this loops until the whole
                                     // payload and CRC are in. A zero-byte read aborts the frame,
                                     // and the outer catch closes the port.
-                                    nread = this.comm.Read(b, 3 + nbytes, size - nbytes);
+                                    nread = this.comm.Read(frame, 3 + nbytes, size - nbytes);
                                     if (nread == 0)
                                         throw new InvalidDataException();
                                     nbytes += nread;
@@ -2720,20 +2720,21 @@ namespace Mivanix.EslControl
 
                                 // Frame layout is [type][byte][payload length][payload][CRC
                                 // low][CRC high]. With a payload length of 4, size is 6, and the
-                                // six bytes read land in b[3..8]. The CRC then sits in b[7] and
-                                // b[8], which are b[size+1] and b[size+2]. The checksum is not
-                                // checked when both CRC bytes are zero.
-                                if (b[size + 2] != 0 || b[size + 1] != 0)
+                                // six bytes read land in frame[3..8]. The CRC then sits in
+                                // frame[7] and frame[8], which are frame[size+1] and
+                                // frame[size+2]. The checksum is not checked when both CRC bytes
+                                // are zero.
+                                if (frame[size + 2] != 0 || frame[size + 1] != 0)
                                 {
                                     // The CRC covers the header and payload, size+1 bytes from
-                                    // b[0]. For a payload of 4 that is 7 bytes, b[0..6].
-                                    crc = crcTool.ComputeCRC16(b, size + 3 - 2, 0);
+                                    // frame[0]. For a payload of 4 that is 7 bytes, frame[0..6].
+                                    crc = crcTool.ComputeCRC16(frame, size + 3 - 2, 0);
                                     crc &= 0xFFFF;
 
                                     // A frame is rejected here when either stored CRC byte
                                     // differs from the computed value. On rejection both flags are
                                     // cleared so the next queued command can go out.
-                                    if (b[size + 2] != (((crc & 0xFF00) >> 8)) || b[size + 1] != (crc & 0xFF))
+                                    if (frame[size + 2] != (((crc & 0xFF00) >> 8)) || frame[size + 1] != (crc & 0xFF))
                                     {
                                         expectResponse = false;
                                         txHold = false;
@@ -2743,15 +2744,15 @@ namespace Mivanix.EslControl
                                         StringBuilder strb = new StringBuilder(100);
                                         strb.AppendFormat("RX Checksum error. ", Array.Empty<object>());
                                         for(int i = 0; i < size+2 ; i++)
-                                            strb.AppendFormat("{0:x02} ", b[i]);
+                                            strb.AppendFormat("{0:x02} ", frame[i]);
                                         EslNetworkController.LogException(bs, strb.ToString());
                                         continue;
                                     }
                                 }
 
-                                c = Cmd.Create(b);
+                                rxCmd = Cmd.Create(frame);
                                 _rx_packets++;
-                                EslNetworkController.WriteLnIf(Config.LogComm, "<< " + this.comm.GetName() + " " + c.ToString());
+                                EslNetworkController.WriteLnIf(Config.LogComm, "<< " + this.comm.GetName() + " " + rxCmd.ToString());
 
                                 // Any received frame counts as a keepalive and pushes the next
                                 // ping back to PING_INTERVAL ticks. While disconnected, the
@@ -2767,31 +2768,31 @@ namespace Mivanix.EslControl
                                         PingBaseStation = 2;
                                 }
 
-                                if (c.Type == CmdType.ESL)
+                                if (rxCmd.Type == CmdType.ESL)
                                 {
                                     ResetCounter = RESET_COUNTDOWN;
                                     lock (rxQueu)
                                     {
-                                        rxQueu.Enqueue(c);
+                                        rxQueu.Enqueue(rxCmd);
                                     }
 
                                     rxQueuEvent.Set();
                                 }
-                                else if (c.Type == CmdType.BS)
+                                else if (rxCmd.Type == CmdType.BS)
                                 {
                                     // Any base-station frame, including a NAK or ACK, ends the
                                     // wait for a response and disarms the timeout.
                                     this.timeoutTimer.Change(-1, -1);
                                     expectResponse = false;
 
-                                    switch (((BaseStationCmd)c).CmdId)
+                                    switch (((BaseStationCmd)rxCmd).CmdId)
                                     {
                                         // A boot event is routed to the event thread, where
                                         // HandleBaseStationCommand treats CmdId 0 as a reboot.
                                         case BsCmdId.BOOT_EVENT:
                                             lock (rxQueu)
                                             {
-                                                rxQueu.Enqueue(c);
+                                                rxQueu.Enqueue(rxCmd);
                                             }
 
                                             rxQueuEvent.Set();
@@ -2803,7 +2804,7 @@ namespace Mivanix.EslControl
                                             // because it was already dequeued only if the write
                                             // succeeded.
                                             txHold = true;
-                                            EslNetworkController.LogMessage(this.comm.GetName() + " NAK " + c.ToString());
+                                            EslNetworkController.LogMessage(this.comm.GetName() + " NAK " + rxCmd.ToString());
                                             _tx_retried_packets++;
                                             retryDelayTimer = new Timer(this.delayTimerCallback, this, PING_CHECK, -1);
                                             break;
@@ -2815,14 +2816,14 @@ namespace Mivanix.EslControl
                                             // The response is handed to the thread blocked in
                                             // SendAndWaitForResponse. Only one slot exists, so a
                                             // later response overwrites an unread one.
-                                            this.rxBsResponse = (BaseStationCmd)c;
+                                            this.rxBsResponse = (BaseStationCmd)rxCmd;
                                             rxBsEvent.Set();
                                             break;
                                     }
 
                                 }
                             }
-                            else if (b[0] == 'P')
+                            else if (frame[0] == 'P')
                             {
 
                                 // 'P' frames carry no payload that is read. They only refresh the
@@ -2902,11 +2903,11 @@ namespace Mivanix.EslControl
 
             if (cmd.Type == CmdType.ESL)
             {
-                EslCmd ec = (EslCmd)cmd;
-                MAC_Address m = new MAC_Address(ec.mac);
-                if (!m.IsValid)
+                EslCmd eslCmd = (EslCmd)cmd;
+                MAC_Address mac = new MAC_Address(eslCmd.mac);
+                if (!mac.IsValid)
                 {
-                    EslNetworkController.LogMessage(this, "Invalid MAC: " + m.ToLongString());
+                    EslNetworkController.LogMessage(this, "Invalid MAC: " + mac.ToLongString());
                     return;
                 }
                 try
@@ -2915,7 +2916,7 @@ namespace Mivanix.EslControl
                     EslCmdId rcmd = (EslCmdId)cmd.CmdId;
                     // An unknown label is added only on associate, poll, info, poll-interval or
                     // reactivate messages. Other messages from unknown MACs are dropped.
-                    if (!_LabelList.ContainsKey(m.Int64))
+                    if (!_LabelList.ContainsKey(mac.Int64))
                     {
                         if (rcmd == EslCmdId.ASSOCIATE
                             || rcmd == EslCmdId.POLL
@@ -2924,14 +2925,14 @@ namespace Mivanix.EslControl
                             || rcmd == EslCmdId.REACTIVATE_EVENT
                             )
                         {
-                            label = new RfEslLabel(this, m);
+                            label = new RfEslLabel(this, mac);
                             _LabelList.Add(label.MAC64, label);
                             label.Status = EslStatus.ASSOCIATED;
                         }
                     }
                     else
                     {
-                        label = (RfEslLabel)_LabelList[m.Int64];
+                        label = (RfEslLabel)_LabelList[mac.Int64];
                         label.Status = EslStatus.POLLING;
                     }
                 }
@@ -2940,7 +2941,7 @@ namespace Mivanix.EslControl
                 // lock the list again.
                 if (label != null)
                 {
-                    label.ProcessEslCommand(ec, this);
+                    label.ProcessEslCommand(eslCmd, this);
                 }
             }
             else if (cmd.Type == CmdType.BS)
@@ -3100,7 +3101,7 @@ namespace Mivanix.EslControl
             if (!esl.HasInfo)
                 return;
 
-            int CurrentActivePollInterval = esl.Settings.PollInterval.Value;
+            int ConfiguredPollInterval = esl.Settings.PollInterval.Value;
             // During the first 300 ping ticks (about 5 minutes at 1 s) after connecting, a label
             // is not slowed down when it already polls at or above the desired interval. A busy
             // firmware update bypasses this.
@@ -3109,13 +3110,13 @@ namespace Mivanix.EslControl
 
             // The label's configured poll interval is a floor. The desired interval is never set
             // faster than it, and the fast interval is never below it times 100 ms.
-            if (DesiredPollInterval < CurrentActivePollInterval)
+            if (DesiredPollInterval < ConfiguredPollInterval)
             {
-                DesiredPollInterval = CurrentActivePollInterval;
+                DesiredPollInterval = ConfiguredPollInterval;
             }
-            if (DesiredFastPollIntervalMs < (CurrentActivePollInterval * 100))
+            if (DesiredFastPollIntervalMs < (ConfiguredPollInterval * 100))
             {
-                DesiredFastPollIntervalMs = CurrentActivePollInterval * 100;
+                DesiredFastPollIntervalMs = ConfiguredPollInterval * 100;
             }
 
             //Do we need to update the ESL?

@@ -330,9 +330,9 @@ namespace Mivanix.EslControl
 					}
 					case 5:
 					{
-						uint tmpVal = HexRecord.GetUInt32(Line, ref ix);
-						ExtAddress = (uint)tmpVal & 0xFFFF0000;
-						Address = (uint)tmpVal & 0x0000FFFF;
+						uint StartLinearAddress = HexRecord.GetUInt32(Line, ref ix);
+						ExtAddress = (uint)StartLinearAddress & 0xFFFF0000;
+						Address = (uint)StartLinearAddress & 0x0000FFFF;
 						LastIntellHexRecordType = RecordType;
 
 						// If ExtAddress is beyond the image, the image grows, the new tail is set

@@ -109,11 +109,11 @@ namespace Mivanix.EslControl
                     EslNetworkController.LogMessage(station, "MPACKET sent to " + stationIp);
                     int end = Environment.TickCount + REQUEST_TIMEOUT;
                     IPEndPoint from = null;
-                    byte[] r;
-                    while (request == null && (r = Receive(bootp, end - Environment.TickCount, ref from)) != null)
+                    byte[] packet;
+                    while (request == null && (packet = Receive(bootp, end - Environment.TickCount, ref from)) != null)
                     {
-                        if (r.Length >= BOOTP_FILE + 128 && r[0] == (byte)Bootp_Commands.BOOTP_REQUEST && StartsWith(r, BOOTP_CHADDR, mac))
-                            request = r;
+                        if (packet.Length >= BOOTP_FILE + 128 && packet[0] == (byte)Bootp_Commands.BOOTP_REQUEST && StartsWith(packet, BOOTP_CHADDR, mac))
+                            request = packet;
                     }
                 }
                 if (request == null)
@@ -166,14 +166,14 @@ namespace Mivanix.EslControl
                         data.Send(block, block.Length, client);
                         int end = Environment.TickCount + ACK_TIMEOUT;
                         IPEndPoint from = null;
-                        byte[] a;
-                        while (!acked && (a = Receive(data, end - Environment.TickCount, ref from)) != null)
+                        byte[] answer;
+                        while (!acked && (answer = Receive(data, end - Environment.TickCount, ref from)) != null)
                         {
                             if (!from.Equals(client))
                                 continue;
-                            if (Opcode(a) == TFTP_Commands.TFTP_ERROR)
-                                return Fail(p, Error_Code.ERROR_TFTPD, "TFTP error from base station: " + Encoding.ASCII.GetString(a, 4, a.Length - 4).TrimEnd('\0'));
-                            acked = Opcode(a) == TFTP_Commands.TFTP_ACK && a.Length >= 4 && a[2] == block[2] && a[3] == block[3];
+                            if (Opcode(answer) == TFTP_Commands.TFTP_ERROR)
+                                return Fail(p, Error_Code.ERROR_TFTPD, "TFTP error from base station: " + Encoding.ASCII.GetString(answer, 4, answer.Length - 4).TrimEnd('\0'));
+                            acked = Opcode(answer) == TFTP_Commands.TFTP_ACK && answer.Length >= 4 && answer[2] == block[2] && answer[3] == block[3];
                         }
                     }
                     if (!acked)

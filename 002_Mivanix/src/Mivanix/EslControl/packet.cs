@@ -163,9 +163,9 @@ namespace Mivanix.EslControl
 
         internal Cmd() { }
 
-        internal Cmd( CmdType Id, int Cmd, byte[] data )
+        internal Cmd( CmdType type, int cmdId, byte[] data )
         {
-            Type = Id; CmdId = Cmd; Data = data;
+            Type = type; CmdId = cmdId; Data = data;
         }
 
         internal Cmd ( byte[] cmd )
