@@ -312,7 +312,7 @@ namespace EslServer
             // changes Text, but that is handled by SelectedIndexChanged.
             if (comboBoxCondition.SelectedIndex == -1)
             {
-                Template.Condition = (string)comboBoxCondition.Text;
+                Template.Condition = comboBoxCondition.Text;
             }
         }
 

@@ -235,7 +235,7 @@ namespace Mivanix.EslControl
                                     sftpClient.UploadFile(fs, RemoteFile, null);
                                     // Reaching this line means UploadFile returned without
                                     // throwing, so it reports success.
-                                    sftpClient_Callback((uint)100);
+                                    sftpClient_Callback(100);
                                 }
                             }
                             catch (Exception upex)

@@ -309,7 +309,6 @@ namespace Mivanix.EslControl
             {
                 MAC_Address mac = new MAC_Address(((EslCmd)cmd).mac);
 
-                EslCmdId CmdId = (EslCmdId)cmd.CmdId;
                 try
                 {
                     Monitor.Enter(_LabelList);
@@ -364,8 +363,6 @@ namespace Mivanix.EslControl
         private void ESLCommThread_DoWork(object sender)
         {
             ET350_BaseStation p = (ET350_BaseStation)sender;
-            CrcTool crcTool = new CrcTool(CrcTool.CrcCodeTypes.Crc16);
-            byte[] crcValue = new byte[2];
             byte[] txData = new byte[2048];
             Cmd cmd;
             Cmd txCmd = null;
@@ -759,10 +756,7 @@ namespace Mivanix.EslControl
 
         internal bool FirmwareUpdateRequest(EslLabel e)
         {
-            bool rc;
-
-            rc = e.RequestFirmwareUpdate();
-            if (rc == false)
+            if (e.RequestFirmwareUpdate() == false)
                 return false;
             OnEslFirmwareUpdateQueued(e);
 

@@ -89,9 +89,7 @@ namespace Mivanix.EslControl
 
 		private void SftpTxThread_DoWork(object sender)
 		{
-			ET350_BaseStation ebs = parent;
-
-			while (!ebs.StopThreads)
+			while (!parent.StopThreads)
 			{
 				try
 				{

@@ -472,8 +472,7 @@ namespace Mivanix.EslControl
         {
             EslNetworkController.LogMessage(this, "Send Reset command");
             BaseStationCmd cmd = new BaseStationCmd(BsCmdId.RESET);
-            byte[] rsp;
-            rsp = SendAndWaitForResponse(cmd, ResponseTimeout);
+            SendAndWaitForResponse(cmd, ResponseTimeout);
             OnBaseStationResetEvent();
         }
         
@@ -745,7 +744,6 @@ namespace Mivanix.EslControl
         }
         private ushort SetRFChannel(ushort? new_channel)
         {
-            ushort channel = 0;
             BaseStationCmd cmd = new BaseStationCmd(BsCmdId.RF_CHANNEL);
             // Set specified RF channel
             if ((new_channel ?? 0) >= 11)
@@ -756,10 +754,9 @@ namespace Mivanix.EslControl
             byte[] rsp;
             if ((rsp = SendAndWaitForResponse(cmd, ResponseTimeout)) == null)
                 throw new BaseStationException("Channel: No response from base station!", this);
-            channel = rsp[0];
 
             // Get RF channel
-            return (channel);
+            return rsp[0];
         }
         /// <summary>
         /// Set or get PAN Id
@@ -772,7 +769,7 @@ namespace Mivanix.EslControl
             get
             {
                 _panId = SetPanId(0xFFFF);
-                return new ushort?((ushort)_panId);
+                return _panId;
             }
             set
             {
@@ -933,7 +930,6 @@ namespace Mivanix.EslControl
         }
         MAC_Address SetMac(MAC_Address mac)
         {
-            MAC_Address new_mac = null;
             // On port 68 the MAC is not asked from the station. The given or cached value is used
             // instead.
             if (Port == 68)
@@ -972,9 +968,8 @@ namespace Mivanix.EslControl
             byte[] rsp;
             if ((rsp = SendAndWaitForResponse(cmd, ResponseTimeout)) == null)
                 throw new BaseStationException("Mac: No response from base station!", this);
-            new_mac = new MAC_Address(rsp, 0);
 
-            return new_mac;
+            return new MAC_Address(rsp, 0);
         }
 
         /// <summary>
@@ -1399,10 +1394,9 @@ namespace Mivanix.EslControl
                 uint StartOffset = reader.StartOffset;
                 uint offset = StartOffset;
                 uint lCount = 0;
-                EslCmd e = new EslCmd(false);
                 // The ESL packet size is rounded down to a multiple of 4, with a ceiling of 4092.
                 // A maximum of 100, for example, stays 100, and 102 becomes 100.
-                uint MaxPacketSize = (uint)(e.MaxPacketSize & 0xFFC);
+                uint MaxPacketSize = (uint)(new EslCmd(false).MaxPacketSize & 0xFFC);
                 byte[] data = new byte[MaxPacketSize];
                 int seq = 0;
 
@@ -2375,12 +2369,12 @@ namespace Mivanix.EslControl
                             // labels that is 5 at ratio 0.5, or 10 at 1.0 when dynamic polling is
                             // off. The count is also capped by EbsPowerOnTime, the ping ticks
                             // since connect, so shortly after connecting only a few run at once.
-                            if (ImageUpdateList.Count >= (int)((Count + 1) * ESL_TO_PARALLEL_IMG_UPDATE_RATIO_HIGH) || ImageUpdateList.Count >= (long)EbsPowerOnTime)
+                            if (ImageUpdateList.Count >= (int)((Count + 1) * ESL_TO_PARALLEL_IMG_UPDATE_RATIO_HIGH) || ImageUpdateList.Count >= EbsPowerOnTime)
                                 return;
                         }
                         else
                         {
-                            if (ImageUpdateList.Count >= (int)((Count + 1) * ESL_TO_PARALLEL_IMG_UPDATE_RATIO) || ImageUpdateList.Count >= (long)EbsPowerOnTime)
+                            if (ImageUpdateList.Count >= (int)((Count + 1) * ESL_TO_PARALLEL_IMG_UPDATE_RATIO) || ImageUpdateList.Count >= EbsPowerOnTime)
                                 return;
                         }
                     }
@@ -2524,7 +2518,7 @@ namespace Mivanix.EslControl
                 {
                     if (!CurrentDynamicPollIntervals)
                     {
-                        if (ImageUpdateList.Count >= (int)((Count + 1) * ESL_TO_PARALLEL_IMG_UPDATE_RATIO_HIGH) || ImageUpdateList.Count >= (long)EbsPowerOnTime)
+                        if (ImageUpdateList.Count >= (int)((Count + 1) * ESL_TO_PARALLEL_IMG_UPDATE_RATIO_HIGH) || ImageUpdateList.Count >= EbsPowerOnTime)
                             return false;
                     }
                     else
@@ -2532,7 +2526,7 @@ namespace Mivanix.EslControl
                         // This branch multiplies Count by the ratio rather than Count+1, so a
                         // station with one label gets 0 here. It is only reached when the list
                         // already holds an entry.
-                        if (ImageUpdateList.Count >= (int)(Count * ESL_TO_PARALLEL_IMG_UPDATE_RATIO) || ImageUpdateList.Count >= (long)EbsPowerOnTime)
+                        if (ImageUpdateList.Count >= (int)(Count * ESL_TO_PARALLEL_IMG_UPDATE_RATIO) || ImageUpdateList.Count >= EbsPowerOnTime)
                             return false;
                     }
                 }
@@ -2987,7 +2981,7 @@ namespace Mivanix.EslControl
                                 ResetCounter = RESET_COUNTDOWN;
                             // Reading the channel is the keepalive. No reply leads through the
                             // timeout path to a disconnect.
-                            ushort? d = this.Channel;
+                            _ = this.Channel;
                         }
                         else
                         {

@@ -331,8 +331,8 @@ namespace Mivanix.EslControl
 					case 5:
 					{
 						uint StartLinearAddress = HexRecord.GetUInt32(Line, ref ix);
-						ExtAddress = (uint)StartLinearAddress & 0xFFFF0000;
-						Address = (uint)StartLinearAddress & 0x0000FFFF;
+						ExtAddress = StartLinearAddress & 0xFFFF0000;
+						Address = StartLinearAddress & 0x0000FFFF;
 						LastIntellHexRecordType = RecordType;
 
 						// If ExtAddress is beyond the image, the image grows, the new tail is set

@@ -1058,7 +1058,7 @@ namespace Mivanix.EslControl
         /// <summary>
         /// BATT_VOLTAGE is the label's reading on its 0 (empty) to 7 (full) scale.
         /// </summary>
-        public float? BatteryVoltage { get => (float?)Settings.Number(EslInfoIds.BATT_VOLTAGE); }
+        public float? BatteryVoltage { get => Settings.Number(EslInfoIds.BATT_VOLTAGE); }
 
         public BatteryLevels? BatteryStatus
         {
