@@ -44,7 +44,7 @@ namespace RfStation
             {
                 while (true)
                 {
-                    byte[] head = new byte[3];
+                    byte[] head = new byte[Cmd.HEADER_LENGTH];
                     if (!ReadFull(head, 0, 1))
                         break;
                     // Anything but a frame start is skipped until the next one.
@@ -52,9 +52,9 @@ namespace RfStation
                         continue;
                     if (!ReadFull(head, 1, 2))
                         break;
-                    byte[] frame = new byte[3 + head[2] + 2];
+                    byte[] frame = new byte[Cmd.HEADER_LENGTH + head[2] + 2];
                     head.CopyTo(frame, 0);
-                    if (!ReadFull(frame, 3, head[2] + 2))
+                    if (!ReadFull(frame, Cmd.HEADER_LENGTH, head[2] + 2))
                         break;
                     uint sum = crc.ComputeCRC16(frame, frame.Length - 2, 0) & 0xFFFF;
                     if (frame[frame.Length - 2] != (byte)sum || frame[frame.Length - 1] != (byte)(sum >> 8))

@@ -367,7 +367,7 @@ namespace Mivanix.EslControl
                 if ( address == null ) throw new ArgumentNullException ( "address" );
                 // Reply layout: 0xFE tag, total length of at least 4, command 2 in byte 2.
                 if ( (data [0] != (byte)EBSfinderCmds.TAG_STATUS || (data [1] < 4)) ||
-                     ( data [2] != 2) )
+                     ( data [2] != (byte)EBSfinderCmds.DISCOVER_TARGET) )
                     throw new ArgumentException ( "data does not contain valid packet" );
 
                 //double-check payload

@@ -1380,7 +1380,7 @@ namespace Mivanix.EslControl
                 List<string> validPrefixes = new List<string> { "IB", "IR", "IL", "IS", "IY", "IZ" };
                 // The version's first two characters must be one of these prefixes, and the file
                 // must declare a variant.
-                if (reader.vInfo.Variant == 0 || !validPrefixes.Contains(reader.Version.Substring(0,2)))
+                if (reader.vInfo.Variant == EslVariant.UNKNOWN || !validPrefixes.Contains(reader.Version.Substring(0,2)))
                 {
                     p.Message = "Firmware file not compatible";
                     CallUpdateProgressCallBack(p, FirmwareUpdateState.UploadError, 0);
@@ -2026,7 +2026,7 @@ namespace Mivanix.EslControl
 
                             EslNetworkController.LogMessage(e, "Retry Verify on image: " + image.ImageId);
                             e.RequestImageAction((ushort)image.ImagePacketList.Count, image.ImageId,
-                                                    (EslCmdId)((image.ImageId == image_id && e.DoRefresh) ? 0x17 : 0x16),
+                                                    (image.ImageId == image_id && e.DoRefresh) ? EslCmdId.VERIFY_N_REFRESH : EslCmdId.VERIFY_IMAGE,
                                                     image.LedOptions, image.LedPeriod, image.LedDutyCycle);
 
                         }
@@ -2628,7 +2628,7 @@ namespace Mivanix.EslControl
             CrcTool crcTool = new CrcTool(CrcTool.CrcCodeTypes.Crc16);
             timeoutTimer = new Timer(this.timeoutTimerCallback, this, -1, -1);
             // Holds the largest frame: a 3-byte header, up to 255 payload bytes and a 2-byte CRC.
-            byte[] frame = new byte[3 + byte.MaxValue + 2];
+            byte[] frame = new byte[Cmd.HEADER_LENGTH + byte.MaxValue + 2];
             ulong crc;
             Cmd cmd = null;
             Cmd rxCmd;
@@ -2690,7 +2690,7 @@ namespace Mivanix.EslControl
                             this.comm.Flush();
                         }
 
-                        if (this.comm.BytesToRead() >= 3)
+                        if (this.comm.BytesToRead() >= Cmd.HEADER_LENGTH)
                         {
                             this.comm.Read(frame, 0, 1);
                             if (frame[0] == 'B' || frame[0] == 'E')
@@ -2706,7 +2706,7 @@ namespace Mivanix.EslControl
                                     // Reads can return short, so this loops until the whole
                                     // payload and CRC are in. A zero-byte read aborts the frame,
                                     // and the outer catch closes the port.
-                                    nread = this.comm.Read(frame, 3 + nbytes, size - nbytes);
+                                    nread = this.comm.Read(frame, Cmd.HEADER_LENGTH + nbytes, size - nbytes);
                                     if (nread == 0)
                                         throw new InvalidDataException();
                                     nbytes += nread;
@@ -2942,7 +2942,7 @@ namespace Mivanix.EslControl
             {
                 switch (cmd.CmdId)
                 {
-                    case 0:
+                    case (int)BsCmdId.BOOT_EVENT:
                         EslNetworkController.LogMessage(this, "Base station reboot");
                         this.OnBaseStationResetEvent();
                         break;

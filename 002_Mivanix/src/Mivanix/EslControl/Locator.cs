@@ -137,7 +137,7 @@ namespace Mivanix.EslControl
 					// to whoever asked.
 					byte[] receiveData = _r.EndReceive(ar, ref _e);
 				    // Only an exactly 4-byte packet with these bytes gets a reply.
-				    if (receiveData.Length >= 4 && receiveData.Length <= 4 + 0 && receiveData[0] == 0xFF && receiveData[1] == 0x04 && receiveData[2] == 0x02 && receiveData[3] == 0xFB)
+				    if (receiveData.Length >= 4 && receiveData.Length <= 4 + 0 && receiveData[0] == TAG_CMD && receiveData[1] == 0x04 && receiveData[2] == CMD_DISCOVER_TARGET && receiveData[3] == 0xFB)
 					{
 						SetSendData();
 						_r.Send(sendData, SEND_DATA_BYTES, _e);

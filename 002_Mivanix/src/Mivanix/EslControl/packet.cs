@@ -49,16 +49,16 @@ namespace Mivanix.EslControl
             if ( packet == null ) throw new ArgumentNullException ( "packet" );
             // Needs the 3-byte header plus a full MAC, and the declared length must fit in the
             // buffer. Any trailing CRC is not checked here.
-            if ( packet.Length < 3 + MAC_LENGTH || packet [2] < MAC_LENGTH || packet.Length < 3 + packet [2] )
+            if ( packet.Length < HEADER_LENGTH + MAC_LENGTH || packet [2] < MAC_LENGTH || packet.Length < HEADER_LENGTH + packet [2] )
                 throw new ArgumentException ( "packet does not contain valid data" );
 
             byte[] data = new byte[packet [2] - MAC_LENGTH];
             for ( int i = 0; i < data.Length; i++ )
             {
                 // The payload starts at 11 = 3 header bytes + 8 MAC bytes.
-                data [i] = packet [11 + i];
+                data [i] = packet [HEADER_LENGTH + MAC_LENGTH + i];
             }
-            _mac = new MAC_Address ( packet, 3 );
+            _mac = new MAC_Address ( packet, HEADER_LENGTH );
 
             Type = CmdType.ESL;
             CmdId = (EslCmdId)packet [1];
@@ -92,7 +92,7 @@ namespace Mivanix.EslControl
             // before it, low byte first. 4 data bytes give 3+8+4+2 = 17 bytes.
             CrcTool Tool = new CrcTool ( CrcTool.CrcCodeTypes.Crc16 );
             // 1 byte type
-            int Length = ( ( Data != null ) ? Data.Length : 0) + MAC_LENGTH + 3;
+            int Length = ( ( Data != null ) ? Data.Length : 0) + MAC_LENGTH + HEADER_LENGTH;
             // Allocated fresh each call and also kept in TxPacket.
             TxPacket = new byte[Length + 2 ];  // 1-byte Length, 2-byte crc
 
@@ -100,9 +100,9 @@ namespace Mivanix.EslControl
             TxPacket[1] = (byte)CmdId;
             // Payloads over 247 bytes would not fit the one-byte length field.
             TxPacket[2] = (byte)( ( ( Data != null ) ? Data.Length : 0 ) + MAC_LENGTH );
-            _mac.CopyTo ( TxPacket, 3 );     // 8 byte MAC
+            _mac.CopyTo ( TxPacket, HEADER_LENGTH );     // 8 byte MAC
             if ( Data != null )
-                Array.Copy ( Data, 0, TxPacket, 3 + MAC_LENGTH, Data.Length );
+                Array.Copy ( Data, 0, TxPacket, HEADER_LENGTH + MAC_LENGTH, Data.Length );
             UInt64 crc = Tool.ComputeCRC16 ( TxPacket, TxPacket.Length - 2, 0 ) & 0xFFFF;
             TxPacket[^2] = (byte)( crc & 0xFF );   // 2-byte CRC, LSB first
             TxPacket[^1] = (byte)( crc >> 8 );   // 2-byte CRC, MSB second
@@ -112,7 +112,7 @@ namespace Mivanix.EslControl
         internal override int Length()
         {
             // Must match the size ToByteArray makes: header 3 + MAC 8 + CRC 2 + data.
-            return ( ( Data != null ) ? Data.Length : 0 ) + MAC_LENGTH + 5;
+            return ( ( Data != null ) ? Data.Length : 0 ) + MAC_LENGTH + HEADER_LENGTH + 2;
         }
 
         public override string ToString()
