@@ -69,7 +69,7 @@ namespace Zeroconf
                         continue;
                     var address = records.OfType<ARecord>().LastOrDefault(r => r.Name == srv.Target);
                     var properties = records.OfType<TXTRecord>().Where(r => r.Name == instance).Distinct()
-                                            .Select(r => (IReadOnlyDictionary<string, string>)ReadProperties(r.Strings)).ToList();
+                                            .Select(r => ReadProperties(r.Strings)).ToList();
                     var service = new Service
                     {
                         Name = instance.ToString(),

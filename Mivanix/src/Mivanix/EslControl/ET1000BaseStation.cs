@@ -437,7 +437,7 @@ namespace Mivanix.EslControl
         public void Purge()
         {
 		    EslNetworkController.LogMessage(this, "Purge()");
-		    Purge((EslLabel) null);
+		    Purge(null);
         }
 
 		internal void Purge(EslLabel esl)
@@ -510,8 +510,7 @@ namespace Mivanix.EslControl
         private void OnPollTimeOut(ET1000_Label e)
         {
             EslNetworkController.LogMessage(e, "OnPollTimeOut()");
-            EslEventArgs eventArgs = new EslEventArgs() { esl = e, PollTimeout = true, Disassociated = true };
-            EslAssociateEvent?.Invoke(this, eventArgs);
+            EslAssociateEvent?.Invoke(this, new EslEventArgs() { esl = e, PollTimeout = true, Disassociated = true });
         }
 
         private void OnCommandTimeout(ET1000_Label e)
@@ -961,8 +960,7 @@ namespace Mivanix.EslControl
                 OnImageUpdateError(esl, EslCmdError.IMAGE_CONTENT_ERROR, null);
                 return;
             }
-            string[] filenames = Directory.GetFiles(filepath);
-            esl.SftpClient.UploadFiles(filenames, esl.ImagePath, Id);
+            esl.SftpClient.UploadFiles(Directory.GetFiles(filepath), esl.ImagePath, Id);
         }
         internal void UploadFirmwareFile(FirmwareUpdateParams Params)
         {

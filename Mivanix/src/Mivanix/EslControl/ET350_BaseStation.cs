@@ -1785,7 +1785,7 @@ namespace Mivanix.EslControl
                         }
                         else
                         {
-                            string s = Version;
+                            _ = Version;
                         }
                     }
                     else
@@ -1793,7 +1793,7 @@ namespace Mivanix.EslControl
                     {
                         ResetCounter = RESET_COUNTDOWN;
 
-                        string s = Version;
+                        _ = Version;
                     }
                     else
                         OnBaseSationResetEvent();
@@ -1902,11 +1902,10 @@ namespace Mivanix.EslControl
                         }
                         else
                         {
-                            UInt32 FirstAddress, codeAddressOffset = 0;
+                            UInt32 codeAddressOffset = 0;
                             // Intel HEX image read at base 0xfff80000. The first nine bytes give
                             // the version string, and its third character selects the variant.
                             IntellHexReader ihr = new IntellHexReader(Params.FileName, 0xfff80000);
-                            FirstAddress = ihr.TopAddress;
                             if (ihr.TopAddress < 10)
                             {
                                 throw new InvalidDataException("File not for this base station");

@@ -1419,7 +1419,7 @@ namespace Mivanix.EslControl
                         seq = 1;
                     // Progress is measured against the file's address range, not packet count. A
                     // chunk ending at half the range reports 50.
-                    float progress = (float)(offset - StartOffset) / (float)(reader.TopAddress - StartOffset) * 100;
+                    float progress = (float)(offset - StartOffset) / (reader.TopAddress - StartOffset) * 100;
                     if (progress > 100)
                         progress = 100;
                     CallUpdateProgressCallBack(p, FirmwareUpdateState.UploadProgress, (uint)progress);
@@ -2133,7 +2133,7 @@ namespace Mivanix.EslControl
             {
                 StringBuilder s = new StringBuilder();
                 // The hex dump of the payload is only built when message logging is on.
-                s.AppendFormat("OnRfTestCommand(", Array.Empty<object>());
+                s.AppendFormat("OnRfTestCommand(");
                 foreach (byte m in rf_test_data)
                     s.AppendFormat("{0:x2}", m);
                 s.Append(")");
@@ -2278,13 +2278,13 @@ namespace Mivanix.EslControl
             StringBuilder s = new StringBuilder("OnEslErrorReport(" + error.ToString() + ", ");
             if (data.Length == 0)
             {
-                s.AppendFormat("-", Array.Empty<object>());
+                s.AppendFormat("-");
             }
             else
             {
                 foreach (byte b in data)
                 {
-                    s.AppendFormat(string.Format("{0:X2}", b), Array.Empty<object>());
+                    s.AppendFormat("{0:X2}", b);
                 }
             }
 
@@ -2736,7 +2736,7 @@ namespace Mivanix.EslControl
                                         EslNetworkController.LogException(bs, "RX Checksum error.");
 
                                         StringBuilder strb = new StringBuilder(100);
-                                        strb.AppendFormat("RX Checksum error. ", Array.Empty<object>());
+                                        strb.AppendFormat("RX Checksum error. ");
                                         for(int i = 0; i < size+2 ; i++)
                                             strb.AppendFormat("{0:x02} ", frame[i]);
                                         EslNetworkController.LogException(bs, strb.ToString());
