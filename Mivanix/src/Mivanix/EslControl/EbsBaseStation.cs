@@ -2722,7 +2722,7 @@ namespace Mivanix.EslControl
                                 {
                                     // The CRC covers the header and payload, size+1 bytes from
                                     // frame[0]. For a payload of 4 that is 7 bytes, frame[0..6].
-                                    crc = crcTool.ComputeCRC16(frame, size + 3 - 2, 0);
+                                    crc = crcTool.ComputeCRC16(frame, size + Cmd.HEADER_LENGTH - 2, 0);
                                     crc &= 0xFFFF;
 
                                     // A frame is rejected here when either stored CRC byte

@@ -44,7 +44,7 @@ namespace Mivanix.EslControl
         public static VariantInfo Info ( char v )
         {
             // Only the low 5 bits count, so 'A' (0x41) and 'a' (0x61) both give variant 1.
-            return Info ( (EslVariant)( v & 0x1F ) );
+            return Info ( (EslVariant)v & EslVariant.VARIANT_MASK );
         }
 
         /// <summary>Note that variant is a string that is at least one character long
@@ -54,7 +54,7 @@ namespace Mivanix.EslControl
         public static VariantInfo Info ( string v )
         {
             // Only the first character is read; an empty string throws IndexOutOfRange.
-            return Info ( (EslVariant)( v[0] & 0x1F ) );   // SubEq
+            return Info ( (EslVariant)v[0] & EslVariant.VARIANT_MASK );   // SubEq
 
         }
 
