@@ -39,10 +39,10 @@ namespace RfStation
                 while (true)
                 {
                     IPEndPoint from = null;
-                    byte[] m = udp.Receive(ref from);
-                    byte[] mac = m.Skip(6).Take(6).ToArray();
-                    if (m.Length != 30 || m.Take(6).Any(b => b != 0xAA) ||
-                        Enumerable.Range(1, 3).Any(i => !m.Skip(6 + 6 * i).Take(6).SequenceEqual(mac)) ||
+                    byte[] mpacket = udp.Receive(ref from);
+                    byte[] mac = mpacket.Skip(6).Take(6).ToArray();
+                    if (mpacket.Length != 30 || mpacket.Take(6).Any(b => b != 0xAA) ||
+                        Enumerable.Range(1, 3).Any(i => !mpacket.Skip(6 + 6 * i).Take(6).SequenceEqual(mac)) ||
                         !OwnMacs().Any(own => own.SequenceEqual(mac)))
                     {
                         Console.WriteLine("bootp: MPACKET from " + from + " ignored");
@@ -91,20 +91,20 @@ namespace RfStation
                 {
                     bootp.Send(request, request.Length, new IPEndPoint(server, 67));
                     IPEndPoint from = null;
-                    byte[] r;
+                    byte[] reply;
                     try
                     {
-                        r = bootp.Receive(ref from);
+                        reply = bootp.Receive(ref from);
                     }
                     catch (SocketException)
                     {
                         continue;
                     }
-                    if (r.Length < 236 || r[0] != 2 || !r.Skip(4).Take(4).SequenceEqual(request.Skip(4).Take(4)))
+                    if (reply.Length < 236 || reply[0] != 2 || !reply.Skip(4).Take(4).SequenceEqual(request.Skip(4).Take(4)))
                         continue;
-                    var yiaddr = new IPAddress(r.Skip(16).Take(4).ToArray());
-                    var siaddr = new IPAddress(r.Skip(20).Take(4).ToArray());
-                    string file = Encoding.ASCII.GetString(r, 108, 128).Split('\0')[0];
+                    var yiaddr = new IPAddress(reply.Skip(16).Take(4).ToArray());
+                    var siaddr = new IPAddress(reply.Skip(20).Take(4).ToArray());
+                    string file = Encoding.ASCII.GetString(reply, 108, 128).Split('\0')[0];
                     Console.WriteLine("bootp: reply from " + from + ": address " + yiaddr + ", file " + siaddr + ":" + file);
                     return Fetch(yiaddr, siaddr, file);
                 }
@@ -129,10 +129,10 @@ namespace RfStation
                 {
                     tftp.Send(packet, packet.Length, to);
                     IPEndPoint from = null;
-                    byte[] d;
+                    byte[] datagram;
                     try
                     {
-                        d = tftp.Receive(ref from);
+                        datagram = tftp.Receive(ref from);
                     }
                     catch (SocketException)
                     {
@@ -140,18 +140,18 @@ namespace RfStation
                             throw new IOException("no TFTP data block " + block);
                         continue;
                     }
-                    if (d.Length >= 4 && d[1] == 5)
-                        throw new IOException("TFTP error " + d[3] + ": " + Encoding.ASCII.GetString(d, 4, d.Length - 4));
-                    if (d.Length < 4 || d[1] != 3)
+                    if (datagram.Length >= 4 && datagram[1] == 5)
+                        throw new IOException("TFTP error " + datagram[3] + ": " + Encoding.ASCII.GetString(datagram, 4, datagram.Length - 4));
+                    if (datagram.Length < 4 || datagram[1] != 3)
                         continue;
                     tries = 0;
                     to = from;
-                    packet = new byte[] { 0, 4, d[2], d[3] };
-                    if (((d[2] << 8) | d[3]) != (block & 0xFFFF))
+                    packet = new byte[] { 0, 4, datagram[2], datagram[3] };
+                    if (((datagram[2] << 8) | datagram[3]) != (block & 0xFFFF))
                         continue;   // a block sent again: acknowledged again
-                    image.Write(d, 4, d.Length - 4);
+                    image.Write(datagram, 4, datagram.Length - 4);
                     block++;
-                    if (d.Length < 4 + 512)
+                    if (datagram.Length < 4 + 512)
                     {
                         tftp.Send(packet, packet.Length, to);
                         return image.ToArray();

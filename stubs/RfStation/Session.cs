@@ -64,8 +64,8 @@ namespace RfStation
                     }
                     Cmd cmd = Cmd.Create(frame);
                     Console.WriteLine("<< " + cmd);
-                    if (cmd is EslCmd e)
-                        Labels.FirstOrDefault(l => l.Mac.Int64 == e.mac)?.Handle(e);
+                    if (cmd is EslCmd eslCmd)
+                        Labels.FirstOrDefault(l => l.Mac.Int64 == eslCmd.mac)?.Handle(eslCmd);
                     else
                         station.Handle(this, (BaseStationCmd)cmd);
                 }
@@ -93,11 +93,11 @@ namespace RfStation
 
         internal void Send(Cmd cmd)
         {
-            byte[] b = cmd.ToByteArray();
+            byte[] frame = cmd.ToByteArray();
             try
             {
                 lock (stream)
-                    stream.Write(b, 0, b.Length);
+                    stream.Write(frame, 0, frame.Length);
                 Console.WriteLine(">> " + cmd);
             }
             catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is InvalidOperationException)

@@ -70,8 +70,8 @@ namespace RfStation
         {
             get
             {
-                string v = UploadVersion;
-                return v != null && !new[] { "IBC", "IBM", "IBU" }.Contains(v.Substring(0, 3)) ? v : null;
+                string version = UploadVersion;
+                return version != null && !new[] { "IBC", "IBM", "IBU" }.Contains(version.Substring(0, 3)) ? version : null;
             }
         }
 
@@ -164,14 +164,14 @@ namespace RfStation
                     reply = new[] { d[0] };
                     break;
                 case BsCmdId.SOFTWARE_EXECUTE:
-                    string v = UploadVersion;
-                    if (v == null || LabelFirmware != null)
+                    string version = UploadVersion;
+                    if (version == null || LabelFirmware != null)
                     {
                         session.Send(new BaseStationCmd(BsCmdId.UNKNOWN_ERROR));
                         return;
                     }
-                    Console.WriteLine("executing firmware {0} ({1} bytes)", v, Upload.Count);
-                    Version = v;
+                    Console.WriteLine("executing firmware {0} ({1} bytes)", version, Upload.Count);
+                    Version = version;
                     lock (Upload)
                         Upload.Clear();
                     session.Send(new BaseStationCmd(cmd.CmdId));

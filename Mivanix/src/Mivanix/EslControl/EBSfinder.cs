@@ -196,7 +196,7 @@ namespace Mivanix.EslControl
 
         private static void SendNReceiveDiscoverMessage (
             IPAddress IP4Address, 
-            IPAddress BroadcastAddress,
+            IPAddress TargetAddress,
             ref List<EBSboardInfo> lBoardInfo,
             int SrcPort, int DstPort )
         {
@@ -217,7 +217,7 @@ namespace Mivanix.EslControl
                 ProtocolType.Udp ) )
             {
                 IPEndPoint localEndPoint = new ( IP4Address, SrcPort );
-                IPEndPoint targetEndPoint = new ( BroadcastAddress, DstPort );
+                IPEndPoint targetEndPoint = new ( TargetAddress, DstPort );
 
                 EndPoint newClientEndPoint = targetEndPoint;
 

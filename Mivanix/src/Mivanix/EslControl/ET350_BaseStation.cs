@@ -67,7 +67,7 @@ namespace Mivanix.EslControl
         string[] stats = new string[5];
 
         private int ResetCounter = RESET_COUNTDOWN;
-        private int PingBaseStation = PING_INTERVAL;
+        private int PingCountdown = PING_INTERVAL;
 
         public FirmwareUpdateProgress  UpdateProgressCallBack = null;   // Delegate
         public FirmwareUpdateParams UpdateParams = null;
@@ -208,7 +208,7 @@ namespace Mivanix.EslControl
 
                 // The first version ping is sent about 5 seconds after start instead of waiting
                 // the full 30-second interval.
-                PingBaseStation = 5;
+                PingCountdown = 5;
             }
             catch (Exception e)
             {
@@ -362,13 +362,13 @@ namespace Mivanix.EslControl
         /// <param name="sender"></param>
         private void ESLCommThread_DoWork(object sender)
         {
-            ET350_BaseStation p = (ET350_BaseStation)sender;
+            ET350_BaseStation bs = (ET350_BaseStation)sender;
             byte[] txData = new byte[2048];
             Cmd cmd;
             Cmd txCmd = null;
             int TxCount = 0;
 
-            while (p.StopThreads == false)
+            while (bs.StopThreads == false)
             {
                 try
                 {
@@ -438,7 +438,7 @@ namespace Mivanix.EslControl
                                     // stop ends the frame through the catch below.
                                     while (!comm.DataAvailable())
                                     {
-                                        if (p.StopThreads || !comm.IsOpen())
+                                        if (bs.StopThreads || !comm.IsOpen())
                                             throw new IOException("Connection closed within a frame");
                                     }
                                     comm.Read(data, i, 1);
@@ -460,7 +460,7 @@ namespace Mivanix.EslControl
                                 {
                                     while (!comm.DataAvailable())
                                     {
-                                        if (p.StopThreads || !comm.IsOpen())
+                                        if (bs.StopThreads || !comm.IsOpen())
                                             throw new IOException("Connection closed within a frame");
                                     }
                                     comm.Read(data, i, 1);
@@ -485,7 +485,7 @@ namespace Mivanix.EslControl
                                 {
                                     // Any valid frame counts as a sign of life and restarts the
                                     // 30-second ping countdown.
-                                    PingBaseStation = PING_INTERVAL;
+                                    PingCountdown = PING_INTERVAL;
                                     OnBaseStationConnectionEvent(true);
                                     cmd = Cmd.Create(data);
                                     EslNetworkController.WriteLnIf(Config.LogComm, "<< " + comm.GetName() + " " + cmd.ToString());
@@ -866,11 +866,11 @@ namespace Mivanix.EslControl
                 EventHandler<EslEventArgs> h = EslPollEvent;
                 if (h != null)
                 {
-                    EslEventArgs a = new EslEventArgs();
-                    a.esl = e;
-                    a.PollReceived = true;
+                    EslEventArgs args = new EslEventArgs();
+                    args.esl = e;
+                    args.PollReceived = true;
 
-                    h(this, a);
+                    h(this, args);
                 }
             }
         }
@@ -1425,9 +1425,9 @@ namespace Mivanix.EslControl
                 try
                 {
                     Monitor.Enter(_LabelList);
-                    foreach (KeyValuePair<UInt64, ET350_Label> l in _LabelList)
+                    foreach (KeyValuePair<UInt64, ET350_Label> pair in _LabelList)
                     {
-                        labels.Add(l.Value);
+                        labels.Add(pair.Value);
                     }
                 }
                 finally
@@ -1615,7 +1615,7 @@ namespace Mivanix.EslControl
 
         private void RxEventThread_DoWork(object sender)
         {
-            ET350_BaseStation p = (ET350_BaseStation)sender;
+            ET350_BaseStation bs = (ET350_BaseStation)sender;
             do
             {
                 try
@@ -1643,7 +1643,7 @@ namespace Mivanix.EslControl
                 {
                     EslNetworkController.LogMessage(this, "RxEventThread: " + e.Message);
                 }
-            } while (!p.StopThreads);
+            } while (!bs.StopThreads);
         }
 
         /// <summary>
@@ -1676,9 +1676,9 @@ namespace Mivanix.EslControl
             try
             {
                 Monitor.Enter(_LabelList);
-                foreach (KeyValuePair<UInt64, ET350_Label> l in _LabelList)
+                foreach (KeyValuePair<UInt64, ET350_Label> pair in _LabelList)
                 {
-                    cloned_labels.Add(l.Key, l.Value);
+                    cloned_labels.Add(pair.Key, pair.Value);
                 }
             }
             finally
@@ -1769,9 +1769,9 @@ namespace Mivanix.EslControl
             // Counts down once per second. The version is requested only when the counter reaches
             // zero, normally every 30 ticks, or 5 ticks after a start or reconnect. A value of 0
             // or less disables pinging.
-            if (PingBaseStation > 0 && --PingBaseStation == 0)
+            if (PingCountdown > 0 && --PingCountdown == 0)
             {
-                PingBaseStation = PING_INTERVAL;
+                PingCountdown = PING_INTERVAL;
                 try
                 {
                     // With no labels associated, every ping decrements ResetCounter. After 100
@@ -1828,7 +1828,7 @@ namespace Mivanix.EslControl
                 if (AutoReconnectTimer != null)
                     AutoReconnectTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 Reset();
-                PingBaseStation = 5;
+                PingCountdown = 5;
                 h = BaseStationResetEvent;
                 if (h != null)
                 {

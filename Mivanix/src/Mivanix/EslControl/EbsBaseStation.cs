@@ -59,13 +59,13 @@ namespace Mivanix.EslControl
         private BaseStationCmd rxBsResponse = null;
         private readonly AutoResetEvent rxBsEvent = new AutoResetEvent(false);
         internal bool _connected = false;
-        private Thread UpdateFirmware = null;
+        private Thread FirmwareUpdateThread = null;
         private Timer retryDelayTimer = null;
         private Timer timeoutTimer = null;
         private Timer AutoReconnectTimer = null;
         private bool expectResponse = false;
         private int ResetCounter = RESET_COUNTDOWN;
-        private int PingBaseStation = PING_INTERVAL;
+        private int PingCountdown = PING_INTERVAL;
 
         internal class FirmwareUpdateThreadParams
         {
@@ -370,7 +370,7 @@ namespace Mivanix.EslControl
                 }
 
                 // The first keepalive is sent 2 s after starting instead of after PING_INTERVAL.
-                PingBaseStation = 2;
+                PingCountdown = 2;
             }
             catch (Exception ex)
             {
@@ -423,13 +423,13 @@ namespace Mivanix.EslControl
 
             if (dispose)
             {
-                if (UpdateFirmware != null)
+                if (FirmwareUpdateThread != null)
                 {
                     BootpServer?.Abort();
-                    UpdateFirmware.Interrupt();
-                    while (UpdateFirmware.IsAlive) Thread.Sleep(1);
-                    UpdateFirmware.Abort();
-                    UpdateFirmware = null;
+                    FirmwareUpdateThread.Interrupt();
+                    while (FirmwareUpdateThread.IsAlive) Thread.Sleep(1);
+                    FirmwareUpdateThread.Abort();
+                    FirmwareUpdateThread = null;
                 }
             }
 
@@ -1666,7 +1666,7 @@ namespace Mivanix.EslControl
                     this.BootpServer = new bootp_server(this, stationMac, ips[0], stationIp);
                     // The first ping is doubled to 60 s while the station reboots through BOOTP.
                     // This prevents the keepalive from declaring it lost too early.
-                    PingBaseStation = PING_INTERVAL * 2;
+                    PingCountdown = PING_INTERVAL * 2;
                     Error_Code res = this.BootpServer.StartBOOTPUpdate(p, new FirmwareUpdateProgress(this.CallUpdateProgressCallBack), TargetNetworkExists);
                     if (res != Error_Code.ERROR_NONE)
                     {
@@ -1721,29 +1721,29 @@ namespace Mivanix.EslControl
 
             // Only one update thread runs at a time. A running one is interrupted and waited for
             // before the new one starts.
-            if (UpdateFirmware != null)
+            if (FirmwareUpdateThread != null)
             {
                 if (BootpServer != null)
                 {
                     BootpServer.Abort();
                     BootpServer = null;
                 }
-                UpdateFirmware.Interrupt();
-                while (UpdateFirmware.IsAlive) Thread.Sleep(1);
-                UpdateFirmware = null;
+                FirmwareUpdateThread.Interrupt();
+                while (FirmwareUpdateThread.IsAlive) Thread.Sleep(1);
+                FirmwareUpdateThread = null;
             }
 
             // ".hex" files are streamed packet by packet over the command channel. Any other
             // extension goes through the BOOTP path.
             if (Path.GetExtension(name).ToLower().Equals(".hex"))
             {
-                this.UpdateFirmware = new Thread(new ParameterizedThreadStart(this.DoSendFirmwareUpdate));
-                UpdateFirmware.Start(parameters);
+                this.FirmwareUpdateThread = new Thread(new ParameterizedThreadStart(this.DoSendFirmwareUpdate));
+                FirmwareUpdateThread.Start(parameters);
             }
             else
             {
-                this.UpdateFirmware = new Thread(new ParameterizedThreadStart(this.DoEbs30FirmwareUpdate));
-                UpdateFirmware.Start(parameters);
+                this.FirmwareUpdateThread = new Thread(new ParameterizedThreadStart(this.DoEbs30FirmwareUpdate));
+                FirmwareUpdateThread.Start(parameters);
             }
         }
 
@@ -2343,7 +2343,7 @@ namespace Mivanix.EslControl
             int i = 0;
             CurrentImageUpdateRequest = DateTime.UtcNow;
             // An image update request also counts as a keepalive, so the ping countdown restarts.
-            PingBaseStation = PING_INTERVAL;
+            PingCountdown = PING_INTERVAL;
 
             // Older stations send no memory data. The previous MemoryShortage and MemoryLeft
             // values then stay in force.
@@ -2754,12 +2754,12 @@ namespace Mivanix.EslControl
                                 // not happen during a station firmware update.
                                 if (Connected)
                                 {
-                                    PingBaseStation = PING_INTERVAL;
+                                    PingCountdown = PING_INTERVAL;
                                 }
                                 else
                                 {
-                                    if (PingBaseStation > 2 && UpdateProgressCallBack == null)
-                                        PingBaseStation = 2;
+                                    if (PingCountdown > 2 && UpdateProgressCallBack == null)
+                                        PingCountdown = 2;
                                 }
 
                                 if (rxCmd.Type == CmdType.ESL)
@@ -2824,12 +2824,12 @@ namespace Mivanix.EslControl
                                 // keepalive countdown, like a data frame.
                                 if (Connected)
                                 {
-                                    PingBaseStation = PING_INTERVAL;
+                                    PingCountdown = PING_INTERVAL;
                                 }
                                 else
                                 {
-                                    if (PingBaseStation > 2 && UpdateProgressCallBack == null)
-                                        PingBaseStation = 2;
+                                    if (PingCountdown > 2 && UpdateProgressCallBack == null)
+                                        PingCountdown = 2;
                                 }
                             }
                         }
@@ -2960,7 +2960,7 @@ namespace Mivanix.EslControl
         private void PingCallback(object state)
         {
 
-            if (PingBaseStation > 0)
+            if (PingCountdown > 0)
             {
                 CalculateDesiredPollIntervals(out int DesiredPollInterval, out int DesiredFastPollIntervalMs);
                 // With no labels associated for RESET_COUNTDOWN ticks (200 s), the station is
@@ -2970,9 +2970,9 @@ namespace Mivanix.EslControl
                     SendReset();
                     ResetCounter = RESET_COUNTDOWN;
                 }
-                else if (--PingBaseStation == 0)
+                else if (--PingCountdown == 0)
                 {
-                    PingBaseStation = PING_INTERVAL;
+                    PingCountdown = PING_INTERVAL;
                     try
                     {
                         if (this.comm.IsOpen())
@@ -3006,7 +3006,7 @@ namespace Mivanix.EslControl
             {
                 if (AutoReconnectTimer != null)
                    AutoReconnectTimer.Change(-1, -1);
-                // Reset performs Stop(false) and Start, and Start sets PingBaseStation to 2. The 5
+                // Reset performs Stop(false) and Start, and Start sets PingCountdown to 2. The 5
                 // here overrides it, so the first keepalive comes about 5 s after the reconnect.
                 Reset();
                 // Start creates the reconnect timer only once the port is open; a station still
@@ -3016,7 +3016,7 @@ namespace Mivanix.EslControl
                     AutoReconnectTimer = new Timer(AutoReconnectTimer_Tick, this, 5000, 5000);
                     return;
                 }
-                PingBaseStation = 5;
+                PingCountdown = 5;
                 BaseStationResetEvent?.Invoke(this, new EslEventArgs());
             }
             catch (Exception e)

@@ -23,11 +23,11 @@ namespace Mivanix.EslControl
             // Columns: IP address, HW type, Flags, HW address, Mask, Device; flag 0x2 = complete.
             foreach (string line in File.ReadAllLines("/proc/net/arp"))
             {
-                string[] f = line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                if (f.Length >= 6 && f[0] == ip.ToString() && (Convert.ToInt32(f[2], 16) & 2) != 0 &&
-                    (device == null || f[5] == device))
+                string[] columns = line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                if (columns.Length >= 6 && columns[0] == ip.ToString() && (Convert.ToInt32(columns[2], 16) & 2) != 0 &&
+                    (device == null || columns[5] == device))
                 {
-                    return new IPInfo { MacAddress = f[3] };
+                    return new IPInfo { MacAddress = columns[3] };
                 }
             }
             return null;
