@@ -3035,8 +3035,7 @@ namespace Mivanix.EslControl
         {
             int clabels = Count + 1;
             // The division is done in float and then truncated. 24 labels give 25/25+1 = 2, and 23
-            // labels give 1.96+1, which truncates to 1... (int)1.96+1 gives 2 after the +1 inside
-            // the cast, so 23 labels yield 1.96+1 = 2.96, truncated to 2.
+            // labels give 24/25+1 = 1.96, which truncates to 1.
             DesiredPollInterval = (int)((clabels / ESL_TO_POLL_INTERVAL_RATIO) + 1);
             // This is zero whenever no image updates are queued. The callee then raises it to at
             // least the label's own interval times 100 ms.
